@@ -1,0 +1,4 @@
+namespace SYRONEX
+{
+    internal sealed class InstallerShortcutLink { internal string Target, WorkingDirectory, Arguments, Icon; }
+}

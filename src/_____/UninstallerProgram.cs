@@ -1,0 +1,94 @@
+using System;
+using System.IO;
+using System.Diagnostics;
+using System.Linq;
+using System.Windows.Forms;
+
+namespace SYRONEX
+{
+    internal static class UninstallerProgram
+    {
+        internal static string UninstallCore(string root, string self)
+        {
+            return UninstallCore(root, self, CoreUpdateTrust.PublicKeyXml,
+                InstallerShortcut.RemoveOwned, () => ScheduleCompletion(root, self));
+        }
+        internal static string UninstallCore(string root, string self, string key,
+            Func<string, string> removeShortcut, Action schedule)
+        {
+            CoreDeployment.AdoptPortable(root, key);
+            string result = CoreDeployment.Uninstall(root, self);
+            string shortcut = removeShortcut(root);
+            schedule();
+            return result + (String.IsNullOrEmpty(shortcut) ? "" : "\r\n" + shortcut);
+        }
+        static string Worker(string root, string id) { return CoreDeployment.Safe(CoreDeployment.Root(root), "OrangeLauncherRuntime/CoreUninstall/" + id + ".exe"); }
+        internal static void ScheduleCompletion(string root, string self)
+        {
+            var rec = CoreDeployment.ReadAuthenticated(root);
+            var u = rec.files.Single(f => f.path == "卸载橙子启动器.exe");
+            CoreDeployment.RequireFile(root, u.path, u);
+            if (!CoreDeployment.SamePath(self, CoreReleaseProtocol.Target(root, u.path))) throw new IOException("Uninstaller path mismatch.");
+            string worker = Worker(root, rec.installationId);
+            Directory.CreateDirectory(Path.GetDirectoryName(worker));
+            if (!File.Exists(worker)) File.Copy(self, worker);
+            if (CoreReleaseProtocol.HashFile(worker) != u.sha256) throw new IOException("Uninstall worker conflict.");
+            using (Process current = Process.GetCurrentProcess())
+            {
+                var s = new ProcessStartInfo(worker,
+                    "--complete-core-uninstall \"" + root + "\" " + rec.installationId + " " + u.sha256 + " " +
+                    current.Id + " " + current.StartTime.ToUniversalTime().Ticks);
+                s.UseShellExecute = false; s.CreateNoWindow = true;
+                Process.Start(s).Dispose();
+            }
+        }
+        static int Complete(string[] args)
+        {
+            string root = CoreDeployment.Root(args[1]); string id = args[2]; string expected = args[3];
+            if (!CoreDeployment.Id(id)) throw new IOException("Invalid uninstall identity.");
+            string worker = Process.GetCurrentProcess().MainModule.FileName;
+            if (!CoreDeployment.SamePath(worker, Worker(root, id)) || CoreReleaseProtocol.HashFile(worker) != expected)
+                throw new IOException("Unexpected uninstall worker.");
+            var rec = CoreDeployment.ReadAuthenticated(root);
+            var u = rec.files.Single(f => f.path == "卸载橙子启动器.exe");
+            if (rec.installationId != id || u.sha256 != expected) throw new IOException("Uninstall ownership changed.");
+            int pid = int.Parse(args[4]); long start = long.Parse(args[5]);
+            Process parent = null; try { parent = Process.GetProcessById(pid); } catch (ArgumentException) { }
+            if (parent != null) using (parent)
+            {
+                var started = parent.StartTime;
+                if (started.ToUniversalTime().Ticks != start ||
+                    !CoreDeployment.SamePath(parent.MainModule.FileName, CoreReleaseProtocol.Target(root, u.path)))
+                    throw new IOException("Uninstaller parent identity changed.");
+                parent.WaitForExit();
+            }
+            CoreDeployment.CompleteUninstall(root, id, expected);
+            return 0;
+        }
+        [STAThread]
+        public static int Main(string[] args)
+        {
+            try
+            {
+                if (args.Length == 6 && args[0] == "--complete-core-uninstall") return Complete(args);
+                Application.EnableVisualStyles();
+                string self = Process.GetCurrentProcess().MainModule.FileName;
+                string root = Path.GetDirectoryName(self);
+                if (MessageBox.Show("卸载当前目录的 OZL？\n保留个人文件与更新诊断，不删除游戏、存档或工坊模组。\n请先退出 OZL。", "卸载 OZL",
+                    MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) return 0;
+                bool core = typeof(UninstallerProgram).Assembly.GetManifestResourceInfo("Launcher.UpdatePublicKey.xml") != null;
+                string r = core ? UninstallCore(root, self) : PortableDeployment.Uninstall(root, self);
+                if (!core && !File.Exists(Path.Combine(root, "orange-installation.json")))
+                    PortableDeployment.DeleteSelfAfterExit(root, self);
+                MessageBox.Show(r, "卸载结果");
+                return 0;
+            }
+            catch (Exception e)
+            {
+                if (args.Length > 0) { Console.Error.WriteLine(e.Message); return 1; }
+                MessageBox.Show(e.Message, "未完成卸载", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return 1;
+            }
+        }
+    }
+}
