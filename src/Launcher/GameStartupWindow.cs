@@ -534,7 +534,7 @@ internal sealed class GameStartupWindow : Form {
 
     // ------------------------------------------------------------------
     // 启动画面进度条：无边框三态进度 + 信号渐变，比厚紫色长条更有质感。
-    internal sealed class StartupProgress : Control {
+    internal class StartupProgress : Control {
         private readonly bool light, motion;
         private int maximum = 100, value;
         private bool indeterminate;

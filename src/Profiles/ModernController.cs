@@ -60,7 +60,7 @@ namespace SYRONEX {
             recycleSave = recycle;
             journal = new LauncherJournal(this.data);
             fetch = download ?? Download;
-            networkFetch = network ?? ((Engine e, string action, Dictionary<string, object> p, Action<int, string> progress, CancellationToken token, Action<object> batch) =>
+            networkFetch = network ?? (Func<Engine, string, Dictionary<string, object>, Action<int, string>, CancellationToken, Action<object>, object>)((Engine e, string action, Dictionary<string, object> p, Action<int, string> progress, CancellationToken token, Action<object> batch) =>
                 action == "recommendedServers" ? ReadRecommendations(p, token) :
                 action == "recommendedQuery" ? QueryRecommendation(p, token) :
                 action == "serverQuery" ? servers.Query(Text(p, "id"), token) :
@@ -509,7 +509,7 @@ namespace SYRONEX {
             engine.Progress = (v, t) => Report(v, t);
             ApplySources();
             ResetContentLibrary();
-            playProfiles = new PlayProfiles(engine);
+            playProfiles = new PlayProfiles(engine, Running, LauncherMaintenance.MemoryInfo, null);
             playProfiles.CancelRequested = () => cancel.IsCancellationRequested;
             settingSnapshots.Clear(); shaderSnapshots.Clear(); memorySnapshots.Clear();
         }
@@ -834,7 +834,7 @@ namespace SYRONEX {
             long library = timer.ElapsedMilliseconds;
             Check(true);
             long storage = timer.ElapsedMilliseconds - library;
-            string reason = LauncherLaunch.Reason(engine, false);
+            string reason = LauncherLaunch.Reason(engine, false, ClientRunning());
             if (reason != "") throw new IOException(reason);
             cancel.Token.ThrowIfCancellationRequested();
             journal.Diagnostic("启动提交校验耗时 " + timer.ElapsedMilliseconds +

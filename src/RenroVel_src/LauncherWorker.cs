@@ -58,14 +58,14 @@ namespace SYRONEX
         }
         internal static void ValidatePaths(ApplyLeaseRequest request, Process parent, VelopackFeed feed) {
             string current = Path.GetDirectoryName(parent.MainModule.FileName), root = Path.GetDirectoryName(current), localRoot = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            if (Path.GetFileName(parent.MainModule.FileName) != "fenvetec.exe" || !CoreDeployment.SamePath(request.Root, root) || !CoreDeployment.SamePath(request.Current, current)) throw new IOException("Update parent is not the installed launcher.");
+            if (Path.GetFileName(parent.MainModule.FileName) != "橙子启动器.exe" || !CoreDeployment.SamePath(request.Root, root) || !CoreDeployment.SamePath(request.Current, current)) throw new IOException("Update parent is not the installed launcher.");
             string localRootPath = Path.Combine(localRoot, "OrangeZomboidLauncher");
             string packages = Path.GetDirectoryName(request.Package);
             if ((!CoreDeployment.SamePath(packages, Path.Combine(root, "packages")) && !CoreDeployment.SamePath(packages, Path.Combine(localRootPath, "packages"))) || Path.GetFileName(request.Package) != feed.FileName || (!CoreDeployment.SamePath(request.Updater, Path.Combine(root, "Update.exe")) && !CoreDeployment.SamePath(request.Updater, Path.Combine(localRootPath, "Update.exe")))) throw new IOException("Invalid framework paths.");
             if (request.Portable != File.Exists(Path.Combine(root, ".portable")) || !CoreDeployment.SamePath(request.Checkpoint, Path.Combine(DistributionPaths.Resolve(root, current, request.Portable, localRoot), "accepted-release.bin"))) throw new IOException("Invalid release checkpoint location.");
             string expected = typeof(ApplyLeaseWorker).Assembly.Location;
-            CoreFile stamp = DistributionBootstrap.Read(current, CoreUpdateTrust.PublicKeyXml).Single(f => f.path == "fenvetec.exe");
-            string lease = Path.Combine(DistributionPaths.ExecutingRoot(root, localRoot), "BackgroundWorkers", stamp.sha256.ToLowerInvariant(), "fenvetec.exe");
+            CoreFile stamp = DistributionBootstrap.Read(current, CoreUpdateTrust.PublicKeyXml).Single(f => f.path == "橙子启动器.exe");
+            string lease = Path.Combine(DistributionPaths.ExecutingRoot(root, localRoot), "BackgroundWorkers", stamp.sha256.ToLowerInvariant(), "橙子启动器.exe");
             if (!CoreDeployment.SamePath(lease, expected) || !CoreDeployment.Matches(expected, stamp)) throw new IOException("Update lease image is not authenticated.");
             LauncherMaintenance.NoReparse(request.Package);
             LauncherMaintenance.NoReparse(request.Updater);
@@ -154,7 +154,7 @@ namespace SYRONEX
             using (var pipe = ApplyLeaseWorker.Server(name))
             using (var local = new FileStream(image, FileMode.Open, FileAccess.Read, FileShare.Read))
             using (var remote = new FileStream(package, FileMode.Open, FileAccess.Read, FileShare.Read)) {
-                CoreFile stamp = DistributionBootstrap.Read(AppContentDir, CoreUpdateTrust.PublicKeyXml).Single(f => f.path == "fenvetec.exe");
+                CoreFile stamp = DistributionBootstrap.Read(AppContentDir, CoreUpdateTrust.PublicKeyXml).Single(f => f.path == "橙子启动器.exe");
                 if (!CoreDeployment.Matches(package, stamp)) throw new IOException("Lease worker changed before launch.");
                 using (System.Diagnostics.Process worker = ApplyLeaseWorker.Start(package, new[] { "--velopack-lease", name, pid.ToString() })) {
                     ApplyLeaseWorker.Wait(System.Threading.Tasks.Task.Factory.FromAsync(pipe.BeginWaitForConnection, pipe.EndWaitForConnection, null));

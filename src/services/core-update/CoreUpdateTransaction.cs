@@ -15,6 +15,6 @@ public sealed class CoreUpdateResult{
 }
 public sealed class CoreUpdateException:IOException{
  public string State{get;private set;}
- internal CoreUpdateException(string state,string message,Exception inner):base(message,inner){State=state;}
+ internal CoreUpdateException(string state,string message,Exception inner=null):base(message,inner){State=state;}
 }
 }

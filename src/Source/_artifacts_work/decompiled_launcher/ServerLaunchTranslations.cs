@@ -17,6 +17,8 @@ namespace SYRONEX
             HashSet<string> paths = new HashSet<string>(files.Select(Path.GetFullPath), StringComparer.OrdinalIgnoreCase);
             return Ids.Where(id => paths.Contains(Path.Combine(Root(e, id), "42", "mod.info"))).Select(OverlayId).ToArray();
         }
+        internal static IEnumerable<string> GeneratedIds(Engine e, string[] originalMods, Dictionary<string, byte[]> generated) { return OwnedIds(e, generated.Keys); }
+        internal static Dictionary<string, byte[]> Build(Engine e, string[] originalMods) { throw new NotImplementedException(); }
         internal static bool IsOverlay(string id) { return Ids.Any(source => OverlayId(source) == id); }
         private static Version Normal(Version v) { return new Version(v.Major, v.Minor, Math.Max(0, v.Build), Math.Max(0, v.Revision)); }
         internal static bool OwnedPath(Engine e, string file)
