@@ -18,7 +18,65 @@ namespace SYRONEX
             return Ids.Where(id => paths.Contains(Path.Combine(Root(e, id), "42", "mod.info"))).Select(OverlayId).ToArray();
         }
         internal static IEnumerable<string> GeneratedIds(Engine e, string[] originalMods, Dictionary<string, byte[]> generated) { return OwnedIds(e, generated.Keys); }
-        internal static Dictionary<string, byte[]> Build(Engine e, string[] originalMods) { throw new NotImplementedException(); }
+        internal static Dictionary<string, byte[]> Build(Engine e, string[] originalMods)
+        {
+            HashSet<string> active = new HashSet<string>((originalMods ?? new string[0]).Select(id => id.TrimStart('\\')), StringComparer.Ordinal);
+            Version game = Normal(GameVersionProbe.Read(e.Game) ?? new Version(42, 0));
+            List<string> sources = new List<string> { Path.Combine(e.User, "mods") };
+            sources.AddRange(GameDiscovery.WorkshopSources(e, new List<string>()).Roots.SelectMany(root => Folders(root).Select(item => Path.Combine(item, "mods"))));
+            Dictionary<string, byte[]> output = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
+            List<string> built = new List<string>();
+            long bytes = 0;
+            foreach (string id in Ids.Where(active.Contains))
+            {
+                string folder = sources.SelectMany(Folders).FirstOrDefault(f => !IsOverlay(Path.GetFileName(f)) && Declares(f, id));
+                if (folder == null) continue;
+                string version = null;
+                Version best = null;
+                foreach (string child in Folders(folder))
+                {
+                    Version v;
+                    string name = Path.GetFileName(child);
+                    if (!Version.TryParse(name.Contains(".") ? name : name + ".0", out v) || v.Major != game.Major || Normal(v) > game || best != null && Normal(v) <= best) continue;
+                    version = child; best = Normal(v);
+                }
+                string common = Path.Combine(folder, "common");
+                if (version == null && !Directory.Exists(common)) version = folder;
+                Dictionary<string, byte[]> texts = new Dictionary<string, byte[]>(output, StringComparer.OrdinalIgnoreCase);
+                long size = bytes;
+                try
+                {
+                    string translate = Path.Combine("media", "lua", "shared", "Translate");
+                    CopyTexts(Path.Combine(common, translate), Path.Combine(Root(e, id), "common", translate), texts, ref size, 0);
+                    if (version != null) CopyTexts(Path.Combine(version, translate), Path.Combine(Root(e, id), "42", translate), texts, ref size, 0);
+                }
+                catch (TextCapacityExceeded) { continue; }
+                if (texts.Count == output.Count) continue;
+                output = texts; bytes = size; built.Add(id);
+            }
+            foreach (string id in built)
+            {
+                string info = "name=OZL Server Translations (" + id + ")\nid=" + OverlayId(id) + "\ndescription=橙子启动器为联机启动生成的汉化文本副本，退出后删除。\n";
+                output.Add(Path.Combine(Root(e, id), "common", "mod.info"), System.Text.Encoding.UTF8.GetBytes(info));
+                output.Add(Path.Combine(Root(e, id), "42", "mod.info"), System.Text.Encoding.UTF8.GetBytes(info));
+            }
+            return output;
+        }
+        private static string[] Folders(string path)
+        {
+            LauncherMaintenance.NoReparse(path);
+            return Directory.Exists(path) ? Directory.GetDirectories(path) : new string[0];
+        }
+        private static bool Declares(string folder, string id)
+        {
+            foreach (string dir in new[] { folder, Path.Combine(folder, "common") }.Concat(Folders(folder)))
+            {
+                string info = Path.Combine(dir, "mod.info");
+                LauncherMaintenance.NoReparse(info);
+                if (File.Exists(info) && new FileInfo(info).Length <= 262144 && File.ReadAllLines(info).Any(line => line.Contains("=") && line.Substring(0, line.IndexOf('=')).Trim().Equals("id", StringComparison.OrdinalIgnoreCase) && line.Substring(line.IndexOf('=') + 1).Trim() == id)) return true;
+            }
+            return false;
+        }
         internal static bool IsOverlay(string id) { return Ids.Any(source => OverlayId(source) == id); }
         private static Version Normal(Version v) { return new Version(v.Major, v.Minor, Math.Max(0, v.Build), Math.Max(0, v.Revision)); }
         internal static bool OwnedPath(Engine e, string file)
