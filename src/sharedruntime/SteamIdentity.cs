@@ -194,8 +194,8 @@ namespace SYRONEX {
             if (raw.Length >= 2 && raw[0] == 0xFE && raw[1] == 0xFF) { bom = 2; return new UnicodeEncoding(true, false, true); }
             return new UTF8Encoding(false, true);
         }
-        private sealed class Node { internal string Key, Value; internal int Start, End; internal List<Node> Children; }
-        private sealed class Vdf {
+        internal sealed class Node { internal string Key, Value; internal int Start, End; internal List<Node> Children; }
+        internal sealed class Vdf {
             private readonly string text; private int at, count;
             internal Vdf(string source) { text = source; }
             internal List<Node> Parse() { var n = Object(0, false); Space(); if (at != text.Length) throw new FormatException(); return n; }
