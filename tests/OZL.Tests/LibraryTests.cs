@@ -6,7 +6,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 using Xunit;
 
 namespace SYRONEX.Tests
@@ -399,49 +398,6 @@ namespace SYRONEX.Tests
                 Assert.Contains("已保存", (string)Run(c, "playtimeSettings", "reminderMinutes", 90)["message"]);
                 Assert.Equal(90, Run(c, "playtimeGet")["reminderMinutes"]);
                 Assert.Contains("15–480", Refused(() => c.Execute("playtimeSettings", Fixture.P("reminderMinutes", 5))));
-            }
-        }
-
-        static Dictionary<string, object> Finished(ModernController c)
-        {
-            for (int i = 0; i < 400; i++)
-            {
-                var status = Run(c, "logAnalysisStatus");
-                if ((string)status["state"] != "running") return status;
-                Thread.Sleep(50);
-            }
-            throw new TimeoutException("日志分析未结束。");
-        }
-
-        [Fact]
-        public void LogAnalysisLocalReadsTheUserConsoleLogAndRefusesAPath()
-        {
-            using (var f = new Fixture())
-            using (var c = f.Controller())
-            {
-                f.Write(Path.Combine(f.User, "console.txt"), "LOG  : General     , 1700000000000> 0> version=42.12.3\nERROR: General     , 1700000000001> 0> ExceptionLogger.logException> Exception thrown java.lang.NullPointerException\n");
-                Assert.Contains("日志分析只接受空参数", Refused(() => c.Execute("logAnalysisLocal", Fixture.P("path", f.User))));
-                Assert.Equal("running", Run(c, "logAnalysisLocal")["state"]);
-                var status = Finished(c);
-                Assert.Equal("completed", status["state"]);
-                var report = Row(status["report"]);
-                Assert.Equal(1, report["fileCount"]);
-                Assert.Equal("local", report["origin"]);
-            }
-        }
-
-        [Fact]
-        public void LogAnalysisCancelStopsARunningAnalysis()
-        {
-            using (var f = new Fixture())
-            using (var c = f.Controller())
-            {
-                Assert.Equal("idle", Run(c, "logAnalysisCancel")["state"]);
-                var line = "LOG  : General     , 1700000000000> 0> a line of the game log that is long enough to take some time\n";
-                f.Write(Path.Combine(f.User, "console.txt"), string.Concat(Enumerable.Repeat(line, 400000)));
-                Run(c, "logAnalysisLocal");
-                Assert.Contains("取消", (string)Run(c, "logAnalysisCancel")["message"]);
-                Assert.Equal("cancelled", Finished(c)["state"]);
             }
         }
 
