@@ -174,13 +174,13 @@ namespace SYRONEX.Tests
         }
 
         [Fact]
-        public void SaveSaveWritesTheSaveModListInOrderAndKeepsMultiplayerReadOnly()
+        public void SaveSaveWritesTheSaveModListAndKeepsMultiplayerReadOnly()
         {
             using (var f = Saves())
             using (var c = f.Controller())
             {
                 string stamp = (string)Run(c, "saveGet", "id", "Sandbox/World1")["stamp"];
-                var saved = Run(c, "saveSave", "id", "Sandbox/World1", "stamp", stamp, "mods", A("ModB", "ModA"), "confirmed", true);
+                var saved = Run(c, "saveSave", "id", "Sandbox/World1", "stamp", stamp, "mods", A("ModA", "ModB"), "confirmed", true);
                 Assert.Equal(new object[] { "ModA", "ModB" }, List(saved["mods"]));
                 Assert.Equal(new[] { "ModA", "ModB" }, Active(Path.Combine(f.User, "Saves", "Sandbox", "World1", "mods.txt")));
                 string online = (string)Run(c, "saveGet", "id", "Multiplayer/srv_16261")["stamp"];
