@@ -199,6 +199,7 @@ namespace SYRONEX.Tests
                 var none = Run(c, "saveThumb", "id", "Multiplayer/srv_16261");
                 Assert.Null(none["dataUrl"]);
                 Assert.Contains("尚无原版存档截图", (string)none["message"]);
+                Assert.Contains("无效存档标识", Refused(() => c.Execute("saveThumb", Fixture.P("id", "Sandbox/World1/thumb.png"))));
             }
         }
 
@@ -370,6 +371,7 @@ namespace SYRONEX.Tests
                 Directory.CreateDirectory(folder);
                 File.WriteAllBytes(Path.Combine(folder, "thumb.png"), Convert.FromBase64String(Png));
                 Assert.Equal("data:image/png;base64," + Png, Run(c, "serverThumb", "id", id)["dataUrl"]);
+                Assert.Contains("服务器标识无效", Refused(() => c.Execute("serverThumb", Fixture.P("id", "localhost"))));
             }
         }
 

@@ -20,7 +20,7 @@ namespace SYRONEX
         internal static IEnumerable<string> GeneratedIds(Engine e, string[] originalMods, Dictionary<string, byte[]> generated) { return OwnedIds(e, generated.Keys); }
         internal static Dictionary<string, byte[]> Build(Engine e, string[] originalMods)
         {
-            HashSet<string> active = new HashSet<string>((originalMods ?? new string[0]).Select(id => id.TrimStart('\\')), StringComparer.Ordinal);
+            HashSet<string> active = new HashSet<string>(originalMods.Select(id => id.TrimStart('\\')), StringComparer.Ordinal);
             Version game = Normal(GameVersionProbe.Read(e.Game) ?? new Version(42, 0));
             List<string> sources = new List<string> { Path.Combine(e.User, "mods") };
             sources.AddRange(GameDiscovery.WorkshopSources(e, new List<string>()).Roots.SelectMany(root => Folders(root).Select(item => Path.Combine(item, "mods"))));
