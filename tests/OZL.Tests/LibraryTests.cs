@@ -225,6 +225,28 @@ namespace SYRONEX.Tests
             }
         }
 
+        [Fact]
+        public void ModCatalogUsesTheNewestVersionFolderNotAboveTheGameAndFlagsDuplicateIds()
+        {
+            using (var f = Mods())
+            using (var c = f.Controller())
+            {
+                string mod = Path.Combine(f.User, "mods", "Versioned");
+                f.Write(Path.Combine(mod, "common", "mod.info"), "name=通用\nid=Versioned\nauthor=作者\n");
+                f.Write(Path.Combine(mod, "42", "mod.info"), "name=42.0 版\n");
+                f.Write(Path.Combine(mod, "42.10", "mod.info"), "name=42.10 版\n");
+                f.Write(Path.Combine(mod, "42.20", "mod.info"), "name=42.20 版\n");
+                f.Write(Path.Combine(f.Root, "steamapps", "workshop", "content", "108600", "2000000002", "mods", "ModA", "mod.info"), "name=同名\nid=ModA\n");
+                var entries = List(Run(c, "modCatalog", "refresh", true)["entries"]).Select(Row).ToList();
+                var versioned = entries.Single(e => (string)e["id"] == "Versioned");
+                Assert.Equal("42.10 版", versioned["name"]);
+                Assert.Equal("作者", versioned["author"]);
+                Assert.All(entries.Where(e => (string)e["id"] == "ModA"), e => Assert.Equal(true, e["conflict"]));
+                Assert.Equal(2, entries.Count(e => (string)e["id"] == "ModA"));
+                Assert.Equal(false, entries.Single(e => (string)e["id"] == "ModB")["conflict"]);
+            }
+        }
+
         static string ShaderZip(string path, bool shaders = true)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -262,6 +284,19 @@ namespace SYRONEX.Tests
                 Assert.Contains("已选择", (string)Run(c, "shaderSelect", "stamp", stamp, "id", "default")["message"]);
                 Assert.Contains("graphics.pack=default", File.ReadAllText(live));
                 Assert.Contains("重新读取", Refused(() => c.Execute("shaderSelect", Fixture.P("stamp", stamp, "id", "normal"))));
+            }
+        }
+
+        [Fact]
+        public void ShaderSelectLeavesOtherRenderModesToTheGame()
+        {
+            using (var f = new Fixture())
+            using (var c = f.Controller())
+            {
+                string live = f.Write(Path.Combine(f.User, "viewpoint-live.properties"), "graphics.mode=Legacy\ngraphics.pack=vivid\n");
+                string stamp = (string)Run(c, "shadersGet")["stamp"];
+                Assert.Contains("请在游戏内切换光影包", Refused(() => c.Execute("shaderSelect", Fixture.P("stamp", stamp, "id", "default"))));
+                Assert.Equal("graphics.mode=Legacy\ngraphics.pack=vivid\n", File.ReadAllText(live));
             }
         }
 
@@ -376,7 +411,7 @@ namespace SYRONEX.Tests
         }
 
         [Fact]
-        public void PlaytimeGetReportsTodayAllTimeAndADueReminder()
+        public void PlaytimeGetReportsTodayAllTimeAndADueReminderUntilDismissed()
         {
             using (var f = new Fixture())
             using (var c = f.Controller())
@@ -388,6 +423,8 @@ namespace SYRONEX.Tests
                 Assert.Equal(5000, time["allTimeSeconds"]);
                 Assert.Equal(true, time["reminderDue"]);
                 Assert.Equal("stopped", time["status"]);
+                Run(c, "playtimeSettings", "dismissReminder", true);
+                Assert.Equal(false, Run(c, "playtimeGet")["reminderDue"]);
             }
         }
 
