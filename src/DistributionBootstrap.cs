@@ -62,7 +62,9 @@ namespace SYRONEX
     {
         internal static void Run(string[] args)
         {
-            Velopack.VelopackApp.Build().SetArgs(args).SetAutoApplyOnStartup(false).Run();
+            var app=Velopack.VelopackApp.Build().SetArgs(args).SetAutoApplyOnStartup(false);
+            if(System.Type.GetType("Mono.Runtime")!=null)app.SetLocator(Velopack.Locators.VelopackLocator.CreateDefaultForPlatform(new MonoProcess(),null));
+            app.Run();
             var locator=Velopack.Locators.VelopackLocator.Current;
             if(locator.CurrentlyInstalledVersion==null||locator.AppId!="OrangeZomboidLauncher"||
                 locator.CurrentlyInstalledVersion.ToString()!=AppVersion.Current)throw new System.InvalidOperationException(
@@ -72,6 +74,15 @@ namespace SYRONEX
             DistributionPaths.InstallationRoot=locator.RootAppDir;
             DistributionPaths.ExecutingRoot(locator.RootAppDir,
                 System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData));
+        }
+        // Under Mono the process image is mono-sgen; Velopack must locate the launcher by its entry assembly instead.
+        sealed class MonoProcess:Velopack.Locators.IProcessImpl
+        {
+            readonly Velopack.Locators.DefaultProcessImpl inner=new Velopack.Locators.DefaultProcessImpl(null);
+            public string GetCurrentProcessPath(){return System.Reflection.Assembly.GetEntryAssembly().Location;}
+            public uint GetCurrentProcessId(){return inner.GetCurrentProcessId();}
+            public void StartProcess(string exePath,System.Collections.Generic.IEnumerable<string> args,string workDir,bool showWindow){inner.StartProcess(exePath,args,workDir,showWindow);}
+            public void Exit(int exitCode){inner.Exit(exitCode);}
         }
     }
 }

@@ -53,6 +53,7 @@ static class NativeApplyGuard {
     }
     static string DosPath(string path){return path.StartsWith(@"\\?\UNC\",StringComparison.OrdinalIgnoreCase)?@"\\"+path.Substring(8):path.StartsWith(@"\\?\",StringComparison.Ordinal)?path.Substring(4):path;}
     internal static string Canonical(string path) {
+        if(Path.DirectorySeparatorChar=='/') return Path.GetFullPath(Environment.ExpandEnvironmentVariables(path??"")).TrimEnd('/'); // POSIX (Mono): no drive letters or short names
         string value=DosPath(Environment.ExpandEnvironmentVariables(path??"").Replace('/','\\'));
         if(value.IndexOf('\0')>=0 || (value.Length<3 || !char.IsLetter(value[0]) || value[1]!=':' || value[2]!='\\') && (!value.StartsWith(@"\\") || value.StartsWith(@"\\.\"))) throw new IOException("无法确认更新进程的绝对路径："+path);
         var full=new StringBuilder(32768);

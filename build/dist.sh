@@ -1,0 +1,42 @@
+#!/usr/bin/env bash
+# Builds the launcher's Velopack portable distribution into dist/OrangeZomboidLauncher (or the folder given):
+#   <root>/Update.exe, <root>/.portable, <root>/current/{橙子启动器.exe, owned files, sq.version, velopack-bootstrap.json/.sig}
+# The release key pair is made once, outside the repository (OZL_RELEASE_KEY_DIR, default ~/.ozl-release-key); the build
+# embeds its public key and the distribution marker, and the inventory is signed with its private key.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+root="$(realpath -m "${1:-dist}")/OrangeZomboidLauncher"
+keys="${OZL_RELEASE_KEY_DIR:-$HOME/.ozl-release-key}"
+packages="${NUGET_PACKAGES:-$HOME/.nuget/packages}"
+version="$(tr -d '[:space:]' < VERSION)"
+mkdir -p "$keys" && chmod 700 "$keys"
+tool="$(mktemp -d)/ReleaseTool.exe"
+mcs -nologo -out:"$tool" build/dist/ReleaseTool.cs
+mono "$tool" keygen "$keys"
+dotnet build build/Launcher/Launcher.csproj -c Release -nologo -v q -p:ReleasePublicKey="$keys/public.xml"
+bin=bin/Release
+rm -rf "$root" && mkdir -p "$root/current/Web" "$root/current/Assets" "$root/current/ThirdPartyNotices"
+cp stubs/velopack/Update.exe "$root/" && touch "$root/.portable"
+cur="$root/current"
+cp "$bin/橙子启动器.exe" "$bin/橙子启动器.exe.config" "$bin/Velopack.dll" "$bin/Newtonsoft.Json.dll" "$cur/"
+for f in Velopack.dll.config libozlwin32.so; do [ -f "$bin/$f" ] && cp "$bin/$f" "$cur/"; done
+cp "$bin/Microsoft.Web.WebView2.Core.dll" "$bin/Microsoft.Web.WebView2.WinForms.dll" "$cur/Web/"
+cp "$packages/microsoft.web.webview2/1.0.3179.45/runtimes/win-x64/native/WebView2Loader.dll" "$cur/Web/"
+cp "$packages/microsoft.web.webview2/1.0.3179.45/LICENSE.txt" "$cur/Web/WebView2-LICENSE.txt"
+cp src/Web/* "$cur/Web/" && cp src/Assets/* "$cur/Assets/"
+cp VERSION build/dist/CHANGELOG.md build/dist/使用说明.txt "$cur/" && cp "$keys/public.xml" "$cur/release-public-key.xml"
+cp build/dist/ThirdPartyNotices/Velopack.txt "$cur/ThirdPartyNotices/"
+cp "$packages/newtonsoft.json/13.0.4/LICENSE.md" "$cur/ThirdPartyNotices/Newtonsoft.Json.txt"
+cat > "$cur/sq.version" <<XML
+<?xml version="1.0" encoding="utf-8"?>
+<package xmlns="http://schemas.microsoft.com/packaging/2010/07/nuspec.xsd">
+  <metadata>
+    <id>OrangeZomboidLauncher</id>
+    <version>$version</version>
+    <channel>win</channel>
+    <mainExe>橙子启动器.exe</mainExe>
+  </metadata>
+</package>
+XML
+mono "$tool" inventory "$keys/private.xml" "$cur" VERSION
+echo "distribution: $root"

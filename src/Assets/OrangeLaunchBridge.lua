@@ -1,0 +1,2 @@
+-- Placeholder for OrangeLaunchBridge.lua, the in-game Lua bridge that reads the launcher's session request
+-- (Lua/OrangeLauncherSession.request.txt). It runs inside Project Zomboid, which is not rebuilt here.
