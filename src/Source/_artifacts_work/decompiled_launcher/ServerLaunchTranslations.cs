@@ -69,7 +69,7 @@ namespace SYRONEX
         }
         private static bool Declares(string folder, string id)
         {
-            foreach (string dir in new[] { folder, Path.Combine(folder, "common") }.Concat(Folders(folder)))
+            foreach (string dir in new[] { folder }.Concat(Folders(folder)))
             {
                 string info = Path.Combine(dir, "mod.info");
                 LauncherMaintenance.NoReparse(info);
