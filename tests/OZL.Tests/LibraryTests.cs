@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SYRONEX.Tests
 {
-    // Mod profiles, saves, mod catalog, shaders, settings, servers, playtime, log analysis and the version library,
+    // Mod profiles, saves, mod catalog, shaders, settings, servers, playtime and the version library,
     // each driven through ModernController.Execute over folders the test builds.
     public class LibraryTests
     {
