@@ -37,6 +37,7 @@ namespace SYRONEX.Tests
         sealed class FeedServer : IDisposable
         {
             readonly HttpListener listener = new HttpListener(); public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>(); public readonly string Address;
+            public ManualResetEvent Hold; // when set up, a package is sent half, then waits
             public FeedServer()
             {
                 var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
@@ -48,7 +49,12 @@ namespace SYRONEX.Tests
                 byte[] body; string name = Uri.UnescapeDataString(context.Request.Url.AbsolutePath.Substring("/feed/".Length));
                 lock (Files) Files.TryGetValue(name, out body);
                 context.Response.StatusCode = body == null ? 404 : 200;
-                if (body != null) { context.Response.ContentLength64 = body.Length; context.Response.OutputStream.Write(body, 0, body.Length); }
+                if (body != null)
+                {
+                    context.Response.ContentLength64 = body.Length; int half = Hold != null && name.EndsWith(".nupkg") ? body.Length / 2 : 0;
+                    if (half > 0) { context.Response.OutputStream.Write(body, 0, half); context.Response.OutputStream.Flush(); Hold.WaitOne(); }
+                    context.Response.OutputStream.Write(body, half, body.Length - half);
+                }
                 context.Response.Close();
             }
             public void Publish(string version, byte[] package, byte[] feed = null, byte[] signature = null)
@@ -64,8 +70,10 @@ namespace SYRONEX.Tests
             Directory.CreateDirectory(Path.Combine(root, "current")); Directory.CreateDirectory(Path.Combine(root, "packages"));
             return new PortableLocator(root);
         }
-        sealed class PortableLocator : TestVelopackLocator
+        sealed class PortableLocator : TestVelopackLocator, IProcessImpl
         {
+            // The real id, as Velopack's DefaultProcessImpl gives it (the test locator's 0 makes Velopack drop --waitPid).
+            uint IProcessImpl.GetCurrentProcessId() { return (uint)System.Diagnostics.Process.GetCurrentProcess().Id; }
             public PortableLocator(string root) : base("OrangeZomboidLauncher", AppVersion.Current, Path.Combine(root, "packages"), Path.Combine(root, "current"), root, Path.Combine(root, "Update.exe")) { }
             public override bool IsPortable { get { return true; } }
         }
@@ -113,6 +121,31 @@ namespace SYRONEX.Tests
                     Assert.Equal(package, File.ReadAllBytes(Path.Combine(root, "packages", "OrangeZomboidLauncher-1.0.1-full.nupkg")));
                     Assert.Equal(package.Length, status.receivedBytes); Assert.Equal("1.0.1", backend.PreparedTask());
                     lock (seen) Assert.Contains("Ready", seen);
+                    // Velopack's apply command must pass the lease's own check; the handoff itself (kernel32, pipe ACLs, Update.exe) is Windows-only,
+                    // and a handoff that fails leaves the verified download ready.
+                    File.WriteAllText(Path.Combine(root, "Update.exe"), "updater");
+                    var e = Record.Exception(() => backend.Apply());
+                    Assert.NotNull(e); Assert.NotEqual("Unexpected SDK apply command; update stopped.", e.Message); Assert.Equal("Ready", backend.Status().state);
+                }
+            }
+        }
+
+        [Fact]
+        public void CancelStopsADownloadWithoutKeepingThePackage()
+        {
+            using (var f = new Fixture())
+            using (var server = new FeedServer())
+            using (server.Hold = new ManualResetEvent(false))
+            {
+                string root = Path.Combine(f.Root, "app"); server.Publish("1.0.1", Package("1.0.1"));
+                using (var backend = new VelopackUpdateBackend(Installed(root), Key, server.Address))
+                {
+                    backend.Check(); Assert.Equal("Available", Settle(backend).state);
+                    backend.Download();
+                    for (int i = 0; i < 200 && backend.Status().receivedBytes == 0; i++) Thread.Sleep(50);
+                    Assert.Equal("Downloading", backend.Cancel().state); server.Hold.Set();
+                    Assert.Equal("Cancelled", Settle(backend).state);
+                    Assert.Empty(Directory.GetFiles(Path.Combine(root, "packages"), "*.nupkg*"));
                 }
             }
         }
@@ -125,6 +158,9 @@ namespace SYRONEX.Tests
             {
                 string root = Path.Combine(f.Root, "app"), checkpoint = Path.Combine(root, "OrangeLauncherRuntime", "accepted-release.bin");
                 var locator = Installed(root);
+                f.Write(Path.Combine(root, "OrangeLauncherRuntime", "last-apply-error.txt"), "官方更新程序未完成更新，退出码：5");
+                using (var backend = new VelopackUpdateBackend(locator, Key, server.Address)) Assert.Contains("退出码：5", backend.Status().message);
+                File.Delete(Path.Combine(root, "OrangeLauncherRuntime", "last-apply-error.txt"));
                 byte[] current = Package("1.0.0"); server.Publish("1.0.0", current, signature: new byte[256]);
                 using (var backend = new VelopackUpdateBackend(locator, Key, server.Address))
                 {
