@@ -238,7 +238,7 @@ namespace SYRONEX
                 exitCode = 0;
                 string message = "已安装到 " + result.Root + "（版本 " + result.Version + "）。";
                 if (shortcut.Checked) message += "\r\n" + createShortcut(result).Message;
-                status.Text = message; action.Text = start.Checked ? "启动" : "完成";
+                status.Text = message; action.Text = start.Checked ? "启动" : "完成"; cancel.Text = "关闭";
             }
             catch (Exception error) { exitCode = 1; status.Text = "安装未完成：" + error.Message + "\r\n请选择新的空文件夹后重试。"; path.Enabled = browse.Enabled = shortcut.Enabled = true; }
             finally { busy = false; action.Enabled = cancel.Enabled = true; start.Enabled = true; }
