@@ -190,6 +190,7 @@ namespace SYRONEX
             cancel.SetBounds(444, 252, 96, 32); cancel.Click += delegate { Close(); };
             AcceptButton = action; CancelButton = cancel;
             Controls.AddRange(new Control[] { title, path, browse, reason, shortcut, start, progress, status, action, cancel });
+            start.CheckedChanged += delegate { if (result != null) action.Text = start.Checked ? "启动" : "完成"; };
             FormClosing += (s, e) => { if (busy) e.Cancel = true; };
         }
         void Browse()
