@@ -10,13 +10,13 @@ namespace SYRONEX
     {
         private const string LauncherQuickHelp =
             "OZL 原生界面使用说明\r\n\r\n在主界面勾选要操作的组件，再点击“安装”“卸载”或“检查更新”。安装后通过 Steam 启动游戏。\r\n\r\n“光影列表”选择或导入光影；“Viewpoint 中文设置”调整画面参数与快捷键。\r\n\r\n“启动与内存”修改 Java 启动内存，“维护与诊断”清理多人地图缓存或重下载工坊文件。当前任务的进度和结果在界面下方显示。\r\n\r\n原生界面更新程序时，下载新版安装包或免安装包，再退出并更新程序文件。个人存档与启动器数据保留。";
-        private const string ComponentHelp =
+        internal const string ComponentHelp =
             "组件安装与使用\r\n\r\n1. 勾选需要的基础 3D、物件、枪械或汉化，点击“安装”。完成 Java 授权后重启游戏，按 O 开关第一人称，Shift+O 切换第一／第三人称。\r\n\r\n2. 第一人称枪械：安装作者 Shoot to Thrill 组件。联机服务器需启用 ShootToThrillMultiplayer。右键瞄准，Ctrl+V 切换腰射／精瞄；自定义键位在游戏设置中查看。枪械内容包需另外安装。\r\n\r\n3. 游戏内中文：安装老余汉化，游戏语言选择简体中文；首次允许 laoyu.javacn / LaoYuTranslationJava.jar 后重启游戏。\r\n\r\n4. 卸载时只勾选要撤销的组件，再点击“卸载”；卸载基础 3D 会连带关闭依赖组件。保留下载文件、光影与存档。\r\n\r\n5. 勾选内容后点击“检查更新”；Java 文件更新后如出现授权提示，重新允许该文件。\r\n\r\n作者工坊：Viewpoint 3809306528（ellu/norkus）；ZombieBuddy 3619862853；汉化 3810637496（老余）；射击 3813032735（haru）。";
-        private const string Tutorial =
+        internal const string Tutorial =
             "DLSS 5 实验方案 · 首次设置与验证\r\n\r\n1. 退出游戏，先启用 3D，再点“一键启用 DLSS 实验组件”。首次会联网下载完整组件，不运行远程安装脚本。仅面向 RTX 50 系列，驱动与组件组合仍可能不兼容。\r\n2. 启动单机测试。Home 打开 ReShade，确保 Lumenite_Kernel 排在 DLSS5_Feed 前面，两个效果启用，DLSS5_MV_PROVIDER=3。\r\n3. 首次在 Add-ons 的 DLSS 5 Neural Rendering 面板开启神经渲染。首次使用时打开此开关。确认深度/运动向量有内容；没有正确深度或光流会拖影、闪烁或无效。\r\n4. 在 ReShade 面板检查神经 feature 创建与 evaluate 状态，以及帧计数。Waiting、计数 0 或 feature 18 create failed 时，请检查插件设置和日志。\r\n5. 如果黑屏、崩溃或变慢，退出游戏，点“一键关闭 DLSS”。也可打开备份按 人工关闭DLSS5.txt 逐项恢复，先移走本工具部署的 opengl32.dll 可停止下次注入。不要删除整个 shaders 目录。\r\n6. 关闭 3D 会先关闭本工具管理的 DLSS，再关闭 Buddy。关闭时保存你改过的配置于备份/user-edits；重新启用会使用干净预设，首次面板设置可能需重做。\r\n\r\n这是面向 RTX 50 系列的第三方 OpenGL 实验方案。联机使用请遵守服务器对注入组件的规定。";
         internal const string ReticleHelp =
             "枪械使用说明\r\n\r\n使用作者原生操作：默认 O 开关第一人称，右键瞄准，Ctrl+V 切换腰射 / 精瞄；实际按键以游戏内绑定为准。Viewpoint 其他视角快捷键请在游戏设置中查看。\r\n联机使用时，服务器需启用 Shoot to Thrill，客户端安装枪械组件并完成 Java 授权。\r\n本工具的旧本地瞄准补丁已退役。主动安装或更新枪械组件时会清理旧补丁及其私有设置，保留作者枪械、Viewpoint、汉化和个人校准。已加载到游戏的旧 Java 需你下次完全重启游戏后退出。";
-        private const string ApprovalGuide =
+        internal const string ApprovalGuide =
             "首次启动：ZombieBuddy Java 模组授权\r\n\r\n这不是卡死：游戏正在等待你决定是否允许 Java 模组运行。\r\n\r\n1. 核对 Mod 名称和来源，确认是你下载的 Viewpoint。Java 模组可以执行代码并访问本机文件，只允许可信来源。\r\n2. 在对应行勾选 Allow（允许）。不必勾选 Trust author（信任作者），它会扩大信任范围。\r\n3. 勾选 Save decisions to disk（保存决定），然后点 OK。相同版本通常无需重复确认，更新后可能需要重新授权。\r\n4. Mod 名称空白、未知或来源无法确认时，不要直接同意。先取消并检查游戏日志、模组列表和下载来源。\r\n\r\n完成授权后重启游戏，按 O 开启 Viewpoint 视角。";
 
         private string HelpBody(int index)
@@ -1070,9 +1070,8 @@ namespace SYRONEX
             foreach (string file in new string[] { "ZombieBuddy.jar", "zbNative.dll", "ZombieBuddy.jar.new" }) files.Rows.Add("启用时部署 / 关闭时移走", System.IO.Path.Combine(engine.Game, file), "操作前保存原文件；关闭失败时可手工移出游戏目录");
             files.Rows.Add("安装随附光影，关闭时保留", engine.ShaderDir, "只添加缺失的预设 ZIP，不覆盖已有包");
         }
-        private async System.Threading.Tasks.Task DetectGpu()
+        internal static Tuple<string, double> ProbeGpu()
         {
-            Tuple<string, double> info = await System.Threading.Tasks.Task.Run(delegate
             {
                 try
                 {
@@ -1099,7 +1098,11 @@ namespace SYRONEX
                     }
                 }
                 catch { return new Tuple<string, double>("显卡检测不可用", 0); }
-            });
+            }
+        }
+        private async System.Threading.Tasks.Task DetectGpu()
+        {
+            Tuple<string, double> info = await System.Threading.Tasks.Task.Run(new Func<Tuple<string, double>>(ProbeGpu));
             string[] parts = info.Item1.Split('\n')[0].Split(',');
             gpu.Text = info.Item2 > 0 && parts.Length >= 3 ? parts[0].Trim() + "  ·  专用显存 " + (info.Item2 / 1024).ToString("F1") + " GB  ·  驱动 " + parts[2].Trim() : info.Item1.Replace("\n", " / ");
             double gib = info.Item2 / 1024;
