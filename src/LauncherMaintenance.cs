@@ -74,7 +74,7 @@ internal static class LauncherMaintenance {
         long target = (long)heapGiB << 30;
         string updated = Regex.Replace(text, "\"(-Xm[xs][^\"\\\\]*)\"", m => {
             string arg = m.Groups[1].Value;
-            return arg.StartsWith("-Xmx", StringComparison.Ordinal) || HeapBytes(arg) > target ? "\"" + arg.Substring(0, 4) + heapGiB + "g\"" : m.Value;
+            return (arg.StartsWith("-Xmx", StringComparison.Ordinal) ? HeapBytes(arg) != target : HeapBytes(arg) > target) ? "\"" + arg.Substring(0, 4) + heapGiB + "g\"" : m.Value;
         });
         if (updated == text) return config;
         byte[] after = Utf8.GetBytes(updated);
