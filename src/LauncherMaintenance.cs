@@ -23,7 +23,7 @@ internal static class LauncherMaintenance {
     [DllImport("kernel32.dll", SetLastError = true)] [return: MarshalAs(UnmanagedType.Bool)] static extern bool GlobalMemoryStatusEx([In, Out] MemoryStatus buffer);
     static MemoryStatus Status() { var s = new MemoryStatus(); if (!GlobalMemoryStatusEx(s)) throw new Win32Exception(Marshal.GetLastWin32Error(), "无法读取系统物理内存。"); return s; }
 
-    internal static LauncherMemoryInfo MemoryInfo() { MemoryStatus s = Status(); return CalculateMemoryInfo((int)(s.ullTotalPhys >> 30), (int)(s.ullAvailPhys >> 30)); }
+    internal static LauncherMemoryInfo MemoryInfo() { MemoryStatus s = Status(); return CalculateMemoryInfo((int)Math.Round(s.ullTotalPhys / 1073741824.0), (int)(s.ullAvailPhys >> 30)); }
     // 为系统保留至少 4 GiB 或 25%；推荐值取总量一半，不超过上限。
     internal static LauncherMemoryInfo CalculateMemoryInfo(int totalGiB, int availableGiB) {
         int maximum = Math.Max(1, totalGiB - Math.Max(4, (totalGiB + 3) / 4));
@@ -64,13 +64,12 @@ internal static class LauncherMaintenance {
     internal static byte[] PrepareProfileHeap(byte[] config, int heapGiB, Func<LauncherMemoryInfo> memory) {
         int maximum = memory().MaximumHeapGiB;
         if (heapGiB < 1 || heapGiB > maximum) throw new InvalidOperationException("堆内存必须在 1–" + maximum + " GiB 之间；请为系统保留至少 4 GiB 或 25%。");
-        ProfileHeapBytes(config);
+        if (!ProfileHeapBytes(config).HasValue) throw new InvalidDataException("启动配置未设置 Xmx，未作修改。");
         string text = Utf8.GetString(config);
         var cfg = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(text.TrimStart('\uFEFF'));
-        int declared = LauncherLaunch.Arguments(cfg).Count(a => a.StartsWith("-Xm", StringComparison.Ordinal));
+        int declared = LauncherLaunch.Arguments(cfg).Count(a => a.StartsWith("-Xmx", StringComparison.Ordinal) || a.StartsWith("-Xms", StringComparison.Ordinal));
         var literals = Regex.Matches(text, "\"(-Xm[xs][^\"\\\\]*)\"");
         if (literals.Count != declared) throw new InvalidDataException("启动配置的堆内存参数位置不明确，未作修改。");
-        if (declared == 0) throw new InvalidDataException("启动配置未设置 Xmx，未作修改。");
         long target = (long)heapGiB << 30;
         string updated = Regex.Replace(text, "\"(-Xm[xs][^\"\\\\]*)\"", m => {
             string arg = m.Groups[1].Value;

@@ -76,6 +76,8 @@ namespace SYRONEX.Tests
             Assert.Equal("{ \"vmArgs\": [\"-Xms2g\", \"-Xmx6g\"],\n  \"windows\": { \"x64\": { \"vmArgs\": [\"-Xmx6g\"] } } }", Encoding.UTF8.GetString(LauncherMaintenance.PrepareProfileHeap(config, 6, eight)));
             Assert.Throws<InvalidOperationException>(() => LauncherMaintenance.PrepareProfileHeap(config, 9, eight));
             Assert.Throws<InvalidDataException>(() => LauncherMaintenance.ProfileHeapGiB(Encoding.UTF8.GetBytes("{\"vmArgs\":[\"-Xmx4g\"],\"windows\":{\"x64\":{\"vmArgs\":[\"-Xmx8g\"]}}}")));
+            Assert.Equal("{\"vmArgs\":[\"-Xmn512m\",\"-Xmx2g\"]}", Encoding.UTF8.GetString(LauncherMaintenance.PrepareProfileHeap(Encoding.UTF8.GetBytes("{\"vmArgs\":[\"-Xmn512m\",\"-Xmx4g\"]}"), 2, eight)));
+            Assert.Throws<InvalidDataException>(() => LauncherMaintenance.PrepareProfileHeap(Encoding.UTF8.GetBytes("{\"vmArgs\":[\"-Xmx4g\"],\"note\":\"-Xmx8g\"}"), 2, eight));
             Assert.Null(LauncherMaintenance.ProfileHeapGiB(Encoding.UTF8.GetBytes("{\"vmArgs\":[\"-Djava.awt.headless=true\"]}")));
         }
 
