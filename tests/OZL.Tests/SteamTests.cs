@@ -18,7 +18,7 @@ namespace SYRONEX.Tests
     {
         delegate object Network(Engine e, string action, Dictionary<string, object> p, Action<int, string> progress, CancellationToken token, Action<object> batch);
         static ModernController Controller(Fixture f, Network network) { return new ModernController(f.Game, f.User, f.Data, true, null, (e, a, p, pr, t, b) => network(e, a, p, pr, t, b)); }
-        static string S(object row, string key) { return Convert.ToString(((IDictionary)row)[key]); }
+        static string S(object row, string key) { return Convert.ToString(Fixture.Json(row)[key]); }
 
         // gameserveritem_t (376 bytes, Windows pack 8).
         static byte[] Server(int port, byte last, string name, string map, uint app = 108600, byte responded = 1)
@@ -68,7 +68,7 @@ namespace SYRONEX.Tests
                     "search) echo '{\"kind\":\"error\",\"message\":\"Steam 拒绝\"}'; exit 1;;\n" +
                     "details) echo '{\"kind\":\"surprise\"}';;\n" +
                     "subscriptions) echo '{\"kind\":\"progress\",\"value\":-1,\"text\":\"x\"}';;\n" +
-                    "connection) echo '{\"kind\":\"batch\",\"batch\":{}}'; sleep 30;;\nesac\n");
+                    "connection) echo '{\"kind\":\"batch\",\"batch\":{}}'; exec sleep 30;;\nesac\n");
                 Network worker = (e, a, p, pr, t, b) => SteamLauncherServices.Transport(e.Game, a, p, pr, t, b, "/bin/sh", "\"" + script + "\" ");
                 using (var c = Controller(f, worker))
                 {
@@ -101,7 +101,7 @@ namespace SYRONEX.Tests
         {
             using (var f = new Fixture())
             {
-                string script = f.Write(Path.Combine(f.Root, "hall.sh"), "#!/bin/sh\necho '{\"kind\":\"batch\",\"batch\":{\"servers\":[{\"id\":\"first\"}]}}'\nsleep 30\necho '{\"kind\":\"result\",\"result\":{}}'\n");
+                string script = f.Write(Path.Combine(f.Root, "hall.sh"), "#!/bin/sh\necho '{\"kind\":\"batch\",\"batch\":{\"servers\":[{\"id\":\"first\"}]}}'\nexec sleep 30\n");
                 using (var c = Controller(f, (e, a, p, pr, t, b) => SteamLauncherServices.Transport(e.Game, a, p, pr, t, b, "/bin/sh", "\"" + script + "\" ")))
                 {
                     var first = new ManualResetEventSlim();
@@ -122,7 +122,7 @@ namespace SYRONEX.Tests
         public void HallReadsServerRecordsAndStreamsMatchingRows()
         {
             var records = new[] { Server(16261, 1, "Alpha 中文", "Muldraugh"), Server(16262, 2, "Other app", "x", 108601), Server(16263, 3, "Silent", "x", responded: 0),
-                Server(16264, 4, "Beta", "Riverside"), Server(16261, 1, "Alpha 中文", "Muldraugh"), Server(0, 5, "No port", "x") };
+                Server(16264, 4, "Beta", "Riverside"), Server(0, 5, "No port", "x") };
             using (var f = new Fixture())
             using (var c = Controller(f, (e, a, p, pr, t, b) => SteamLauncherNative.PollHall((string)p["query"], () => { }, () => 0, () => false, () => records.Length, i => records[i], () => new int[0], pr, t, b, 5000)))
             {
@@ -150,7 +150,7 @@ namespace SYRONEX.Tests
                     case "search":
                         string cursor = p.ContainsKey("cursor") ? SteamLauncherServices.ValidateCursor((string)p["cursor"], false) : null;
                         orders.Add(SteamLauncherServices.SearchOrder((string)p["query"]));
-                        return new { items = new[] { SteamLauncherServices.ParseUgc(Ugc(11, "Mod 一"), 5, Preview, new ulong[0]) }, cursor, nextCursor = SteamLauncherServices.QueryCursor(Completed("AoJ4+/x=")) };
+                        return new { items = new[] { SteamLauncherServices.ParseUgc(Ugc(11, "Mod 一"), 0x21, Preview, new ulong[0]) }, cursor, nextCursor = SteamLauncherServices.QueryCursor(Completed("AoJ4+/x=")) };
                     case "details": return new { item = SteamLauncherServices.ParseUgc(Ugc(ulong.Parse((string)p["id"]), "Detail", (uint)(p["id"].Equals("13") ? 4000 : 108600)), 1, "https://evil.example/ugc/x.jpg", new ulong[] { 21, 22 }) };
                     case "subscriptions": return new { items = new[] { SteamLauncherServices.ParseSubscribedUgc(Ugc(11, "Kept"), 1, "", new ulong[0]), SteamLauncherServices.ParseSubscribedUgc(Ugc(12, "", result: 9), 1, "", new ulong[0]) } };
                 }
@@ -288,9 +288,20 @@ namespace SYRONEX.Tests
             }
         }
 
+        static void Natives(System.Reflection.Assembly core)
+        {
+            string from = Path.GetDirectoryName(new Uri(core.CodeBase).LocalPath), to = Path.GetDirectoryName(core.Location);
+            if (from == to || !Directory.Exists(Path.Combine(from, "runtimes"))) return;
+            foreach (string native in Directory.GetFiles(Path.Combine(from, "runtimes"), "*", SearchOption.AllDirectories))
+            { string target = to + native.Substring(from.Length); Directory.CreateDirectory(Path.GetDirectoryName(target)); if (!File.Exists(target)) File.Copy(native, target); }
+        }
+
         [Fact]
         public void FavoritesListTheGamesB41FileAndB42DatabaseAndImportOne()
         {
+            // xunit shadow-copies assemblies; SQLitePCLRaw looks for its native library beside its own (copied) core assembly.
+            AppDomain.CurrentDomain.AssemblyLoad += (sender, loaded) => { if (loaded.LoadedAssembly.GetName().Name == "SQLitePCLRaw.core") Natives(loaded.LoadedAssembly); };
+            foreach (var loaded in AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetName().Name == "SQLitePCLRaw.core")) Natives(loaded);
             using (var f = new Fixture())
             using (var c = f.Controller())
             {

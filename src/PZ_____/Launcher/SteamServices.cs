@@ -32,7 +32,7 @@ namespace SYRONEX {
                 process.ErrorDataReceived += (s, a) => { };
                 process.Start(); process.BeginErrorReadLine();
                 limit.CancelAfter(TimeSpan.FromMinutes(15));
-                using (limit.Token.Register(() => { try { if (!process.HasExited) process.Kill(); } catch { } })) {
+                using (limit.Token.Register(() => Stop(process, 0))) {
                     try {
                         while ((line = process.StandardOutput.ReadLine()) != null) {
                             limit.Token.ThrowIfCancellationRequested();
@@ -44,14 +44,14 @@ namespace SYRONEX {
                                 int value = Convert.ToInt32(message["value"]);
                                 if (value < -1 || value > 100) throw new Exception("Steam 服务子进程协议响应无效。");
                                 if (progress != null) progress(value, WorkshopWorker.SafeMessage(Convert.ToString(message["text"])));
-                            } else if (kind == "batch" && batch != null && !done) batch(message["batch"]);
+                            } else if (kind == "batch" && action == "hall" && batch != null && !done) batch(message["batch"]);
                             else if (kind == "result" && !done && failure == null) { result = message["result"]; done = true; }
                             else if (kind == "error" && !done && failure == null) failure = WorkshopWorker.SafeMessage(Convert.ToString(message["message"]));
                             else throw new Exception("Steam 服务子进程协议响应无效。");
                         }
                         process.WaitForExit();
                     } catch {
-                        if (!process.HasExited) { process.Kill(); process.WaitForExit(5000); }
+                        Stop(process, 5000);
                         token.ThrowIfCancellationRequested();
                         if (limit.IsCancellationRequested) throw new Exception("Steam 服务子进程超时，已结束并释放游戏身份。");
                         throw;
@@ -63,6 +63,10 @@ namespace SYRONEX {
                 if (process.ExitCode != 0 || !done) throw new Exception("Steam 服务子进程未返回完整结果。");
                 return result;
             }
+        }
+        static void Stop(Process process, int wait) {
+            try { if (!process.HasExited) process.Kill(); } catch (InvalidOperationException) { } catch (System.ComponentModel.Win32Exception) { }
+            if (wait > 0) process.WaitForExit(wait);
         }
         internal static int Worker(string a, string b, string c) {
             Console.SetOut(new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true });
