@@ -95,7 +95,7 @@ namespace SYRONEX
                 string id = Path.GetFileNameWithoutExtension(file); if (!BackupId.IsMatch(id)) continue;
                 try { rows.Add(Row(id, Read(file, saveId))); } catch (Exception ex) { warnings.Add(id + "：" + ex.Message); }
             }
-            return rows.OrderByDescending(r => r.id, StringComparer.Ordinal).ToArray();
+            return rows.OrderByDescending(r => r.createdUtc, StringComparer.Ordinal).ThenByDescending(r => r.id, StringComparer.Ordinal).ToArray();
         }
         static SaveBackupRow Archive(Engine e, SaveBackupSettings s, string saveId, string root, string label, bool automatic, bool recovery, CancellationToken token) {
             token.ThrowIfCancellationRequested();
