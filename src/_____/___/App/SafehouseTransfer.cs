@@ -273,8 +273,8 @@ namespace SYRONEX
             Capture(plan, "global", "", e.Mods, token);
             var sourceIni = Json().Deserialize<Dictionary<string, object>>(Json().Serialize(SaveProfiles.Read(e, sourceId)));
             var targetIni = Json().Deserialize<Dictionary<string, object>>(Json().Serialize(SaveProfiles.Read(e, targetId)));
-            view.sourceMods = Array(sourceIni, "enabled");
-            view.targetMods = Array(targetIni, "enabled");
+            view.sourceMods = Array(sourceIni, "mods");
+            view.targetMods = Array(targetIni, "mods");
             view.sourceOnlyMods = view.sourceMods.Except(view.targetMods, StringComparer.Ordinal).ToArray();
             view.targetOnlyMods = view.targetMods.Except(view.sourceMods, StringComparer.Ordinal).ToArray();
             view.orderChanges = view.sourceMods.Select((id, index) => new SafehouseTransferOrder { id = id, sourceIndex = index, targetIndex = System.Array.IndexOf(view.targetMods, id) })
