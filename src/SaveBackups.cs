@@ -213,9 +213,9 @@ namespace SYRONEX
         internal static object SaveSettings(Engine e, string directory, int retention, bool afterExit) {
             if (retention < 1 || retention > 100) throw new InvalidOperationException("自动备份保留份数须为 1–100。");
             if (string.IsNullOrWhiteSpace(directory) || !Path.IsPathRooted(directory)) throw new InvalidOperationException("备份位置无效。");
-            string full = Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar); Safe(full);
-            foreach (string owned in new[] { Path.Combine(e.User, "Saves"), e.Game }.Select(p => Path.GetFullPath(p).TrimEnd(Path.DirectorySeparatorChar)))
-                if (full.Equals(owned, StringComparison.OrdinalIgnoreCase) || full.StartsWith(owned + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("备份位置不能位于存档或游戏目录内。");
+            string full = Path.GetFullPath(directory), probe = full.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; Safe(full);
+            foreach (string owned in new[] { Path.Combine(e.User, "Saves"), e.Game }.Select(p => Path.GetFullPath(p).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
+                if (probe.StartsWith(owned, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("备份位置不能位于存档或游戏目录内。");
             Directory.CreateDirectory(full);
             string file = SettingsFile(e);
             return LauncherNativeState.Locked(file, () => {

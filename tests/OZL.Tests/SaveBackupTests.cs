@@ -137,6 +137,30 @@ namespace SYRONEX.Tests
         }
 
         [Fact]
+        public void BackupRestoreLeavesTheSaveAloneWhenTheArchiveWasTamperedWith()
+        {
+            using (var f = new Fixture())
+            using (var c = f.Controller())
+            {
+                string root = Save(f, "Sandbox/Town");
+                string extra = (string)Create(c, "Sandbox/Town", "")["id"], escape = (string)Create(c, "Sandbox/Town", "")["id"];
+                using (var zip = ZipFile.Open(Zip(f, "Sandbox/Town", extra), ZipArchiveMode.Update))
+                using (var w = new StreamWriter(zip.CreateEntry("save/extra.txt").Open())) w.Write("x");
+                using (var zip = ZipFile.Open(Zip(f, "Sandbox/Town", escape), ZipArchiveMode.Update))
+                {
+                    zip.GetEntry("save/players.db").Delete();
+                    using (var w = new StreamWriter(zip.CreateEntry("save/../../escaped.db").Open())) w.Write("players");
+                }
+                File.WriteAllText(Path.Combine(root, "players.db"), "current");
+                Assert.Equal("备份内容与清单不一致，未恢复。", Assert.Throws<InvalidDataException>(() => c.Execute("backupRestore", Fixture.P("id", "Sandbox/Town", "backupId", extra, "confirmed", true))).Message);
+                Assert.Equal("存档文件路径越界。", Assert.Throws<IOException>(() => c.Execute("backupRestore", Fixture.P("id", "Sandbox/Town", "backupId", escape, "confirmed", true))).Message);
+                Assert.Equal("current", File.ReadAllText(Path.Combine(root, "players.db")));
+                Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(f.User, "OrangeSaveWork")));
+                Assert.Empty(Directory.GetFiles(f.Root, "escaped.db", SearchOption.AllDirectories));
+            }
+        }
+
+        [Fact]
         public void BackupDeleteRemovesOnlyThatArchive()
         {
             using (var f = new Fixture())
