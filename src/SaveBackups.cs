@@ -21,7 +21,8 @@ namespace SYRONEX
         static readonly Regex BackupId = new Regex(@"\A\d{8}-\d{6}-\d{3}-[a-f0-9]{8}\z"), EditId = new Regex(@"\A[a-f0-9]{32}\z");
         static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 1048576 };
         sealed class Record { public int version; public string saveId, label, createdUtc; public long bytes; public int fileCount; public bool automatic, recovery; }
-        sealed class EditRecord { public string id, saveId, sourceId, label, archiveId, createdUtc, state, work; public bool retained; }
+        sealed class EditRecord { public string id, saveId, sourceId, label, archiveId, createdUtc, state, work, directory; public bool retained; }
+        static SaveBackupSettings Origin(EditRecord r) { return new SaveBackupSettings { directory = r.directory }; }
         sealed class Locks : IDisposable { internal readonly List<IDisposable> held = new List<IDisposable>(); public void Dispose() { for (int i = held.Count - 1; i >= 0; i--) held[i].Dispose(); held.Clear(); } }
         sealed class Owned : IDisposable { readonly Mutex mutex; internal Owned(Mutex m) { mutex = m; } public void Dispose() { mutex.ReleaseMutex(); mutex.Dispose(); } }
 
@@ -231,7 +232,7 @@ namespace SYRONEX
                 foreach (string file in Directory.GetFiles(dir, "*.json").OrderBy(f => f, StringComparer.Ordinal)) {
                     string id = Path.GetFileNameWithoutExtension(file); if (!EditId.IsMatch(id)) continue;
                     try {
-                        var r = Edit(e, id); bool supported = File.Exists(ArchivePath(e, Settings(e), r.saveId, r.archiveId));
+                        var r = Edit(e, id); bool supported = File.Exists(ArchivePath(e, Origin(r), r.saveId, r.archiveId));
                         pending |= r.state == "staged";
                         rows.Add(new SaveEditRecoveryRow { id = id, stamp = EditStamp(e, r), saveId = r.saveId, name = r.saveId.Split('/')[1], supported = supported,
                             message = (r.state == "staged" ? "世界编辑未完成；" : "") + r.label + "（" + r.createdUtc + "）" + (supported ? "，可撤销到编辑前。" : "，保护备份已不存在，无法撤销。") });
@@ -242,13 +243,13 @@ namespace SYRONEX
         static EditRecord Edit(Engine e, string id) {
             var r = LauncherNativeState.Read<EditRecord>(EditFile(e, id), () => null);
             if (r == null) throw new FileNotFoundException("世界编辑恢复记录不存在，请刷新。");
-            if (r.id != id || !SaveDeletion.ValidId(r.saveId) || r.archiveId == null || !BackupId.IsMatch(r.archiveId) || r.work == null || !EditId.IsMatch(r.work) || (r.state != "staged" && r.state != "applied")) throw new InvalidDataException("世界编辑恢复记录无效。");
+            if (r.id != id || !SaveDeletion.ValidId(r.saveId) || r.archiveId == null || !BackupId.IsMatch(r.archiveId) || r.work == null || !EditId.IsMatch(r.work) || string.IsNullOrEmpty(r.directory) || !Path.IsPathRooted(r.directory) || (r.state != "staged" && r.state != "applied")) throw new InvalidDataException("世界编辑恢复记录无效。");
             return r;
         }
         // 凭据覆盖恢复记录、保护备份与目标存档当前内容；任一变化都需重新核对。
         static string EditStamp(Engine e, EditRecord r) {
             var text = new StringBuilder(Json.Serialize(r)).Append('\n');
-            string archive = ArchivePath(e, Settings(e), r.saveId, r.archiveId), root = SavePath(e, r.saveId);
+            string archive = ArchivePath(e, Origin(r), r.saveId, r.archiveId), root = SavePath(e, r.saveId);
             if (File.Exists(archive)) text.Append(new FileInfo(archive).Length).Append('|').Append(File.GetLastWriteTimeUtc(archive).Ticks).Append('\n');
             if (Directory.Exists(root)) {
                 var files = new List<string>(); var dirs = new List<string>(); Walk(root, "", 0, files, dirs);
@@ -264,7 +265,7 @@ namespace SYRONEX
             var r = Edit(e, id); Writable(r.saveId);
             using (Hold(e, r.saveId)) {
                 if (EditStamp(e, r) != stamp) throw new InvalidOperationException("存档或恢复记录已变化，请刷新后重新确认。");
-                var s = Settings(e); string archive = ArchivePath(e, s, r.saveId, r.archiveId), root = SavePath(e, r.saveId);
+                var s = Settings(e); string archive = ArchivePath(e, Origin(r), r.saveId, r.archiveId), root = SavePath(e, r.saveId);
                 var record = Read(archive, r.saveId);
                 if (Directory.Exists(root)) Archive(e, s, r.saveId, root, "撤销世界编辑前的自动保护备份", false, true, token);
                 Replace(e, root, stage => Extract(archive, record, stage, token), NewWork(e), token);
@@ -320,7 +321,7 @@ namespace SYRONEX
                 var backup = Archive(e, s, targetId, target, label, false, true, token);
                 string work = NewWork(e);
                 var record = new EditRecord { id = Guid.NewGuid().ToString("N"), saveId = targetId, sourceId = sourceId, label = label, archiveId = backup.id,
-                    createdUtc = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture), state = "staged", work = Path.GetFileName(work) };
+                    createdUtc = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture), state = "staged", work = Path.GetFileName(work), directory = Path.GetFullPath(s.directory) };
                 string file = EditFile(e, record.id); bool written = false;
                 try {
                     record.retained = Replace(e, target, stage => {
