@@ -139,7 +139,7 @@ namespace SYRONEX
             if (count != record.fileCount || bytes != record.bytes) throw new InvalidDataException("备份内容与清单不一致，未恢复。");
         }
         // 在 <User>\OrangeSaveWork 中准备新目录，再以两次同卷改名换入；原目录随后删除，删除失败时保留并返回 true。
-        static bool Replace(Engine e, string root, Action<string> fill, string work, CancellationToken token) {
+        static bool Replace(string root, Action<string> fill, string work, CancellationToken token) {
             string stage = Path.Combine(work, "stage"), displaced = Path.Combine(work, "displaced"); bool retained = false;
             Safe(stage); Directory.CreateDirectory(stage);
             try {
@@ -192,7 +192,7 @@ namespace SYRONEX
             using (Hold(e, saveId)) {
                 var record = Read(archive, saveId);
                 var protection = Archive(e, s, saveId, root, "恢复前的自动保护备份", false, true, token);
-                Replace(e, root, stage => Extract(archive, record, stage, token), NewWork(e), token);
+                Replace(root, stage => Extract(archive, record, stage, token), NewWork(e), token);
                 return new { message = "存档已恢复到所选备份；恢复前的存档已另存为保护备份。", saveId, recoveryBackupId = protection.id };
             }
         }
@@ -268,7 +268,7 @@ namespace SYRONEX
                 var s = Settings(e); string archive = ArchivePath(e, Origin(r), r.saveId, r.archiveId), root = SavePath(e, r.saveId);
                 var record = Read(archive, r.saveId);
                 if (Directory.Exists(root)) Archive(e, s, r.saveId, root, "撤销世界编辑前的自动保护备份", false, true, token);
-                Replace(e, root, stage => Extract(archive, record, stage, token), NewWork(e), token);
+                Replace(root, stage => Extract(archive, record, stage, token), NewWork(e), token);
                 string work = Path.Combine(WorkRoot(e), r.work); Safe(work);
                 if (Directory.Exists(work)) try { Directory.Delete(work, true); } catch (Exception) { }
                 File.Delete(EditFile(e, id));
@@ -324,7 +324,7 @@ namespace SYRONEX
                     createdUtc = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture), state = "staged", work = Path.GetFileName(work), directory = Path.GetFullPath(s.directory) };
                 string file = EditFile(e, record.id); bool written = false;
                 try {
-                    record.retained = Replace(e, target, stage => {
+                    record.retained = Replace(target, stage => {
                         var files = new List<string>(); var dirs = new List<string>(); Walk(target, "", 0, files, dirs);
                         foreach (string d in dirs) Directory.CreateDirectory(At(stage, d));
                         foreach (string f in files) { token.ThrowIfCancellationRequested(); File.Copy(At(target, f), At(stage, f)); }
