@@ -18,7 +18,8 @@ bin=bin/Release
 rm -rf "$root" && mkdir -p "$root/current/Web" "$root/current/Assets" "$root/current/ThirdPartyNotices"
 cp stubs/velopack/Update.exe "$root/" && touch "$root/.portable"
 cur="$root/current"
-cp "$bin/橙子启动器.exe" "$bin/橙子启动器.exe.config" "$bin/Velopack.dll" "$bin/Newtonsoft.Json.dll" "$cur/"
+cp "$bin/橙子启动器.exe" "$bin/橙子启动器.exe.config" "$bin"/*.dll "$cur/" && rm -f "$cur"/Microsoft.Web.WebView2.*.dll
+[ -d "$bin/runtimes" ] && cp -r "$bin/runtimes" "$cur/"
 for f in Velopack.dll.config libozlwin32.so; do [ -f "$bin/$f" ] && cp "$bin/$f" "$cur/"; done
 cp "$bin/Microsoft.Web.WebView2.Core.dll" "$bin/Microsoft.Web.WebView2.WinForms.dll" "$cur/Web/"
 cp "$packages/microsoft.web.webview2/1.0.3179.45/runtimes/win-x64/native/WebView2Loader.dll" "$cur/Web/"
