@@ -44,5 +44,92 @@ namespace SYRONEX.Tests
                 }
             }
         }
+    
+        static Fixture Components(out string third, out string thirdText)
+        {
+            var f = new Fixture();
+            File.WriteAllText(Path.Combine(f.Game, "ProjectZomboid64.json"), "{\"vmArgs\":[\"-Xmx4g\",\"-javaagent:/opt/other/agent.jar\"]}");
+            third = f.Write(Path.Combine(Workshop(f), "555001", "mods", "ThirdJava", "mod.info"), thirdText = "name=Third Java\r\nid=ThirdJava\r\njavaJarFile=media/java/client/third.jar\r\n  javaPkgName = com.third\r\n");
+            f.Write(Path.Combine(Workshop(f), "3809306528", "mods", "Viewpoint", "mod.info"), "name=Viewpoint\nid=Viewpoint\njavaJarFile=media/java/client/vp.jar\n");
+            f.Write(Path.Combine(f.User, "mods", "LocalPkg", "42", "mod.info"), "id=LocalPkg\njavaPkgName=com.local\n");
+            f.Write(Path.Combine(f.User, "mods", "Plain", "mod.info"), "id=Plain\nname=Plain\n");
+            return f;
+        }
+
+        [Fact]
+        public void JavaComponentsBlockLeavesAReceiptAndRestoreReturnsTheOriginalDeclaration()
+        {
+            string third, original;
+            using (var f = Components(out third, out original))
+            using (var c = f.Controller())
+            {
+                var list = c.Execute("javaComponentsList", Fixture.P());
+                Assert.Equal(4, Rows(list).Length);
+                var agent = Row(list, "启动代理"); Assert.Equal("startupAgent", agent["sourceKind"]); Assert.Equal("", agent["managedKey"]); Assert.False((bool)agent["canBlock"]);
+                Assert.NotEqual("", Fixture.Json(list)["actionRequired"]);
+                var vp = Row(list, "Viewpoint"); Assert.Equal("Viewpoint", vp["managedKey"]); Assert.False((bool)vp["canBlock"]);
+                Assert.Equal("localMod", Row(list, "LocalPkg")["sourceKind"]);
+                var row = Row(list, "Third Java"); Assert.Equal("workshop", row["sourceKind"]); Assert.True((bool)row["canBlock"]); Assert.False((bool)row["javaBlocked"]);
+                var stamp = (string)Fixture.Json(list)["stamp"];
+                Assert.False((bool)Fixture.Json(c.Execute("javaComponentsPreview", Fixture.P("token", row["token"], "operation", "block", "stamp", new string('0', 64), "receiptId", "")))["supported"]);
+                Assert.False((bool)Fixture.Json(c.Execute("javaComponentsPreview", Fixture.P("token", vp["token"], "operation", "block", "stamp", stamp, "receiptId", "")))["supported"]);
+                var preview = Fixture.Json(c.Execute("javaComponentsPreview", Fixture.P("token", row["token"], "operation", "block", "stamp", stamp, "receiptId", "")));
+                Assert.True((bool)preview["supported"]);
+                Assert.Contains("确认", Assert.Throws<Exception>(() => c.Execute("javaComponentsApply", Fixture.P("previewStamp", preview["previewStamp"], "confirmed", false))).Message);
+                Assert.Equal(original, File.ReadAllText(third));
+                var applied = (JavaComponents.Result)c.Execute("javaComponentsApply", Fixture.P("previewStamp", preview["previewStamp"], "confirmed", true));
+                Assert.Equal("completed", applied.status); Assert.False(applied.recoveryPending);
+                Assert.Equal(original.Replace("javaJarFile", "ozlBlocked_javaJarFile").Replace("javaPkgName", "ozlBlocked_javaPkgName"), File.ReadAllText(third));
+                Assert.Contains(applied.receiptId, File.ReadAllText(Path.Combine(f.Data, "java-components", "receipts.json")));
+                Assert.Equal("unchanged", ((JavaComponents.Result)c.Execute("javaComponentsApply", Fixture.P("previewStamp", preview["previewStamp"], "confirmed", true))).status);
+                var blocked = c.Execute("javaComponentsList", Fixture.P()); row = Row(blocked, "Third Java");
+                Assert.True((bool)row["javaBlocked"]); Assert.True((bool)row["canRestore"]); Assert.Equal(applied.receiptId, row["receiptId"]);
+                var restore = Fixture.Json(c.Execute("javaComponentsPreview", Fixture.P("token", row["token"], "operation", "restore", "stamp", Fixture.Json(blocked)["stamp"], "receiptId", applied.receiptId)));
+                Assert.True((bool)restore["supported"]);
+                Assert.Equal("completed", ((JavaComponents.Result)c.Execute("javaComponentsApply", Fixture.P("previewStamp", restore["previewStamp"], "confirmed", true))).status);
+                Assert.Equal(original, File.ReadAllText(third));
+                row = Row(c.Execute("javaComponentsList", Fixture.P()), "Third Java"); Assert.False((bool)row["javaBlocked"]); Assert.Equal("", row["receiptId"]);
+            }
+        }
+
+        [Fact]
+        public void JavaComponentsInterruptedBlockIsRecoveredOnlyWhenTheFilesStillMatch()
+        {
+            string third, original;
+            using (var f = Components(out third, out original))
+            using (var c = f.Controller())
+            {
+                Assert.False((bool)Fixture.Json(c.Execute("javaComponentsRecovery", Fixture.P()))["supported"]);
+                var list = c.Execute("javaComponentsList", Fixture.P()); var row = Row(list, "Third Java");
+                var preview = Fixture.Json(c.Execute("javaComponentsPreview", Fixture.P("token", row["token"], "operation", "block", "stamp", Fixture.Json(list)["stamp"], "receiptId", "")));
+                c.Progress = (v, t) => { if (t == "正在屏蔽 Java 声明") { File.WriteAllText(third, "edited elsewhere"); throw new IOException("interrupted"); } };
+                var result = (JavaComponents.Result)c.Execute("javaComponentsApply", Fixture.P("previewStamp", preview["previewStamp"], "confirmed", true));
+                c.Progress = null;
+                Assert.Equal("recoveryRequired", result.status); Assert.True(result.recoveryPending);
+                var held = c.Execute("javaComponentsList", Fixture.P());
+                Assert.Contains("未完成", (string)Fixture.Json(held)["actionRequired"]); Assert.False((bool)Row(held, "LocalPkg")["canBlock"]);
+                Assert.False((bool)Fixture.Json(c.Execute("javaComponentsRecovery", Fixture.P()))["supported"]);
+                File.WriteAllText(third, original.Replace("javaJarFile", "ozlBlocked_javaJarFile").Replace("javaPkgName", "ozlBlocked_javaPkgName"));
+                var recovery = Fixture.Json(c.Execute("javaComponentsRecovery", Fixture.P()));
+                Assert.True((bool)recovery["supported"]);
+                Assert.Equal("recoveryRequired", ((JavaComponents.Result)c.Execute("javaComponentsRecover", Fixture.P("stamp", new string('0', 64), "confirmed", true))).status);
+                var recovered = (JavaComponents.Result)c.Execute("javaComponentsRecover", Fixture.P("stamp", recovery["stamp"], "confirmed", true));
+                Assert.Equal("recovered", recovered.status); Assert.False(recovered.recoveryPending);
+                Assert.Equal(original, File.ReadAllText(third));
+                Assert.True((bool)Row(c.Execute("javaComponentsList", Fixture.P()), "Third Java")["canBlock"]);
+            }
+        }
+
+        [Fact]
+        public void JavaComponentsInspectDownloadedReportsAMissingItemAndRefusesABadId()
+        {
+            using (var f = new Fixture())
+            using (var c = f.Controller())
+            {
+                var missing = Fixture.Json(c.Execute("javaComponentsInspectDownloaded", Fixture.P("id", "777001")));
+                Assert.False((bool)missing["downloaded"]); Assert.Equal("777001", missing["workshopId"]);
+                Assert.Throws<IOException>(() => c.Execute("javaComponentsInspectDownloaded", Fixture.P("id", "../777")));
+            }
+        }
     }
 }
