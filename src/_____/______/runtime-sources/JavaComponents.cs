@@ -51,17 +51,18 @@ namespace SYRONEX
         }
         internal string TakeoverStorePath { get { return Full(Path.Combine(folder, "receipts.json")); } }
         string Backup(string id, int index, bool after) { return Path.Combine(folder, id, index + (after ? ".after" : ".before")); }
+        static bool Target(Change c) { return c != null && Path.IsPathRooted(c.target ?? "") && Path.GetFileName(c.target) == "mod.info" && Regex.IsMatch(c.before ?? "", "^[a-f0-9]{64}$") && Regex.IsMatch(c.after ?? "", "^[a-f0-9]{64}$"); }
         Store LoadStore()
         {
             var bytes = Read(TakeoverStorePath, 8 << 20); if (bytes == null) return new Store();
             var store = Json().Deserialize<Store>(Encoding.UTF8.GetString(bytes));
-            if (store == null || store.version != 1 || store.receipts == null || store.receipts.Any(r => r == null || !Regex.IsMatch(r.id ?? "", "^[a-f0-9]{32}$") || r.entries == null)) throw new IOException("Java 组件收据无法核实。");
+            if (store == null || store.version != 1 || store.receipts == null || store.receipts.Any(r => r == null || !Regex.IsMatch(r.id ?? "", "^[a-f0-9]{32}$") || r.entries == null || r.entries.Any(c => !Target(c)))) throw new IOException("Java 组件收据无法核实。");
             return store;
         }
         Journal LoadJournal()
         {
             var j = Json().Deserialize<Journal>(Encoding.UTF8.GetString(Read(pending, 8 << 20)));
-            if (j == null || j.version != 1 || !Regex.IsMatch(j.id ?? "", "^[a-f0-9]{32}$") || j.entries == null || j.entries.Count == 0) throw new IOException("Java 组件恢复记录无法核实。");
+            if (j == null || j.version != 1 || !Regex.IsMatch(j.id ?? "", "^[a-f0-9]{32}$") || j.entries == null || j.entries.Count == 0 || j.entries.Any(c => !Target(c))) throw new IOException("Java 组件恢复记录无法核实。");
             for (int i = 0; i < j.entries.Count; i++) if (Hash(Read(Backup(j.id, i, false))) != j.entries[i].before || Hash(Read(Backup(j.id, i, true))) != j.entries[i].after) throw new IOException("Java 组件备份无法核实。");
             return j;
         }
@@ -304,7 +305,7 @@ namespace SYRONEX
                     var info = Path.Combine(mod, parent, "mod.info"); var values = ViewpointAddons.Metadata(info); string rel, id, name;
                     if (!values.TryGetValue("javaJarFile", out rel) || rel == "") continue;
                     if (Path.IsPathRooted(rel) || rel.Split('/', '\\').Contains("..")) throw new IOException("Java 扩展路径越界。");
-                    var jar = new[] { Path.Combine(mod, parent), Path.Combine(mod, "common") }.Distinct().Select(x => Path.GetFullPath(Path.Combine(x, rel))).FirstOrDefault(File.Exists) ?? Path.GetFullPath(Path.Combine(mod, parent, rel));
+                    var jar = new[] { Path.Combine(mod, parent), Path.Combine(mod, "common") }.Distinct().Select(x => Path.GetFullPath(Path.Combine(x, rel))).FirstOrDefault(x => { LauncherMaintenance.NoReparse(x); return File.Exists(x); }) ?? Path.GetFullPath(Path.Combine(mod, parent, rel));
                     var reason = LocalAddon.ClientOnlyReason(info, jar, game == null ? null : game.ToString(), buddy);
                     mods.Add(new { id = values.TryGetValue("id", out id) ? id : Path.GetFileName(mod), name = values.TryGetValue("name", out name) ? name : Path.GetFileName(mod), javaJarFile = rel, clientOnly = reason == "", reason });
                 }
