@@ -121,7 +121,7 @@ namespace SYRONEX.Tests
         }
 
         [Fact]
-        public void JavaComponentsInspectDownloadedReportsAMissingItemAndRefusesABadId()
+        public void JavaComponentsInspectDownloadedReadsTheItemsJavaDeclarations()
         {
             using (var f = new Fixture())
             using (var c = f.Controller())
@@ -129,6 +129,15 @@ namespace SYRONEX.Tests
                 var missing = Fixture.Json(c.Execute("javaComponentsInspectDownloaded", Fixture.P("id", "777001")));
                 Assert.False((bool)missing["downloaded"]); Assert.Equal("777001", missing["workshopId"]);
                 Assert.Throws<IOException>(() => c.Execute("javaComponentsInspectDownloaded", Fixture.P("id", "../777")));
+                var item = Path.Combine(Workshop(f), "777002", "mods");
+                f.Write(Path.Combine(item, "ClientExt", "42", "mod.info"), "id=ClientExt\nname=Client Ext\njavaJarFile=media/java/client/x.jar\n");
+                f.Write(Path.Combine(item, "ClientExt", "common", "media", "java", "client", "x.jar"), "jar");
+                f.Write(Path.Combine(item, "ServerExt", "mod.info"), "id=ServerExt\njavaJarFile=media/java/server/s.jar\n");
+                f.Write(Path.Combine(item, "ServerExt", "media", "java", "server", "s.jar"), "jar");
+                var mods = ((ArrayList)Fixture.Json(c.Execute("javaComponentsInspectDownloaded", Fixture.P("id", "777002")))["mods"]).Cast<System.Collections.Generic.Dictionary<string, object>>().ToArray();
+                Assert.Equal(new object[] { "ClientExt", "ServerExt" }, mods.Select(m => m["id"]).ToArray());
+                Assert.False((bool)mods[0]["clientOnly"]); Assert.Contains("版本", (string)mods[0]["reason"]);
+                Assert.Equal("不是声明的客户端 Java 扩展。", mods[1]["reason"]);
             }
         }
     }
