@@ -12,7 +12,7 @@
       "loadingOptions", "loadingSetEnabled confirmed:b enabled:b", "loadingUninstall confirmed:b"]],
     components: ["组件", [
       "componentsAction component operation confirmed:b? roofRemovalAcknowledged:b?", "updatesGet", "javaList", "javaSave stamp hash decision:b",
-      "javaComponentsList", "javaComponentsPreview token operation stamp receiptId?", "javaComponentsApply previewStamp confirmed:b",
+      "javaComponentsList", "javaComponentsPreview token operation stamp receiptId", "javaComponentsApply previewStamp confirmed:b",
       "javaComponentsRecovery", "javaComponentsRecover stamp confirmed:b", "javaComponentsInspectDownloaded id", "reticleGet", "reticleSave"]],
     shaders: ["光影", ["shadersGet", "shaderSelect stamp id", "importShader", "dlss confirmed:b operation"]],
     settings: ["设置", ["settingsGet", "settingsSave stamp values:o"]],
