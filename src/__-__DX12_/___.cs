@@ -310,6 +310,7 @@ internal static class Program {
             Console.SetError(new StreamWriter(Console.OpenStandardError(),new UTF8Encoding(false)){AutoFlush=true});
             return WorkshopWorker.Run(args[1],args[2],args.Contains("--force"));
         }
+        if(args.Length==1 && args[0]=="--native"){Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);Application.Run(new MainForm());return 0;}
         DistributionPaths.Bootstrap(args);
         using(NativeApplyGuard.Instance(DistributionPaths.InstallationRoot)) {
         Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);
