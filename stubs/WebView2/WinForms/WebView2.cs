@@ -10,7 +10,7 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     public class WebView2 : Control
     {
-        readonly TextBox log = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, WordWrap = true };
+        readonly RichTextBox log = new RichTextBox { ReadOnly = true, Dock = DockStyle.Fill, WordWrap = true };
         readonly TextBox input = new TextBox { Dock = DockStyle.Bottom };
         public WebView2()
         {
@@ -22,7 +22,7 @@ namespace Microsoft.Web.WebView2.WinForms
                 CoreWebView2.Send(input.Text.Trim()); input.Clear(); e.SuppressKeyPress = true;
             };
         }
-        public Color DefaultBackgroundColor { get { return BackColor; } set { BackColor = value; log.BackColor = value; } }
+        public Color DefaultBackgroundColor { get { return BackColor; } set { BackColor = value; log.BackColor = value; log.ForeColor = value.GetBrightness() < 0.5f ? Color.Gainsboro : Color.Black; } }
         public double ZoomFactor { get; set; } = 1;
         public CoreWebView2 CoreWebView2 { get; private set; }
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
