@@ -315,7 +315,7 @@ namespace SYRONEX
 			if (File.Exists(path)) throw new Exception("存在尚未清理的启动请求，拒绝覆盖。");
 			var security = new FileSecurity();
 			security.SetAccessRuleProtection(true, false);
-			security.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl, AccessControlType.Allow));
+			security.AddAccessRule(new FileSystemAccessRule(Type.GetType("Mono.Runtime") != null ? new SecurityIdentifier("S-1-22-1-" + WindowsIdentity.GetCurrent().Token) : WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl, AccessControlType.Allow));
 			using (var stream = new FileStream(path, FileMode.CreateNew, FileSystemRights.Write, FileShare.None, 4096, FileOptions.None, security))
 			{
 				var bytes = new UTF8Encoding(false).GetBytes(text);

@@ -47,7 +47,7 @@ namespace SYRONEX
         }
         public static Dictionary<ulong, string> Fetch(string game, ulong[] ids, Action<int, string> progress, CancellationToken cancel, bool force)
         {
-            return Transport(game, ids, progress, cancel, force, Process.GetCurrentProcess().MainModule.FileName);
+            return Transport(game, ids, progress, cancel, force, Type.GetType("Mono.Runtime") != null ? typeof(WorkshopWorker).Assembly.Location : Process.GetCurrentProcess().MainModule.FileName);
         }
         internal static Dictionary<ulong, string> Transport(string game, ulong[] ids, Action<int, string> progress, CancellationToken cancel, bool force, string executable)
         {

@@ -322,6 +322,6 @@ internal static class Links {
     public const string View="https://steamcommunity.com/sharedfiles/filedetails/?id=3809306528";
     public const string Models="https://steamcommunity.com/sharedfiles/filedetails/?id=3810302175";
     public const string Releases="https://github.com/zed-0xff/ZombieBuddy/releases/latest";
-    public static void Open(string s) { if(string.Equals(s,Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"ThirdPartyNotices"),StringComparison.OrdinalIgnoreCase))s=BundledAssets.NoticePath;Process.Start(new ProcessStartInfo(s){UseShellExecute=true}); }
+    public static void Open(string s) { if(string.Equals(s,Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"ThirdPartyNotices"),StringComparison.OrdinalIgnoreCase))s=BundledAssets.NoticePath;Process.Start(Type.GetType("Mono.Runtime")!=null?new ProcessStartInfo(Environment.GetEnvironmentVariable("OZL_URL_OPENER")??"xdg-open","\""+s+"\""){UseShellExecute=false}:new ProcessStartInfo(s){UseShellExecute=true}); }
 }
 }

@@ -160,7 +160,7 @@ namespace SYRONEX
                 string user = capture ? Path.Combine(data, "user") : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Zomboid");
                 string game = capture ? Path.Combine(data, "game") : GameDiscovery.InitialGame(Path.Combine(data, "game-path.txt"));
                 if (!capture) LauncherDiagnostics.Install(data);
-                controller = new ModernController(game, user, data, capture && !liveRead);
+                controller = Type.GetType("Mono.Runtime") != null ? new ModernController(game, user, data, capture && !liveRead, null, null, null, FreedesktopTrash.Move) : new ModernController(game, user, data, capture && !liveRead);
             }
             if (!capture) controller.RecoverStartup();
             controller.Progress = (value, text) => { if (IsDisposed || !IsHandleCreated) return; BeginInvoke(new Action(() => Post(new { id = "progress", value = new { percent = value, text } }))); };

@@ -16,7 +16,7 @@ namespace SYRONEX
         {
             Validate(role, first, second);
             var source = Path.GetFullPath(typeof(ManagedBackgroundWorker).Assembly.Location);
-            using (var current = Process.GetCurrentProcess()) if (!CoreDeployment.SamePath(source, current.MainModule.FileName)) throw new IOException("后台监控程序来源与当前进程不一致。");
+            using (var current = Process.GetCurrentProcess()) if (!CoreDeployment.SamePath(source, Type.GetType("Mono.Runtime") != null ? System.Reflection.Assembly.GetEntryAssembly()?.Location : current.MainModule.FileName)) throw new IOException("后台监控程序来源与当前进程不一致。");
             if (DistributionPaths.Enabled) return StartDistribution(source, role, first, second);
             var isolated = typeof(ManagedBackgroundWorker).Assembly.GetManifestResourceInfo("Launcher.UpdatePublicKey.xml") != null;
             var key = isolated ? CoreUpdateTrust.PublicKeyXml : null;

@@ -248,7 +248,7 @@ namespace SYRONEX
         static void PrivateWrite(string path, byte[] bytes)
         {
             var security = new FileSecurity(); security.SetAccessRuleProtection(true, false);
-            security.AddAccessRule(new FileSystemAccessRule(System.Security.Principal.WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl, AccessControlType.Allow));
+            security.AddAccessRule(new FileSystemAccessRule(Type.GetType("Mono.Runtime") != null ? new System.Security.Principal.SecurityIdentifier("S-1-22-1-" + System.Security.Principal.WindowsIdentity.GetCurrent().Token) : System.Security.Principal.WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl, AccessControlType.Allow));
             using (var stream = new FileStream(path, FileMode.CreateNew, FileSystemRights.Write, FileShare.None, 4096, FileOptions.WriteThrough, security)) { stream.Write(bytes, 0, bytes.Length); stream.Flush(true); }
         }
         public static object Save(Engine e, string stamp, string hash, bool decision)

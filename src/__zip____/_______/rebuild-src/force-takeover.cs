@@ -29,9 +29,10 @@ internal sealed class ForceTakeover : IDisposable {
         LauncherMaintenance.NoReparse(path);
         DirectorySecurity security=new DirectorySecurity();
         security.SetAccessRuleProtection(true,false);
-        security.SetOwner(WindowsIdentity.GetCurrent().User);
-        security.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User,FileSystemRights.FullControl,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow));
-        if(Directory.Exists(path))Directory.SetAccessControl(path,security);else Directory.CreateDirectory(path,security);
+        SecurityIdentifier user=Type.GetType("Mono.Runtime")!=null?new SecurityIdentifier("S-1-22-1-"+WindowsIdentity.GetCurrent().Token):WindowsIdentity.GetCurrent().User;
+        security.SetOwner(user);
+        security.AddAccessRule(new FileSystemAccessRule(user,FileSystemRights.FullControl,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow));
+        if(Directory.Exists(path)){if(Type.GetType("Mono.Runtime")==null)Directory.SetAccessControl(path,security);}else Directory.CreateDirectory(path,security);
     }
     static void Durable(string path,byte[] bytes){
         LauncherMaintenance.NoReparse(path);

@@ -128,7 +128,7 @@ namespace SYRONEX {
         public static string Start(Engine e, Action<int,string> progress, CancellationToken cancel) {
             e.GuardMaintenance(); cancel.ThrowIfCancellationRequested(); RequireGame(e);
             LauncherMaintenance.NoReparse(e.Data); LauncherMaintenance.NoReparse(e.Workshop);
-            var startInfo = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "--launcher-workshop-rebuild \"" + e.Game.TrimEnd('\\') + "\" \"" + Path.GetFullPath(e.User).TrimEnd('\\') + "\" \"" + Path.GetFullPath(e.Data).TrimEnd('\\') + "\"");
+            var startInfo = new ProcessStartInfo(Type.GetType("Mono.Runtime") != null ? typeof(LauncherWorkshopRebuild).Assembly.Location : Process.GetCurrentProcess().MainModule.FileName, "--launcher-workshop-rebuild \"" + e.Game.TrimEnd('\\') + "\" \"" + Path.GetFullPath(e.User).TrimEnd('\\') + "\" \"" + Path.GetFullPath(e.Data).TrimEnd('\\') + "\"");
             startInfo.UseShellExecute = false; startInfo.CreateNoWindow = true; startInfo.RedirectStandardOutput = true; startInfo.RedirectStandardError = true; startInfo.StandardOutputEncoding = Encoding.UTF8; startInfo.StandardErrorEncoding = Encoding.UTF8;
             using (var process = new Process { StartInfo = startInfo }) {
                 string complete = null; string protocolError = null;
