@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace SYRONEX.Tests
@@ -58,10 +59,7 @@ int main(int argc, char **argv) {
 
         static Dictionary<string, object> Run(ModernController c, string action, Dictionary<string, object> payload) { return Fixture.Json(c.Execute(action, payload)); }
 
-        static void WaitGone(int pid)
-        {
-            for (int i = 0; i < 200; i++) { try { using (var p = Process.GetProcessById(pid)) if (p.HasExited) return; } catch (ArgumentException) { return; } Thread.Sleep(100); }
-        }
+        static List<Dictionary<string, object>> Items(object list) { return ((System.Collections.IEnumerable)list).Cast<Dictionary<string, object>>().ToList(); }
 
         [Fact]
         public void LaunchOpensSteamThroughTheOpenerAndStagesTheRequest()
@@ -86,6 +84,149 @@ int main(int argc, char **argv) {
                     Assert.True(File.Exists(Path.Combine(f.Data, "launch-sessions", LaunchProfiles.Key(new Engine(f.Game, f.User, f.Data, false)) + ".json")));
                 }
                 finally { Environment.SetEnvironmentVariable("OZL_URL_OPENER", previous); }
+            }
+        }
+        // The stand-in game started as the client is: from the game folder, writing into the user folder's console.txt.
+        static Process StartGame(Fixture f, string user, int seconds)
+        {
+            var start = new ProcessStartInfo(Path.Combine(f.Game, "ProjectZomboid64.exe")) { UseShellExecute = false, WorkingDirectory = f.Game };
+            start.EnvironmentVariables["OZL_GAME_USER"] = user; start.EnvironmentVariables["OZL_GAME_SECONDS"] = seconds.ToString();
+            return Process.Start(start);
+        }
+
+        [Fact]
+        public void ProfileLaunchStartsTheGameAndTheWatchersRestoreAndRecordAfterItExits()
+        {
+            using (var f = new Fixture())
+            {
+                StandInGame(f);
+                string home = Path.Combine(f.Root, "home"), user = Path.Combine(home, "Zomboid"), data = Path.Combine(home, ".local", "share", "SYRONEXManager");
+                string mods = f.Write(Path.Combine(user, "mods", "default.txt"), "VERSION = 1,\n\nmods\n{\n}\n");
+                f.Write(Path.Combine(user, "Saves", "Sandbox", "S1", "map_t.bin"), "x");
+                Directory.CreateDirectory(data);
+                string original = File.ReadAllText(mods), request = Path.Combine(user, "Lua", "OrangeLauncherSession.request.txt");
+                Environment.SetEnvironmentVariable("OZL_GAME_USER", user); Environment.SetEnvironmentVariable("OZL_GAME_SECONDS", "5");
+                Dictionary<string, object> outcome;
+                var c = new ModernController(f.Game, user, data, false);
+                try
+                {
+                    string id = (string)Run(c, "startupBegin", Fixture.P("targetKind", "save", "targetId", "Sandbox/S1"))["startupId"];
+                    Run(c, "launchPreflight", Fixture.P("targetKind", "save", "startupId", id, "targetId", "Sandbox/S1"));
+                    outcome = Run(c, "profileLaunch", Fixture.P("startupId", id, "kind", "save", "id", "Sandbox/S1"));
+                }
+                finally { Environment.SetEnvironmentVariable("OZL_GAME_USER", null); Environment.SetEnvironmentVariable("OZL_GAME_SECONDS", null); }
+                Assert.Equal("游戏启动请求已发送", outcome["stage"]);
+                var e = new Engine(f.Game, user, data, false);
+                var record = Fixture.Json(new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(File.ReadAllText(LaunchProfiles.Journal(e))));
+                Assert.True(File.Exists(request));
+                using (var game = Process.GetProcessById((int)record["Pid"])) Assert.Equal(Path.Combine(f.Game, "ProjectZomboid64.exe"), game.MainModule.FileName);
+                // The test host is not the launcher program, so the product could not start its workers here (as on Windows);
+                // they run as the program does them.
+                string nonce = Guid.NewGuid().ToString("N");
+                LauncherNativeState.Write(Path.Combine(data, "playtime", "launch-" + nonce + ".json"), new PlaytimeRequest { game = f.Game, user = user, data = data, nonce = nonce, created = DateTime.UtcNow.AddSeconds(-10).Ticks });
+                var playtime = Task.Run(() => Worker(home, "--playtime-watch", data, nonce));
+                Assert.Equal(0, Worker(home, "--session-watch", LaunchProfiles.Key(e), (string)record["Nonce"]));
+                Assert.Equal(0, playtime.Result);
+                Assert.Equal(original, File.ReadAllText(mods));
+                Assert.False(File.Exists(request));
+                Assert.False(File.Exists(LaunchProfiles.Journal(e)));
+                Assert.InRange(Convert.ToDouble(Fixture.Json(new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(File.ReadAllText(Path.Combine(data, "playtime", "time.json"))))["totalSeconds"]), 1, 60);
+            }
+        }
+
+        [Fact]
+        public void ForceCloseGameEndsTheRunningClientAndRefusesAReplacedOne()
+        {
+            using (var f = new Fixture())
+            {
+                StandInGame(f);
+                var c = f.Controller();
+                using (var first = StartGame(f, f.User, 30))
+                {
+                    Thread.Sleep(500);
+                    var preview = Run(c, "gameProcesses", Fixture.P());
+                    Assert.Equal("ProjectZomboid64.exe", Items(preview["processes"]).Single()["name"]);
+                    first.Kill(); first.WaitForExit();
+                    using (var second = StartGame(f, f.User, 30))
+                    {
+                        Thread.Sleep(500);
+                        var refused = Assert.ThrowsAny<Exception>(() => c.Execute("forceCloseGame", Fixture.P("confirmed", true, "stamp", preview["stamp"])));
+                        Assert.False(second.HasExited);
+                        var current = Run(c, "gameProcesses", Fixture.P());
+                        Run(c, "forceCloseGame", Fixture.P("confirmed", true, "stamp", current["stamp"]));
+                        Assert.True(second.WaitForExit(5000));
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void SaveDeleteMovesTheSaveToTheDesktopTrashOnlyWhileItIsUnchanged()
+        {
+            using (var f = new Fixture())
+            {
+                string name = "S" + Guid.NewGuid().ToString("N"), id = "Sandbox/" + name, save = Path.Combine(f.User, "Saves", "Sandbox", name);
+                f.Write(Path.Combine(save, "map_t.bin"), "x");
+                string trash = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Trash");
+                var c = new ModernController(f.Game, f.User, f.Data, true, null, null, null, FreedesktopTrash.Move);
+                try
+                {
+                    string stamp = (string)Run(c, "saveDeletePreview", Fixture.P("id", id))["stamp"];
+                    f.Write(Path.Combine(save, "map_p.bin"), "y");
+                    Assert.Contains("已变化", Assert.ThrowsAny<Exception>(() => c.Execute("saveDelete", Fixture.P("id", id, "stamp", stamp, "confirmed", true))).Message);
+                    Assert.True(Directory.Exists(save));
+                    stamp = (string)Run(c, "saveDeletePreview", Fixture.P("id", id))["stamp"];
+                    Run(c, "saveDelete", Fixture.P("id", id, "stamp", stamp, "confirmed", true));
+                    Assert.False(Directory.Exists(save));
+                    Assert.Equal("y", File.ReadAllText(Path.Combine(trash, "files", name, "map_p.bin")));
+                    Assert.Contains("Path=" + save.Replace("-", "-") + "\n", File.ReadAllText(Path.Combine(trash, "info", name + ".trashinfo")));
+                }
+                finally
+                {
+                    if (Directory.Exists(Path.Combine(trash, "files", name))) Directory.Delete(Path.Combine(trash, "files", name), true);
+                    File.Delete(Path.Combine(trash, "info", name + ".trashinfo"));
+                }
+            }
+        }
+
+        [Fact]
+        public void GameDiagnosticsAndLogAnalysisReadTheGamesConsoleLog()
+        {
+            using (var f = new Fixture())
+            {
+                string text = "LOG  : General      f:0> Loading Scripts\nERROR: General      f:0> ExceptionLogger.logException> Exception thrown\njava.lang.RuntimeException: boom\n\tat zombie.Lua.Event.trigger(Event.java:64)\n";
+                f.Write(Path.Combine(f.User, "console.txt"), text);
+                var c = f.Controller();
+                var console = Items(Run(c, "gameDiagnostics", Fixture.P())["sources"]).Single(s => Equals(s["id"], "console"));
+                Assert.Equal("read", console["status"]);
+                Assert.Equal(text.Length, console["bytesRead"]);
+                Run(c, "logAnalysisLocal", Fixture.P());
+                Dictionary<string, object> status = null;
+                for (int i = 0; i < 100 && (status == null || Equals(status["state"], "running")); i++) { Thread.Sleep(200); status = Run(c, "logAnalysisStatus", Fixture.P()); }
+                var report = (Dictionary<string, object>)status["report"];
+                Assert.Equal(1, report["errorCount"]);
+                Assert.Equal("java-exception", Items(report["issues"])[0]["type"]);
+            }
+        }
+
+        [Fact]
+        public void StartupProgressFollowsTheConsoleLogTheGameWrites()
+        {
+            using (var f = new Fixture())
+            {
+                StandInGame(f);
+                f.Write(Path.Combine(f.User, "console.txt"), "previous session\n");
+                var stages = new List<string>();
+                var launch = new GameStartupLaunch { SessionId = Guid.NewGuid().ToString("N"), GamePath = f.Game, UserPath = f.User, DataPath = f.Data, TargetKind = "normal", StartedUtc = DateTime.UtcNow };
+                var monitor = new GameStartupMonitor(launch, s => { lock (stages) stages.Add(s.Stage + "|" + s.Message); });
+                try
+                {
+                    monitor.Start(); monitor.Submitted();
+                    using (var game = StartGame(f, f.User, 2)) game.WaitForExit();
+                    Thread.Sleep(1500);
+                }
+                finally { monitor.Dispose(); }
+                lock (stages) Assert.Contains("lua|正在加载 Lua 与游戏界面", stages);
             }
         }
     }
