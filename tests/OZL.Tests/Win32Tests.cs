@@ -135,7 +135,7 @@ int main(int argc, char **argv) {
         }
 
         [Fact]
-        public void ForceCloseGameEndsTheRunningClientAndRefusesAReplacedOne()
+        public void ForceCloseGameEndsThePreviewedClientAndLeavesALaterOneAlone()
         {
             using (var f = new Fixture())
             {
@@ -150,10 +150,11 @@ int main(int argc, char **argv) {
                     using (var second = StartGame(f, f.User, 30))
                     {
                         Thread.Sleep(500);
-                        var refused = Assert.ThrowsAny<Exception>(() => c.Execute("forceCloseGame", Fixture.P("confirmed", true, "stamp", preview["stamp"])));
+                        var stale = Run(c, "forceCloseGame", Fixture.P("confirmed", true, "stamp", preview["stamp"]));
+                        Assert.Equal(new object[] { 0, 1 }, new[] { stale["closed"], stale["failed"] });
                         Assert.False(second.HasExited);
                         var current = Run(c, "gameProcesses", Fixture.P());
-                        Run(c, "forceCloseGame", Fixture.P("confirmed", true, "stamp", current["stamp"]));
+                        Assert.Equal(1, Run(c, "forceCloseGame", Fixture.P("confirmed", true, "stamp", current["stamp"]))["closed"]);
                         Assert.True(second.WaitForExit(5000));
                     }
                 }
