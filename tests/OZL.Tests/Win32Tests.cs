@@ -123,13 +123,15 @@ int main(int argc, char **argv) {
                 // The test host is not the launcher program, so the product could not start its workers here (as on Windows);
                 // they run as the program does them.
                 string nonce = Guid.NewGuid().ToString("N");
-                LauncherNativeState.Write(Path.Combine(data, "playtime", "launch-" + nonce + ".json"), new PlaytimeRequest { game = f.Game, user = user, data = data, nonce = nonce, created = DateTime.UtcNow.AddSeconds(-10).Ticks });
+                SaveBackups.SaveSettings(e, Path.Combine(f.Root, "backups"), 10, true);
+                LauncherNativeState.Write(Path.Combine(data, "playtime", "launch-" + nonce + ".json"), new PlaytimeRequest { game = f.Game, user = user, data = data, nonce = nonce, backupIdentity = SaveBackups.ExitIdentity(e), created = DateTime.UtcNow.AddSeconds(-10).Ticks });
                 var playtime = Task.Run(() => Worker(home, "--playtime-watch", data, nonce));
                 Assert.Equal(0, Worker(home, "--session-watch", LaunchProfiles.Key(e), (string)record["Nonce"]));
                 Assert.Equal(0, playtime.Result);
                 Assert.Equal(original, File.ReadAllText(mods));
                 Assert.False(File.Exists(request));
                 Assert.False(File.Exists(LaunchProfiles.Journal(e)));
+                Assert.Contains("已自动备份 1 个存档", File.ReadAllText(Path.Combine(data, "save-backup-settings.json")));
                 Assert.InRange(Convert.ToDouble(Fixture.Json(new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(File.ReadAllText(Path.Combine(data, "playtime", "time.json"))))["totalSeconds"]), 1, 60);
             }
         }
