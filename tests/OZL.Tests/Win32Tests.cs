@@ -61,31 +61,56 @@ int main(int argc, char **argv) {
 
         static List<Dictionary<string, object>> Items(object list) { return ((System.Collections.IEnumerable)list).Cast<Dictionary<string, object>>().ToList(); }
 
+        // Steam launch through the URL opener (OZL_URL_OPENER): a script that records the address and, like Steam, starts the game.
+        static Dictionary<string, object> LaunchNormal(Fixture f, ModernController c, string log, bool startGame)
+        {
+            string opener = f.Write(Path.Combine(f.Root, "opener.sh"), "#!/bin/sh\necho \"$1\" >> '" + log + "'\n" + (startGame ? "case \"$1\" in steam://rungameid/108600) OZL_GAME_USER='" + f.User + "' OZL_GAME_SECONDS=3 '" + Path.Combine(f.Game, "ProjectZomboid64.exe") + "' >/dev/null 2>&1 & ;; esac\n" : ""));
+            using (var chmod = Process.Start("chmod", "+x \"" + opener + "\"")) chmod.WaitForExit();
+            string previous = Environment.GetEnvironmentVariable("OZL_URL_OPENER");
+            Environment.SetEnvironmentVariable("OZL_URL_OPENER", opener);
+            try
+            {
+                string id = (string)Run(c, "startupBegin", Fixture.P("targetKind", "normal", "targetId", ""))["startupId"];
+                Run(c, "launchPreflight", Fixture.P("targetKind", "normal", "startupId", id));
+                return Run(c, "launch", Fixture.P("startupId", id));
+            }
+            finally { Environment.SetEnvironmentVariable("OZL_URL_OPENER", previous); }
+        }
+
         [Fact]
         public void LaunchOpensSteamThroughTheOpenerAndStagesTheRequest()
         {
             using (var f = new Fixture())
             {
                 StandInGame(f);
-                string log = Path.Combine(f.Root, "opened.txt"), opener = f.Write(Path.Combine(f.Root, "opener.sh"),
-                    "#!/bin/sh\necho \"$1\" >> '" + log + "'\ncase \"$1\" in steam://rungameid/108600) OZL_GAME_USER='" + f.User + "' OZL_GAME_SECONDS=3 '" + Path.Combine(f.Game, "ProjectZomboid64.exe") + "' >/dev/null 2>&1 & ;; esac\n");
-                using (var chmod = Process.Start("chmod", "+x \"" + opener + "\"")) chmod.WaitForExit();
-                string previous = Environment.GetEnvironmentVariable("OZL_URL_OPENER");
-                Environment.SetEnvironmentVariable("OZL_URL_OPENER", opener);
-                try
-                {
-                    var c = new ModernController(f.Game, f.User, f.Data, false);
-                    string id = (string)Run(c, "startupBegin", Fixture.P("targetKind", "normal", "targetId", ""))["startupId"];
-                    Run(c, "launchPreflight", Fixture.P("targetKind", "normal", "startupId", id));
-                    var outcome = Run(c, "launch", Fixture.P("startupId", id));
-                    Assert.Equal("游戏启动请求已发送", outcome["stage"]);
-                    Assert.Equal("steam://rungameid/108600", File.ReadAllText(log).Trim());
-                    Assert.True(File.Exists(Path.Combine(f.User, "Lua", "OrangeLauncherSession.request.txt")));
-                    Assert.True(File.Exists(Path.Combine(f.Data, "launch-sessions", LaunchProfiles.Key(new Engine(f.Game, f.User, f.Data, false)) + ".json")));
-                }
-                finally { Environment.SetEnvironmentVariable("OZL_URL_OPENER", previous); }
+                string log = Path.Combine(f.Root, "opened.txt");
+                var outcome = LaunchNormal(f, new ModernController(f.Game, f.User, f.Data, false), log, true);
+                Assert.Equal("游戏启动请求已发送", outcome["stage"]);
+                Assert.Equal("steam://rungameid/108600", File.ReadAllText(log).Trim());
+                Assert.True(File.Exists(Path.Combine(f.User, "Lua", "OrangeLauncherSession.request.txt")));
+                Assert.True(File.Exists(LaunchProfiles.Journal(new Engine(f.Game, f.User, f.Data, false))));
+                Thread.Sleep(1500);
+                Assert.Single(Process.GetProcessesByName("ProjectZomboid64").Where(p => p.MainModule.FileName == Path.Combine(f.Game, "ProjectZomboid64.exe")));
             }
         }
+
+        [Fact]
+        public void ProfileRecoverRestoresTheModsAndRemovesTheRequest()
+        {
+            using (var f = new Fixture())
+            {
+                string mods = f.Write(Path.Combine(f.User, "mods", "default.txt"), "VERSION = 1,\n\nmods\n{\n}\n"), original = File.ReadAllText(mods);
+                var c = new ModernController(f.Game, f.User, f.Data, false);
+                LaunchNormal(f, c, Path.Combine(f.Root, "opened.txt"), false);
+                var e = new Engine(f.Game, f.User, f.Data, false);
+                Assert.True(LaunchProfiles.Pending(e));
+                Run(c, "profileRecover", Fixture.P());
+                Assert.False(LaunchProfiles.Pending(e));
+                Assert.False(File.Exists(Path.Combine(f.User, "Lua", "OrangeLauncherSession.request.txt")));
+                Assert.Equal(original, File.ReadAllText(mods));
+            }
+        }
+
         // The stand-in game started as the client is: from the game folder, writing into the user folder's console.txt.
         static Process StartGame(Fixture f, string user, int seconds)
         {
