@@ -257,5 +257,40 @@ int main(int argc, char **argv) {
                 lock (stages) Assert.Contains("lua|正在加载 Lua 与游戏界面", stages);
             }
         }
+
+        // The started launcher (README: the signed distribution under Mono, the page driven by the message file) reaches
+        // the stand-in through its own .config: memory, the console log's final path and a save's identity.
+        [Fact]
+        public void StartedLauncherReadsMemoryTheConsoleLogAndSaveIdentities()
+        {
+            using (var f = new Fixture())
+            {
+                string current = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "dist", "OrangeZomboidLauncher", "current");
+                Assert.True(File.Exists(Path.Combine(current, "橙子启动器.exe")), "run build/dist.sh first (the README's command does)");
+                string home = Path.Combine(f.Root, "home"), user = Path.Combine(home, "Zomboid");
+                f.Write(Path.Combine(home, ".local", "share", "SYRONEXManager", "game-path.txt"), f.Game);
+                f.Write(Path.Combine(user, "console.txt"), "LOG  : General      f:0> Loading Scripts\n");
+                f.Write(Path.Combine(user, "Saves", "Sandbox", "S1", "map_t.bin"), "x");
+                string messages = f.Write(Path.Combine(f.Root, "messages.jsonl"), string.Join("\n",
+                    "{\"id\":\"m\",\"action\":\"memoryGet\",\"payload\":{},\"protocol\":1}",
+                    "{\"id\":\"d\",\"action\":\"gameDiagnostics\",\"payload\":{},\"protocol\":1}",
+                    "{\"id\":\"s\",\"action\":\"saveDeletePreview\",\"payload\":{\"id\":\"Sandbox/S1\"},\"protocol\":1}"));
+                var start = new ProcessStartInfo("mono", "橙子启动器.exe") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = current };
+                start.EnvironmentVariables["HOME"] = home; start.EnvironmentVariables["OZL_WEBVIEW_MESSAGES"] = messages; start.EnvironmentVariables["OZL_WEBVIEW_CLOSE"] = "1";
+                List<Dictionary<string, object>> replies;
+                using (var p = Process.Start(start))
+                {
+                    var error = p.StandardError.ReadToEndAsync();
+                    string output = p.StandardOutput.ReadToEnd();
+                    Assert.True(p.WaitForExit(120000) && p.ExitCode == 0, error.Result);
+                    var js = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+                    replies = output.Split('\n').Where(l => l.StartsWith("{")).Select(l => js.Deserialize<Dictionary<string, object>>(l)).Where(r => r.ContainsKey("ok")).ToList();
+                }
+                Func<string, Dictionary<string, object>> value = id => { var r = replies.Single(x => Equals(x["id"], id)); Assert.True(Equals(r["ok"], true), id + ": " + (r.ContainsKey("error") ? r["error"] : "")); return (Dictionary<string, object>)r["value"]; };
+                Assert.Equal(16, value("m")["value"]);
+                Assert.Equal("read", Items(value("d")["sources"]).Single(x => Equals(x["id"], "console"))["status"]);
+                Assert.StartsWith("saveDelete:", (string)value("s")["stamp"]);
+            }
+        }
     }
 }
