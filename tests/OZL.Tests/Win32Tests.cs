@@ -207,7 +207,7 @@ int main(int argc, char **argv) {
                     Run(c, "saveDelete", Fixture.P("id", id, "stamp", stamp, "confirmed", true));
                     Assert.False(Directory.Exists(save));
                     Assert.Equal("y", File.ReadAllText(Path.Combine(trash, "files", name, "map_p.bin")));
-                    Assert.Contains("Path=" + save.Replace("-", "-") + "\n", File.ReadAllText(Path.Combine(trash, "info", name + ".trashinfo")));
+                    Assert.Contains("Path=" + save + "\n", File.ReadAllText(Path.Combine(trash, "info", name + ".trashinfo")));
                 }
                 finally
                 {
