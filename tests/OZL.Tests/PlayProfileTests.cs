@@ -17,7 +17,7 @@ namespace SYRONEX.Tests
         static string Stamp(ModernController c) { return (string)J(c.Execute("playProfiles", P()))["stamp"]; }
         static string Store(Fixture f) { return Directory.GetFiles(Path.Combine(f.Data, "play-profiles"), "*.json").Single(); }
         static string Journal(Fixture f) { return Path.Combine(f.Data, "play-profiles", "apply", "pending.json"); }
-        static string Save(ModernController c, string name, int? heap = 8, string sensitivity = "2.5", params object[] mods)
+        static string Save(ModernController c, string name, int? heap = 2, string sensitivity = "2.5", params object[] mods)
         {
             var reply = J(c.Execute("playProfileSave", P("stamp", Stamp(c), "id", "", "name", name, "targetKind", "normal", "targetId", "",
                 "mods", mods, "heapGiB", heap, "shaderId", "", "settings", new Dictionary<string, object> { { "viewpoint.properties|mouse.sensitivity", sensitivity } })));
@@ -62,10 +62,10 @@ namespace SYRONEX.Tests
             using (var c = f.Controller())
             {
                 string stale = Stamp(c);
-                string id = Save(c, "夜战", 8, "2.5", "ModA");
+                string id = Save(c, "夜战", 2, "2.5", "ModA");
                 var row = (Dictionary<string, object>)((ArrayList)J(new JavaScriptSerializer().DeserializeObject(File.ReadAllText(Store(f))))["profiles"])[0];
                 Assert.Equal(new[] { "heapGiB", "id", "mods", "name", "settings", "shaderId", "targetId", "targetKind", "updated" }, row.Keys.OrderBy(k => k, StringComparer.Ordinal));
-                Assert.Equal(id, row["id"]); Assert.Equal(8, row["heapGiB"]); Assert.Equal("ModA", ((ArrayList)row["mods"])[0]);
+                Assert.Equal(id, row["id"]); Assert.Equal(2, row["heapGiB"]); Assert.Equal("ModA", ((ArrayList)row["mods"])[0]);
                 var summary = (Dictionary<string, object>)((ArrayList)J(c.Execute("playProfiles", P()))["profiles"])[0];
                 Assert.Equal("夜战", summary["name"]);
                 Assert.Contains("已变化", Assert.Throws<Exception>(() => c.Execute("playProfileSave", P("stamp", stale, "id", "", "name", "x", "targetKind", "normal", "targetId", "",
@@ -161,7 +161,7 @@ namespace SYRONEX.Tests
             using (var f = Game())
             using (var c = f.Controller())
             {
-                string id = Save(c, "预览", 8, "2.5", "ModA");
+                string id = Save(c, "预览", 2, "2.5", "ModA");
                 var preview = Preview(c, id);
                 Assert.True((bool)preview["preflight"]);
                 Assert.StartsWith("playPreview:", (string)preview["previewStamp"]);
@@ -178,10 +178,10 @@ namespace SYRONEX.Tests
             using (var f = Game())
             using (var c = f.Controller())
             {
-                string id = Save(c, "应用", 8, "2.5", "ModA");
+                string id = Save(c, "应用", 2, "2.5", "ModA");
                 var result = Apply(c, id);
                 Assert.Equal("completed", result["status"]);
-                Assert.Contains("-Xmx8g", File.ReadAllText(Path.Combine(f.Game, "ProjectZomboid64.json")));
+                Assert.Contains("-Xmx2g", File.ReadAllText(Path.Combine(f.Game, "ProjectZomboid64.json")));
                 Assert.Contains("mouse.sensitivity=2.5", File.ReadAllText(Path.Combine(f.User, "viewpoint.properties")));
                 Assert.Contains("mod = ModA,", File.ReadAllText(Path.Combine(f.User, "mods", "default.txt")));
                 Assert.False(File.Exists(Journal(f)));
@@ -195,7 +195,7 @@ namespace SYRONEX.Tests
             using (var f = Game())
             using (var c = f.Controller())
             {
-                string id = Save(c, "中断", 8, "2.5", "ModA");
+                string id = Save(c, "中断", 2, "2.5", "ModA");
                 var before = Files(f).Select(File.ReadAllBytes).ToArray();
                 int writes = 0;
                 c.Progress = (v, t) => { if (t.StartsWith("正在应用已确认的游玩配置") && ++writes == 3) throw new IOException("模拟写入失败。"); };
@@ -227,7 +227,7 @@ namespace SYRONEX.Tests
             using (var f = Game())
             using (var c = f.Controller())
             {
-                string id = Save(c, "崩溃", 8, "2.5", "ModA");
+                string id = Save(c, "崩溃", 2, "2.5", "ModA");
                 var before = Files(f).Select(File.ReadAllBytes).ToArray();
                 Crash(f, c, id);
                 Assert.NotEqual(before[0], File.ReadAllBytes(Files(f)[0]));
@@ -250,7 +250,7 @@ namespace SYRONEX.Tests
             using (var f = Game())
             using (var c = f.Controller())
             {
-                string id = Save(c, "冲突", 8, "2.5", "ModA");
+                string id = Save(c, "冲突", 2, "2.5", "ModA");
                 Crash(f, c, id);
                 var recovery = (Dictionary<string, object>)J(c.Execute("playProfiles", P()))["recovery"];
                 File.WriteAllText(Files(f)[0], "{\"vmArgs\":[\"-Xmx4g\"]}");
