@@ -123,10 +123,8 @@ static class PlayProfileTransaction {
         return restored;
     }
     static PlayProfileResult Done(Engine e, PlayProfileResult result, Func<bool> running) {
-        result.recoveryPending = Pending(e);
-        if (!result.recoveryPending) return result;
-        result.pendingRecovery = Recovery(e, running);
-        if (result.status == "failed") result.status = "recoveryRequired";
+        result.pendingRecovery = Recovery(e, running); result.recoveryPending = result.pendingRecovery.pending;
+        if (result.recoveryPending && result.status == "failed") result.status = "recoveryRequired";
         return result;
     }
     internal static PlayProfileRecovery Recovery(Engine e, Func<bool> running) {

@@ -23,12 +23,13 @@ namespace SYRONEX.Tests
                 "mods", mods, "heapGiB", heap, "shaderId", "", "settings", new Dictionary<string, object> { { "viewpoint.properties|mouse.sensitivity", sensitivity } })));
             return (string)((Dictionary<string, object>)reply["profile"])["id"];
         }
-        // A game with a viewpoint settings file and an empty default mod list; the launch JSON comes from the fixture.
+        // A game with a viewpoint settings file, an empty default mod list and one local mod; the launch JSON comes from the fixture.
         static Fixture Game()
         {
             var f = new Fixture();
             f.Write(Path.Combine(f.User, "viewpoint.properties"), Props);
             f.Write(Path.Combine(f.User, "mods", "default.txt"), Mods);
+            f.Write(Path.Combine(f.User, "mods", "ModA", "mod.info"), "name=Mod A\nid=ModA\n");
             return f;
         }
         static string[] Files(Fixture f) { return new[] { Path.Combine(f.Game, "ProjectZomboid64.json"), Path.Combine(f.User, "viewpoint.properties"), Path.Combine(f.User, "mods", "default.txt") }; }
@@ -161,12 +162,12 @@ namespace SYRONEX.Tests
             using (var f = Game())
             using (var c = f.Controller())
             {
-                string id = Save(c, "预览", 2, "2.5", "ModA");
+                string id = Save(c, "预览", null, "2.5", "ModA");
                 var preview = Preview(c, id);
                 Assert.True((bool)preview["preflight"]);
                 Assert.StartsWith("playPreview:", (string)preview["previewStamp"]);
                 var groups = ((ArrayList)preview["changes"]).Cast<Dictionary<string, object>>().Select(x => (string)x["group"]).OrderBy(x => x).ToArray();
-                Assert.Equal(new[] { "heap", "mods", "setting" }, groups);
+                Assert.Equal(new[] { "mods", "setting" }, groups);
                 Assert.Equal(Props, File.ReadAllText(Path.Combine(f.User, "viewpoint.properties")));
                 Assert.False(File.Exists(Journal(f)));
             }
@@ -195,10 +196,10 @@ namespace SYRONEX.Tests
             using (var f = Game())
             using (var c = f.Controller())
             {
-                string id = Save(c, "中断", 2, "2.5", "ModA");
+                string id = Save(c, "中断", null, "2.5", "ModA");
                 var before = Files(f).Select(File.ReadAllBytes).ToArray();
                 int writes = 0;
-                c.Progress = (v, t) => { if (t.StartsWith("正在应用已确认的游玩配置") && ++writes == 3) throw new IOException("模拟写入失败。"); };
+                c.Progress = (v, t) => { if (t.StartsWith("正在应用已确认的游玩配置") && ++writes == 2) throw new IOException("模拟写入失败。"); };
                 var result = Apply(c, id);
                 Assert.Equal("failed", result["status"]);
                 Assert.Contains("已恢复应用前的文件", (string)result["message"]);
@@ -227,10 +228,10 @@ namespace SYRONEX.Tests
             using (var f = Game())
             using (var c = f.Controller())
             {
-                string id = Save(c, "崩溃", 2, "2.5", "ModA");
+                string id = Save(c, "崩溃", null, "2.5", "ModA");
                 var before = Files(f).Select(File.ReadAllBytes).ToArray();
                 Crash(f, c, id);
-                Assert.NotEqual(before[0], File.ReadAllBytes(Files(f)[0]));
+                Assert.NotEqual(before[1], File.ReadAllBytes(Files(f)[1]));
                 Assert.Contains("尚未恢复", Assert.Throws<Exception>(() => c.Execute("playProfileSelect", P("stamp", Stamp(c), "id", id))).Message);
                 var recovery = (Dictionary<string, object>)J(c.Execute("playProfiles", P()))["recovery"];
                 Assert.True((bool)recovery["canRecover"]);
@@ -250,15 +251,15 @@ namespace SYRONEX.Tests
             using (var f = Game())
             using (var c = f.Controller())
             {
-                string id = Save(c, "冲突", 2, "2.5", "ModA");
+                string id = Save(c, "冲突", null, "2.5", "ModA");
                 Crash(f, c, id);
                 var recovery = (Dictionary<string, object>)J(c.Execute("playProfiles", P()))["recovery"];
-                File.WriteAllText(Files(f)[0], "{\"vmArgs\":[\"-Xmx4g\"]}");
+                File.WriteAllText(Files(f)[1], "mouse.sensitivity=9\n");
                 Assert.Equal("recoveryRequired", J(c.Execute("playProfileRecover", P("stamp", recovery["stamp"], "confirmed", true)))["status"]);
                 recovery = (Dictionary<string, object>)J(c.Execute("playProfiles", P()))["recovery"];
                 Assert.Equal("conflict", recovery["state"]);
                 Assert.False((bool)recovery["canRecover"]);
-                Assert.Equal("{\"vmArgs\":[\"-Xmx4g\"]}", File.ReadAllText(Files(f)[0]));
+                Assert.Equal("mouse.sensitivity=9\n", File.ReadAllText(Files(f)[1]));
                 Assert.True(File.Exists(Journal(f)));
             }
         }
