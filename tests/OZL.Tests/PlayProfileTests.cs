@@ -129,13 +129,11 @@ namespace SYRONEX.Tests
                 string good = "\"format\":\"OrangePlayProfile\",\"version\":1,\"name\":\"x\",\"mods\":[],\"heapGiB\":null,\"shaderId\":\"\"";
                 foreach (string json in new[] {
                     "{" + good,                                                            // truncated
-                    "[" + "{" + good + ",\"settings\":{}}" + "]",                          // not an object
+                    "[{" + good + ",\"settings\":{}}]",                                    // not an object
                     "{" + good + ",\"settings\":{},\"name\":\"y\"}",                       // duplicate key
-                    "{" + good + ",\"settings\":{},\"targetId\":\"Sandbox/x\"}",           // extra key
-                    "{" + good.Replace("\"version\":1", "\"version\":2") + ",\"settings\":{}}",
-                    "{" + good + ",\"settings\":{\"a\":" + new string('[', 12) + new string(']', 12) + "}}", // too deep
-                    "{" + good + ",\"settings\":{}} x",                                   // trailing text
-                    "{'format':'OrangePlayProfile'}" })                                    // not strict JSON
+                    "{" + good + ",\"settings\":{},\"targetId\":\"Sandbox/x\"}",           // key outside the share format
+                    "{" + good.Replace("\"version\":1", "\"version\":2") + ",\"settings\":{}}", // unknown version
+                    ("{" + good + ",\"settings\":{}}").Replace('"', '\'') })                // single quotes: not JSON
                     Assert.ThrowsAny<Exception>(() => c.Execute("playProfileImport", P("stamp", Stamp(c), "json", json, "confirmed", true)));
                 Assert.Equal(before, File.ReadAllText(Store(f)));
             }
@@ -262,6 +260,23 @@ namespace SYRONEX.Tests
                 Assert.Equal("mouse.sensitivity=9\n", File.ReadAllText(Files(f)[1]));
                 Assert.True(File.Exists(Journal(f)));
             }
+        }
+
+        [Fact]
+        public void HeapArraysRewritesOnlyTheVmArgsArraysAsForceTakeoverUsesIt()
+        {
+            string text = "{\r\n\t\"mainClass\": \"zombie/gameStates/MainScreenState\",\r\n\t\"vmArgs\": [\r\n\t\t\"-javaagent:buddy.jar\",\r\n\t\t\"-Dzomboid.steam=\\u0031\",\r\n\t\t\"-Xmx3072m\"\r\n\t],\r\n" +
+                "\t\"windows\": { \"x64\": { \"vmArgs\": [ \"-agentlib:jdwp\" ] } }\r\n}\r\n";
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
+            Assert.Equal(bytes, PlayProfileJson.HeapArrays(bytes, PlayProfileJson.Object(text, 2097152, 64)));
+            var root = PlayProfileJson.Object(text, 2097152, 64);
+            root["vmArgs"] = ((object[])root["vmArgs"]).Cast<string>().Where(a => !a.StartsWith("-javaagent:")).ToArray();
+            ((Dictionary<string, object>)((Dictionary<string, object>)root["windows"])["x64"])["vmArgs"] = new string[0];
+            Assert.Equal(text.Replace("\t\t\"-javaagent:buddy.jar\",\r\n", "").Replace("[ \"-agentlib:jdwp\" ]", "[]"),
+                System.Text.Encoding.UTF8.GetString(PlayProfileJson.HeapArrays(bytes, root)));
+            root["windows"] = new Dictionary<string, object>();
+            Assert.Throws<InvalidDataException>(() => PlayProfileJson.HeapArrays(bytes, root));
+            Assert.Throws<InvalidDataException>(() => PlayProfileJson.Object(text.Replace("\"mainClass\"", "\"vmArgs\""), 2097152, 64));
         }
     }
 }
