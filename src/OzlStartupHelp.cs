@@ -1121,7 +1121,7 @@ namespace SYRONEX
                     {
                         client.Headers["User-Agent"] = "SYRONEXManager/1.0";
                         client.Encoding = System.Text.Encoding.UTF8;
-                        Dictionary<string, object> release = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(client.DownloadString("https://api.github.com/repos/zed-0xff/ZombieBuddy/releases/latest"));
+                        Dictionary<string, object> release = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(client.DownloadString(RemoteAddress.Map("https://api.github.com/repos/zed-0xff/ZombieBuddy/releases/latest")));
                         return "ZombieBuddy 官方最新发行版：" + release["tag_name"] + "\r\n" + release["html_url"] + "\r\nViewpoint 更新由 Steam 工坊负责，请使用上方官方订阅入口。";
                     }
                 });

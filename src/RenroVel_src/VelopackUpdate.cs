@@ -67,7 +67,7 @@ namespace SYRONEX
         {
             Uri uri = new Uri(url);
             if (!uri.IsLoopback) return CoreReleaseNetwork.Open(url, token);
-            // 本机测试源（OZL_UPDATE_FEED 指向 127.0.0.1）：只走回环地址，内容仍须通过签名校验。
+            // 本机测试源（OZL_REMOTE 指向 127.0.0.1）：只走回环地址，内容仍须通过签名校验。
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
             request.AllowAutoRedirect = false; request.Timeout = 20000; request.ReadWriteTimeout = 20000; request.Proxy = null;
             var abort = token.Register(request.Abort); HttpWebResponse response = null;
@@ -130,12 +130,12 @@ namespace SYRONEX
     // Velopack 分发的启动器更新：与 CoreUpdateService 旧路径相同的状态名与 API。
     public sealed class VelopackUpdateBackend : IDisposable
     {
-        internal const string FeedSetting = "OZL_UPDATE_FEED", DefaultFeed = "https://github.com/MelveRio/orange-zomboid-launcher/releases/latest/download/";
+        internal const string DefaultFeed = "https://github.com/MelveRio/orange-zomboid-launcher/releases/latest/download/";
         readonly IVelopackLocator locator; readonly string key, feedAddress, checkpoint;
         readonly object gate = new object(); CoreUpdateStatus status = new CoreUpdateStatus();
         AuthenticatedVelopackSource source; UpdateInfo update; Task worker; CancellationTokenSource cancellation; bool disposed;
         public Action<CoreUpdateStatus> Progress;
-        public VelopackUpdateBackend() : this(VelopackLocator.Current, CoreUpdateTrust.PublicKeyXml, Environment.GetEnvironmentVariable(FeedSetting) ?? DefaultFeed) { }
+        public VelopackUpdateBackend() : this(VelopackLocator.Current, CoreUpdateTrust.PublicKeyXml, RemoteAddress.Map(DefaultFeed)) { }
         internal VelopackUpdateBackend(IVelopackLocator locator, string key, string feedAddress)
         {
             this.locator = locator; this.key = key; this.feedAddress = feedAddress;

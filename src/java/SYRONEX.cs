@@ -36,7 +36,7 @@ namespace SYRONEX
     public sealed class RecommendedServers
     {
         private const int MaxBytes = 1024 * 1024;
-        private static readonly Uri endpoint = new Uri("https://recommendations.example/api/recommended-servers");
+        private static readonly Uri endpoint = new Uri(RemoteAddress.Map("https://recommendations.example/api/recommended-servers"));
         private static readonly SemaphoreSlim querySlots = new SemaphoreSlim(4, 4);
         private static readonly byte[] queryRequest = new byte[]
         {

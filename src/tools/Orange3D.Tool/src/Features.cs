@@ -141,7 +141,7 @@ internal static class ComponentCache {
  static void Download(string url, string path, Action<int,string> progress, int stage, CancellationToken cancel, string expected = null) {
   if(progress != null) progress(stage, "下载 " + Path.GetFileName(path));
   Directory.CreateDirectory(Path.GetDirectoryName(path));
-  var r = (HttpWebRequest)WebRequest.Create(url); r.UserAgent = "Orange3DTool/2.0"; r.Timeout = 20000; r.ReadWriteTimeout = 30000;
+  var r = (HttpWebRequest)WebRequest.Create(RemoteAddress.Map(url)); r.UserAgent = "Orange3DTool/2.0"; r.Timeout = 20000; r.ReadWriteTimeout = 30000;
   using(WebResponse w=r.GetResponse()) using(Stream input=w.GetResponseStream()) using(FileStream output=File.Create(path)) {
    byte[] b = new byte[131072]; long total = w.ContentLength; long got = 0; int n; DateTime last = DateTime.MinValue;
    while((n=input.Read(b,0,b.Length)) > 0) { cancel.ThrowIfCancellationRequested(); output.Write(b,0,n); got += n;

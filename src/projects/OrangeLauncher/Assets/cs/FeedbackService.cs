@@ -271,7 +271,7 @@ namespace SYRONEX
         private Dictionary<string, object> Upload(byte[] body)
         {
             if (engine.TestMode) throw new InvalidOperationException("测试模式不发送真实反馈。");
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Endpoint);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(RemoteAddress.Map(Endpoint));
             request.Method = "POST";
             request.ContentType = "application/json; charset=utf-8";
             request.Accept = "application/json";

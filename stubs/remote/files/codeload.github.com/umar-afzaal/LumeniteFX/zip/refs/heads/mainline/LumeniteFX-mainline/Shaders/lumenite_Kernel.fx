@@ -1,0 +1,2 @@
+// Stand-in for the LumeniteFX motion-estimation shader (stubs/remote).
+technique Lumenite_Kernel {}

@@ -1,0 +1,1 @@
+// Stand-in for the ReShade framework header ReShadeUI.fxh (stubs/remote).
