@@ -113,7 +113,8 @@ static class RemoteStandIn
             string name = prefix + Path.GetFileName(path);
             if (Directory.Exists(path) && !Regex.IsMatch(path, "\\.(zip|exe|nupkg)\\z")) { Add(zip, path, name + "/"); continue; }
             byte[] bytes = Body(path);
-            using (Stream entry = zip.CreateEntry(name).Open()) entry.Write(bytes, 0, bytes.Length);
+            var entry = zip.CreateEntry(name); entry.LastWriteTime = File.GetLastWriteTime(path); // the same bytes at each request, as the signed hash needs
+            using (Stream stream = entry.Open()) stream.Write(bytes, 0, bytes.Length);
         }
     }
 
