@@ -52,14 +52,13 @@ namespace SYRONEX.Tests
             using (var f = new Fixture())
             using (var c = new ModernController(f.Game, f.User, f.Data, false))
             {
-                f.Write(Path.Combine(f.User, "console.txt"), "LOG  : General > 游戏启动\nChatMessage 私聊内容\nLOG  : General > 黑屏\n");
                 string token;
                 using (var server = new StandIn(Path.Combine(f.Root, "remote")))
                 {
                     Environment.SetEnvironmentVariable(RemoteAddress.Setting, server.Remote("launcher.example"));
                     try
                     {
-                        var preview = Fixture.Json(c.Execute("feedbackPreview", Fixture.P("description", "启动后黑屏", "gameLog", true, "launcherLog", false, "system", false)));
+                        var preview = Fixture.Json(c.Execute("feedbackPreview", Fixture.P("description", "启动后黑屏\nChatMessage 私聊内容", "gameLog", false, "launcherLog", false, "system", false)));
                         token = (string)preview["token"];
                         Assert.Contains("勾选同意", Assert.Throws<InvalidOperationException>(() => c.Execute("feedbackSend", Fixture.P("token", token, "confirmed", false))).Message);
                         Assert.Contains("预览已失效", Assert.Throws<InvalidOperationException>(() => c.Execute("feedbackSend", Fixture.P("token", new string('0', 32), "confirmed", true))).Message);
@@ -67,8 +66,8 @@ namespace SYRONEX.Tests
                         Assert.Equal(new object[] { preview["requestId"], "received" }, new[] { receipt["id"], receipt["status"] });
                         // The stand-in holds exactly what the preview showed, chat lines hidden.
                         var upload = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(server.Store, "feedback", receipt["id"] + ".json")));
-                        string sent = (string)((IDictionary)((IList)upload["files"])[0])["text"];
-                        Assert.Equal((string)((IDictionary)((IList)preview["files"])[0])["text"], sent);
+                        string sent = (string)upload["description"];
+                        Assert.Equal(new object[] { preview["description"], preview["requestId"] }, new[] { sent, upload["requestId"] });
                         Assert.Contains("[聊天内容已隐藏]", sent); Assert.DoesNotContain("私聊内容", sent);
                         Assert.Equal(receipt["id"], ((IDictionary)((IList)Fixture.Json(c.Execute("feedbackStatus", Fixture.P()))["receipts"])[0])["id"]);
                     }
@@ -119,7 +118,7 @@ namespace SYRONEX.Tests
                     "\"action\":\"dlss\",\"payload\":{\"confirmed\":true,\"operation\":\"disable\"}");
                 Func<int, Dictionary<string, object>> value = i => { Assert.True(Equals(r[i]["ok"], true), Convert.ToString(r[i].ContainsKey("error") ? r[i]["error"] : null)); return (Dictionary<string, object>)r[i]["value"]; };
                 var list = value(0); var row = (IDictionary)((IList)list["servers"])[0];
-                Assert.Equal(new object[] { false, null, "standin", "橙子替身服" }, new[] { list["cached"], list["warning"], row["id"], row["name"] });
+                Assert.Equal(new object[] { false, "", "standin", "橙子替身服" }, new[] { list["cached"], list["warning"], row["id"], row["name"] });
                 Assert.True(File.Exists(Path.Combine(f.Root, "home", ".local", "share", "SYRONEXManager", "recommended-servers.json")));
                 var live = value(1);
                 Assert.Equal(new object[] { "online", "橙子替身服", 3, 32, "42.12", "本机替身服务器，回答公开查询。", "server" },
