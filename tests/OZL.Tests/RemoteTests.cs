@@ -22,7 +22,7 @@ namespace SYRONEX.Tests
         }
         static readonly Lazy<string> Built = new Lazy<string>(() =>
         {
-            string exe = Path.Combine(Path.GetTempPath(), "ozl-remote-" + Guid.NewGuid().ToString("N") + ".exe");
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RemoteStandIn.exe");
             using (var p = Process.Start(new ProcessStartInfo("mcs", "-nologo -out:\"" + exe + "\" -r:System.IO.Compression -r:System.Web.Extensions \"" + Path.Combine(Repository(), "stubs", "remote", "RemoteStandIn.cs") + "\"") { UseShellExecute = false }))
                 Assert.True(p.WaitForExit(120000) && p.ExitCode == 0, "mcs could not build the stand-in");
             return exe;
