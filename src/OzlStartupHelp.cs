@@ -482,7 +482,7 @@ namespace SYRONEX
             if (reason != "") throw new Exception(reason);
             if (Program.PreviewMode) { Write("预览模式：未启动 Steam 或游戏。"); return; }
             engine.Guard();
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("steam://rungameid/108600") { UseShellExecute = true });
+            Links.Open("steam://rungameid/108600");
             Write("已向 Steam 发送启动请求。");
         }
         private void SetupLauncherShell(TabControl tabs)
