@@ -1466,7 +1466,7 @@ namespace SYRONEX {
             lock (automaticHousePreviews) automaticHousePreviews.Clear();
             houseTransfer = new SafehouseTransfer(engine);
             javaComponents = new JavaComponents(engine, Report);
-            forceTakeover = new ForceTakeover(engine, Report, null);
+            forceTakeover = new ForceTakeover(engine, Report, buddyEnvironment);
         }
 
         void DisposeContentLibrary() {

@@ -27,6 +27,7 @@ internal sealed class ForceTakeover : IDisposable {
     static string Text(byte[] bytes,out Encoding encoding,out byte[] bom){int skip=0;encoding=Utf8;if(bytes.Length>=3 && bytes[0]==0xef && bytes[1]==0xbb && bytes[2]==0xbf)skip=3;else if(bytes.Length>=2 && bytes[0]==0xff && bytes[1]==0xfe){skip=2;encoding=new UnicodeEncoding(false,false,true);}else if(bytes.Length>=2 && bytes[0]==0xfe && bytes[1]==0xff){skip=2;encoding=new UnicodeEncoding(true,false,true);}bom=bytes.Take(skip).ToArray();return encoding.GetString(bytes,skip,bytes.Length-skip);}
     static void Private(string path){
         LauncherMaintenance.NoReparse(path);
+        if(Type.GetType("Mono.Runtime")!=null){Directory.CreateDirectory(path);return;}
         DirectorySecurity security=new DirectorySecurity();
         security.SetAccessRuleProtection(true,false);
         security.SetOwner(WindowsIdentity.GetCurrent().User);
