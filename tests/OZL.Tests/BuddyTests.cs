@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using Xunit;
+
+namespace SYRONEX.Tests
+{
+    // A Steam client the test controls: steam.exe and localconfig.vdf in a folder, exit and reopen on request.
+    sealed class TestSteam : BuddyTakeoverEnvironment
+    {
+        public const uint Account = 12345;
+        public readonly string Root, Vdf;
+        public bool Running = true, Stuck;
+        public int Shutdowns, Reopens;
+        public long Clock;
+        public Action Writing;
+        public TestSteam(Fixture f, string options)
+        {
+            Root = Path.Combine(f.Root, "Steam"); Vdf = Path.Combine(Root, "userdata", "12345", "config", "localconfig.vdf");
+            f.Write(Path.Combine(Root, "steam.exe"), "exe");
+            f.Write(Vdf, "\"UserLocalConfigStore\"\n{\n\t\"Software\"\n\t{\n\t\t\"Valve\"\n\t\t{\n\t\t\t\"Steam\"\n\t\t\t{\n\t\t\t\t\"apps\"\n\t\t\t\t{\n\t\t\t\t\t\"108600\"\n\t\t\t\t\t{\n\t\t\t\t\t\t\"LaunchOptions\"\t\t\"" + options + "\"\n\t\t\t\t\t}\n\t\t\t\t}\n\t\t\t}\n\t\t}\n\t}\n\t\"friends\"\n\t{\n\t\t\"name\"\t\t\"me\"\n\t}\n}\n");
+        }
+        public string Options { get { return SteamLaunchOptions.Read(Root, Account).LaunchOptions; } }
+        internal override bool GameRunning(string game) { return false; }
+        internal override BuddySteamIdentity Capture() { return new BuddySteamIdentity(SteamLaunchOptions.Read(Root, Account), 4242, 99, Path.Combine(Root, "steam.exe")); }
+        internal override BuddySteamState Inspect(BuddySteamIdentity id) { if (!Running && Writing != null) { var w = Writing; Writing = null; w(); } return Running ? BuddySteamState.Unchanged : BuddySteamState.Exited; }
+        internal override void Shutdown(BuddySteamIdentity id) { Shutdowns++; if (!Stuck) Running = false; }
+        internal override long Milliseconds { get { return Clock; } }
+        internal override void Wait(int ms) { Clock += ms; }
+        internal override bool RetireOwned(string current, string archived, byte[] expected) { return BuddyTakeover.RetireOwned(current, archived, expected); }
+        internal override void MoveAbsent(string from, string to) { BuddyTakeover.MoveAbsent(from, to); }
+        internal override bool Reopen(BuddySteamIdentity id) { Reopens++; Running = true; return true; }
+    }
+
+    public class BuddyTests
+    {
+        const string OldJson = "{\"mainClass\":\"zombie/gameStates/MainScreenState\",\"classpath\":[\"projectzomboid.jar\"],\"vmArgs\":[\"-javaagent:ZombieBuddy.jar\",\"-Xmx16g\",\"-Dkeep=1\"]}";
+        const string OldBat = "@echo off\r\njava -javaagent:ZombieBuddy.jar -Xmx4g zombie.gameStates.MainScreenState\r\n";
+
+        static ModernController Controller(Fixture f, BuddyTakeoverEnvironment env) { return new ModernController(f.Game, f.User, f.Data, true, null, null, env); }
+        static string Config(Fixture f) { return File.ReadAllText(Path.Combine(f.Game, "ProjectZomboid64.json")); }
+        static string Bat(Fixture f) { return File.ReadAllText(Path.Combine(f.Game, "ProjectZomboid64.bat")); }
+        static Fixture OldBuddy()
+        {
+            var f = new Fixture();
+            f.Write(Path.Combine(f.Game, "ProjectZomboid64.json"), OldJson);
+            f.Write(Path.Combine(f.Game, "ProjectZomboid64.bat"), OldBat);
+            return f;
+        }
+        // The page reads the recovery stamp from status.buddyRecovery, which is BuddyTakeover.RecoveryStatus (the rest of status is other groups' work).
+        static Dictionary<string, object> Recovery(Fixture f) { return Fixture.Json(BuddyTakeover.RecoveryStatus(new Engine(f.Game, f.User, f.Data, true))); }
+
+        [Fact]
+        public void BuddyTakeoverRemovesOldArgumentsFromGameFilesAndSteamThenRecovers()
+        {
+            using (var f = OldBuddy())
+            {
+                var steam = new TestSteam(f, "-javaagent:ZombieBuddy.jar -Dsteam=1");
+                byte[] vdf = File.ReadAllBytes(steam.Vdf);
+                using (var c = Controller(f, steam))
+                {
+                    var preview = Fixture.Json(c.Execute("buddyPreview", null));
+                    Assert.True((bool)preview["supported"]); Assert.True((bool)preview["hasConflicts"]); Assert.True((bool)preview["requiresSteamExit"]);
+                    Assert.Equal(3, ((System.Collections.ArrayList)preview["locations"]).Count);
+                    var done = Fixture.Json(c.Execute("buddyTakeover", Fixture.P("stamp", preview["stamp"], "confirmed", true, "steamExitConfirmed", true)));
+                    Assert.Equal("completed", done["status"]); Assert.True((bool)done["steamVerified"]); Assert.True((bool)done["cleanupCompleted"]); Assert.False((bool)done["recoveryPending"]);
+                    Assert.DoesNotContain("ZombieBuddy", Config(f)); Assert.Contains("-Dkeep=1", Config(f));
+                    Assert.Equal("@echo off\r\njava -Xmx4g zombie.gameStates.MainScreenState\r\n", Bat(f));
+                    Assert.Equal("-Dsteam=1", steam.Options);
+                    Assert.Contains("\"friends\"", File.ReadAllText(steam.Vdf));
+                    Assert.Equal(1, steam.Shutdowns); Assert.Equal(1, steam.Reopens);
+
+                    var state = Recovery(f);
+                    Assert.True((bool)state["pending"]); Assert.True((bool)state["supported"]); Assert.True((bool)state["requiresSteamExit"]);
+                    var back = Fixture.Json(c.Execute("buddyRecover", Fixture.P("stamp", state["stamp"], "confirmed", true, "steamExitConfirmed", true)));
+                    Assert.Equal("recovered", back["status"]);
+                    Assert.Equal(OldJson, Config(f)); Assert.Equal(OldBat, Bat(f)); Assert.Equal(vdf, File.ReadAllBytes(steam.Vdf));
+                    Assert.Equal(2, steam.Reopens);
+                    Assert.False((bool)Recovery(f)["pending"]);
+                }
+            }
+        }
+    }
+}
