@@ -14,7 +14,8 @@ namespace SYRONEX.Tests
         public bool Running = true, Stuck;
         public int Shutdowns, Reopens;
         public long Clock;
-        public Action Writing;
+        public int Exits;
+        public Action<int> OnExited;
         public TestSteam(Fixture f, string options)
         {
             Root = Path.Combine(f.Root, "Steam"); Vdf = Path.Combine(Root, "userdata", "12345", "config", "localconfig.vdf");
@@ -24,7 +25,7 @@ namespace SYRONEX.Tests
         public string Options { get { return SteamLaunchOptions.Read(Root, Account).LaunchOptions; } }
         internal override bool GameRunning(string game) { return false; }
         internal override BuddySteamIdentity Capture() { return new BuddySteamIdentity(SteamLaunchOptions.Read(Root, Account), 4242, 99, Path.Combine(Root, "steam.exe")); }
-        internal override BuddySteamState Inspect(BuddySteamIdentity id) { if (!Running && Writing != null) { var w = Writing; Writing = null; w(); } return Running ? BuddySteamState.Unchanged : BuddySteamState.Exited; }
+        internal override BuddySteamState Inspect(BuddySteamIdentity id) { if (!Running && OnExited != null) OnExited(++Exits); return Running ? BuddySteamState.Unchanged : BuddySteamState.Exited; }
         internal override void Shutdown(BuddySteamIdentity id) { Shutdowns++; if (!Stuck) Running = false; }
         internal override long Milliseconds { get { return Clock; } }
         internal override void Wait(int ms) { Clock += ms; }
@@ -78,6 +79,98 @@ namespace SYRONEX.Tests
                     Assert.Equal(OldJson, Config(f)); Assert.Equal(OldBat, Bat(f)); Assert.Equal(vdf, File.ReadAllBytes(steam.Vdf));
                     Assert.Equal(2, steam.Reopens);
                     Assert.False((bool)Recovery(f)["pending"]);
+                }
+            }
+        }
+
+        [Fact]
+        public void UnconfirmedStaleOrSteamUnconfirmedRequestsChangeNothing()
+        {
+            using (var f = OldBuddy())
+            {
+                var steam = new TestSteam(f, "-javaagent:ZombieBuddy.jar");
+                using (var c = Controller(f, steam))
+                {
+                    var stamp = Fixture.Json(c.Execute("buddyPreview", null))["stamp"];
+                    Assert.Equal("cancelled", Fixture.Json(c.Execute("buddyTakeover", Fixture.P("stamp", stamp, "confirmed", false, "steamExitConfirmed", true)))["status"]);
+                    Assert.Equal("confirmationRequired", Fixture.Json(c.Execute("buddyTakeover", Fixture.P("stamp", stamp, "confirmed", true, "steamExitConfirmed", false)))["status"]);
+                    File.AppendAllText(Path.Combine(f.Game, "ProjectZomboid64.bat"), "rem edited\r\n");
+                    Assert.Equal("failed", Fixture.Json(c.Execute("buddyTakeover", Fixture.P("stamp", stamp, "confirmed", true, "steamExitConfirmed", true)))["status"]);
+                    Assert.Equal(OldJson, Config(f)); Assert.Equal("-javaagent:ZombieBuddy.jar", steam.Options); Assert.Equal(0, steam.Shutdowns);
+
+                    stamp = Fixture.Json(c.Execute("buddyPreview", null))["stamp"];
+                    Assert.Equal("completed", Fixture.Json(c.Execute("buddyTakeover", Fixture.P("stamp", stamp, "confirmed", true, "steamExitConfirmed", true)))["status"]);
+                    var recovery = Recovery(f)["stamp"];
+                    Assert.Equal("cancelled", Fixture.Json(c.Execute("buddyRecover", Fixture.P("stamp", recovery, "confirmed", false, "steamExitConfirmed", true)))["status"]);
+                    File.WriteAllText(Path.Combine(f.Game, "ProjectZomboid64.bat"), "rem mine\r\n");
+                    Assert.False((bool)Recovery(f)["supported"]);
+                    var refused = Fixture.Json(c.Execute("buddyRecover", Fixture.P("stamp", recovery, "confirmed", true, "steamExitConfirmed", true)));
+                    Assert.Equal("failed", refused["status"]);
+                    Assert.Equal("rem mine\r\n", Bat(f)); Assert.DoesNotContain("ZombieBuddy", Config(f)); Assert.Equal("", steam.Options); Assert.Equal(1, steam.Shutdowns);
+                }
+            }
+        }
+
+        [Fact]
+        public void WithoutAVerifiedSteamClientOnlyClearGameFilesChange()
+        {
+            using (var f = OldBuddy())
+            {
+                string unclear = "if exist x java -javaagent:ZombieBuddy.jar -Xmx4g zombie.gameStates.MainScreenState\r\n";
+                f.Write(Path.Combine(f.Game, "ProjectZomboid32.bat"), unclear);
+                using (var c = f.Controller())
+                {
+                    var preview = Fixture.Json(c.Execute("buddyPreview", null));
+                    Assert.True((bool)preview["supported"]); Assert.False((bool)preview["requiresSteamExit"]);
+                    Assert.Contains("Steam", (string)preview["message"]);
+                    var done = Fixture.Json(c.Execute("buddyTakeover", Fixture.P("stamp", preview["stamp"], "confirmed", true, "steamExitConfirmed", false)));
+                    Assert.Equal("completed", done["status"]); Assert.False((bool)done["steamVerified"]); Assert.False((bool)done["cleanupCompleted"]);
+                    Assert.DoesNotContain("ZombieBuddy", Config(f)); Assert.DoesNotContain("ZombieBuddy", Bat(f));
+                    Assert.Equal(unclear, File.ReadAllText(Path.Combine(f.Game, "ProjectZomboid32.bat")));
+                }
+            }
+        }
+
+        [Fact]
+        public void SteamThatDoesNotExitWithinThirtySecondsLeavesEverythingAndIsReopened()
+        {
+            using (var f = OldBuddy())
+            {
+                var steam = new TestSteam(f, "-javaagent:ZombieBuddy.jar") { Stuck = true };
+                using (var c = Controller(f, steam))
+                {
+                    var stamp = Fixture.Json(c.Execute("buddyPreview", null))["stamp"];
+                    var done = Fixture.Json(c.Execute("buddyTakeover", Fixture.P("stamp", stamp, "confirmed", true, "steamExitConfirmed", true)));
+                    Assert.Equal("failed", done["status"]); Assert.Contains("30", (string)done["message"]); Assert.False((bool)done["recoveryPending"]);
+                    Assert.Equal(30000, steam.Clock); Assert.Equal(1, steam.Reopens);
+                    Assert.Equal(OldJson, Config(f)); Assert.Equal(OldBat, Bat(f)); Assert.Equal("-javaagent:ZombieBuddy.jar", steam.Options);
+                }
+            }
+        }
+
+        [Fact]
+        public void InterruptedTakeoverKeepsAJournalThatBlocksOtherJobsUntilRecovered()
+        {
+            using (var f = OldBuddy())
+            {
+                var steam = new TestSteam(f, "-javaagent:ZombieBuddy.jar -Dsteam=1");
+                steam.OnExited = n => { if (n == 2) File.WriteAllText(Path.Combine(f.Game, "ProjectZomboid64.json"), "{\"vmArgs\":[\"-Dother=1\"]}"); };
+                using (var c = Controller(f, steam))
+                {
+                    var stamp = Fixture.Json(c.Execute("buddyPreview", null))["stamp"];
+                    var done = Fixture.Json(c.Execute("buddyTakeover", Fixture.P("stamp", stamp, "confirmed", true, "steamExitConfirmed", true)));
+                    Assert.Equal("recoveryRequired", done["status"]); Assert.True((bool)done["recoveryPending"]);
+                    Assert.Equal(OldBat, Bat(f)); Assert.Equal("-javaagent:ZombieBuddy.jar -Dsteam=1", steam.Options);
+                    var blocked = Assert.ThrowsAny<Exception>(() => c.Execute("maintenance", Fixture.P("kind", "cache", "confirmed", true)));
+                    Assert.Contains("接管尚未恢复", blocked.Message);
+                    Assert.False((bool)Recovery(f)["supported"]);
+
+                    File.WriteAllText(Path.Combine(f.Game, "ProjectZomboid64.json"), OldJson);
+                    var state = Recovery(f);
+                    Assert.True((bool)state["supported"]);
+                    var back = Fixture.Json(c.Execute("buddyRecover", Fixture.P("stamp", state["stamp"], "confirmed", true, "steamExitConfirmed", true)));
+                    Assert.Equal("recovered", back["status"]); Assert.False((bool)back["recoveryPending"]);
+                    Assert.False(BuddyTakeover.Pending(new Engine(f.Game, f.User, f.Data, true)));
                 }
             }
         }
