@@ -174,5 +174,116 @@ namespace SYRONEX.Tests
                 }
             }
         }
+
+        const string BridgeJson = "{\"mainClass\":\"zombie/gameStates/MainScreenState\",\"vmArgs\":[\"-Xmx16g\",\"-javaagent:OrangeShootPresentation.jar\"]}";
+        const string BridgeMods = "VERSION = 1,\r\n\r\nmods\r\n{\r\n    mod = ZombieBuddy,\r\n    mod = ShootToThrillMultiplayer,\r\n    mod = OrangeShootPresentation,\r\n}\r\n";
+        static Fixture OldBridge(string json)
+        {
+            var f = new Fixture();
+            f.Write(Path.Combine(f.Game, "ProjectZomboid64.json"), json);
+            f.Write(Path.Combine(f.Game, "OrangeShootPresentation.jar"), "jar");
+            f.Write(Path.Combine(f.Game, "OrangeShootPresentation.properties"), "shoot.jar=x\n");
+            f.Write(Path.Combine(f.User, "mods", "default.txt"), BridgeMods);
+            return f;
+        }
+
+        [Fact]
+        public void ReticleSaveRetiresTheOldAimingBridgeOnce()
+        {
+            using (var f = OldBridge(BridgeJson))
+            using (var c = f.Controller())
+            {
+                Assert.True((bool)Fixture.Json(c.Execute("reticleGet", null))["available"]);
+                var message = (string)Fixture.Json(c.Execute("reticleSave", null))["message"];
+                Assert.DoesNotContain("[待清理]", message);
+                Assert.DoesNotContain("OrangeShootPresentation", Config(f)); Assert.Contains("-Xmx16g", Config(f));
+                string mods = File.ReadAllText(Path.Combine(f.User, "mods", "default.txt"));
+                Assert.DoesNotContain("OrangeShootPresentation", mods); Assert.Contains("mod = ShootToThrillMultiplayer,", mods);
+                Assert.False(File.Exists(Path.Combine(f.Game, "OrangeShootPresentation.jar")));
+                string backup = Directory.GetDirectories(Path.Combine(f.Data, "backups"), "presentation-*")[0];
+                Assert.Contains(backup, message);
+                Assert.Equal("jar", File.ReadAllText(Path.Combine(backup, "OrangeShootPresentation.jar")));
+                Assert.Equal("", Fixture.Json(c.Execute("reticleSave", null))["message"]);
+            }
+        }
+
+        [Fact]
+        public void AnUnclearLaunchConfigIsLeftForCleanupWhileTheOtherRemnantsRetire()
+        {
+            string duplicate = "{\"vmArgs\":[\"-javaagent:OrangeShootPresentation.jar\"],\"VMARGS\":[]}";
+            using (var f = OldBridge(duplicate))
+            using (var c = f.Controller())
+            {
+                var message = (string)Fixture.Json(c.Execute("reticleSave", null))["message"];
+                Assert.Contains("[待清理]", message);
+                Assert.Equal(duplicate, Config(f));
+                Assert.DoesNotContain("OrangeShootPresentation", File.ReadAllText(Path.Combine(f.User, "mods", "default.txt")));
+                Assert.False(File.Exists(Path.Combine(f.Game, "OrangeShootPresentation.properties")));
+            }
+        }
+
+        [Fact]
+        public void UninstallingTheShootComponentAlsoRetiresTheAimingBridge()
+        {
+            using (var f = OldBridge(BridgeJson))
+            using (var c = f.Controller())
+            {
+                var reply = Fixture.Json(c.Execute("componentsAction", Fixture.P("component", "shoot", "operation", "uninstall")));
+                Assert.Equal("completed", reply["status"]);
+                string mods = File.ReadAllText(Path.Combine(f.User, "mods", "default.txt"));
+                Assert.DoesNotContain("ShootToThrillMultiplayer", mods); Assert.DoesNotContain("OrangeShootPresentation", mods); Assert.Contains("mod = ZombieBuddy,", mods);
+                Assert.DoesNotContain("OrangeShootPresentation", Config(f));
+                Assert.Contains("旧启动器瞄准桥接已退役", (string)reply["message"]);
+            }
+        }
+
+        [Fact]
+        public void ForceTakeoverClearsSteamOptionsAndAgentsThenRecovers()
+        {
+            using (var f = OldBuddy())
+            {
+                var steam = new TestSteam(f, "-javaagent:ZombieBuddy.jar -Dsteam=1");
+                byte[] vdf = File.ReadAllBytes(steam.Vdf);
+                using (var c = Controller(f, steam))
+                {
+                    var preview = Fixture.Json(c.Execute("forceTakeoverPreview", null));
+                    Assert.True((bool)preview["supported"], (string)preview["message"]);
+                    var done = Fixture.Json(c.Execute("forceTakeoverApply", Fixture.P("stamp", preview["stamp"], "confirmed", true)));
+                    Assert.Equal("completed", done["status"]);
+                    Assert.Equal("", steam.Options); Assert.DoesNotContain("javaagent", Config(f)); Assert.DoesNotContain("javaagent", Bat(f));
+                    Assert.Contains("-Dkeep=1", Config(f));
+                    var recovery = Fixture.Json(c.Execute("forceTakeoverRecovery", null));
+                    Assert.True((bool)recovery["pending"]); Assert.True((bool)recovery["supported"]);
+                    Assert.Equal("recovered", Fixture.Json(c.Execute("forceTakeoverRecover", Fixture.P("stamp", recovery["stamp"], "confirmed", true)))["status"]);
+                    Assert.Equal(OldJson, Config(f)); Assert.Equal(OldBat, Bat(f)); Assert.Equal(vdf, File.ReadAllBytes(steam.Vdf));
+                }
+            }
+        }
+
+        [Fact]
+        public void ForceTakeoverArchivesAnInterruptedOrdinaryJournalAndPutsItBackOnRecovery()
+        {
+            using (var f = OldBuddy())
+            {
+                var steam = new TestSteam(f, "-javaagent:ZombieBuddy.jar");
+                steam.OnExited = n => { if (n == 2) File.WriteAllText(Path.Combine(f.Game, "ProjectZomboid64.json"), "{\"vmArgs\":[\"-Dother=1\"]}"); };
+                var e = new Engine(f.Game, f.User, f.Data, true);
+                using (var c = Controller(f, steam))
+                {
+                    var stamp = Fixture.Json(c.Execute("buddyPreview", null))["stamp"];
+                    c.Execute("buddyTakeover", Fixture.P("stamp", stamp, "confirmed", true, "steamExitConfirmed", true));
+                    steam.OnExited = null;
+                    byte[] journal = File.ReadAllBytes(BuddyTakeover.PendingForForce(e));
+                    var preview = Fixture.Json(c.Execute("forceTakeoverPreview", null));
+                    Assert.True((bool)preview["supported"], (string)preview["message"]);
+                    Assert.Contains((System.Collections.ArrayList)preview["locations"], l => ((string)l).Contains("普通接管"));
+                    Assert.Equal("completed", Fixture.Json(c.Execute("forceTakeoverApply", Fixture.P("stamp", preview["stamp"], "confirmed", true)))["status"]);
+                    Assert.False(BuddyTakeover.Pending(e));
+                    var recovery = Fixture.Json(c.Execute("forceTakeoverRecovery", null));
+                    Assert.Equal("recovered", Fixture.Json(c.Execute("forceTakeoverRecover", Fixture.P("stamp", recovery["stamp"], "confirmed", true)))["status"]);
+                    Assert.Equal(journal, File.ReadAllBytes(BuddyTakeover.PendingForForce(e)));
+                }
+            }
+        }
     }
 }
