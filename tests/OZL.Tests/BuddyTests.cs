@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Xunit;
 
@@ -276,7 +277,7 @@ namespace SYRONEX.Tests
                     byte[] journal = File.ReadAllBytes(BuddyTakeover.PendingForForce(e));
                     var preview = Fixture.Json(c.Execute("forceTakeoverPreview", null));
                     Assert.True((bool)preview["supported"], (string)preview["message"]);
-                    Assert.Contains((System.Collections.ArrayList)preview["locations"], l => ((string)l).Contains("普通接管"));
+                    Assert.Contains(((System.Collections.ArrayList)preview["locations"]).Cast<string>(), l => l.Contains("普通接管"));
                     Assert.Equal("completed", Fixture.Json(c.Execute("forceTakeoverApply", Fixture.P("stamp", preview["stamp"], "confirmed", true)))["status"]);
                     Assert.False(BuddyTakeover.Pending(e));
                     var recovery = Fixture.Json(c.Execute("forceTakeoverRecovery", null));
