@@ -249,5 +249,23 @@ namespace SYRONEX.Tests
                 finally { Environment.SetEnvironmentVariable("OZL_URL_OPENER", null); }
             }
         }
+
+        [Fact]
+        public void BuddyTakeoverScansTakesOverAndRecoversTheOldLaunchArgument()
+        {
+            using (var n = new Native())
+            {
+                string config = n.F.Write(Path.Combine(n.F.Game, "ProjectZomboid64.json"), "{\"mainClass\":\"zombie/gameStates/MainScreenState\",\"classpath\":[\"projectzomboid.jar\"],\"vmArgs\":[\"-javaagent:ZombieBuddy.jar\",\"-Xmx16g\"]}");
+                n.Page("维护与诊断");
+                n.Click("扫描旧启动参数");
+                Assert.Contains("ProjectZomboid64.json · 移除 1 项旧 Buddy 参数", n.One<Label>(l => l.Name == "launcher-buddy-state").Text);
+                n.Click("接管旧启动参数");
+                Assert.Equal("[\"-Xmx16g\"]", System.Text.RegularExpressions.Regex.Match(File.ReadAllText(config), @"\[""-[^\]]*\]").Value);
+                Assert.Contains("游戏文件参数已清理", n.Log);
+                n.Click("恢复本轮接管改动");
+                Assert.Contains("\"vmArgs\":[\"-javaagent:ZombieBuddy.jar\",\"-Xmx16g\"]", File.ReadAllText(config));
+                Assert.Equal(new[] { "接管旧 Buddy 启动参数？", "恢复本轮接管改动？" }, n.Dialogs.Select(d => d.Split('|')[0]));
+            }
+        }
     }
 }
