@@ -75,6 +75,23 @@ namespace SYRONEX.Tests
         static string[] Opened(string record) { for (int i = 0; i < 50 && !File.Exists(record); i++) Thread.Sleep(100); Thread.Sleep(100); return File.ReadAllLines(record); }
 
         [Fact]
+        public void ChooseGameFolderTakesASteamLibraryAndRemembersTheGame()
+        {
+            using (var n = new Native(gamePath: false))
+            {
+                Assert.StartsWith("请选择有效游戏安装目录", n.Label("请选择"));
+                // The folder browser answers with the Steam library folder (Mono's dialog form keeps its owner in "owner").
+                n.OnDialog = d => { var owner = d.GetType().GetField("owner", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic); if (owner != null && owner.GetValue(d) is FolderBrowserDialog) ((FolderBrowserDialog)owner.GetValue(d)).SelectedPath = n.F.Root; };
+                n.Page("组件管理");
+                n.Click("选择游戏目录");
+                Assert.Equal(n.F.Game, File.ReadAllText(Path.Combine(n.F.Data, "game-path.txt")));
+                Assert.StartsWith("正常启动配置：3D 未配置 / 配置不完整", n.Label("正常启动配置"));
+                // Then the workshop check starts (it needs the Steam account, see the Steam jobs below).
+                Assert.Contains("正在核对工坊版本", n.Log);
+            }
+        }
+
+        [Fact]
         public void ThemeButtonSwitchesAndStoresTheTheme()
         {
             using (var n = new Native())
