@@ -59,6 +59,8 @@ namespace SYRONEX.Tests
                 Pump(100);
             }
             public void Click(string text, int index = 0) { var b = All().OfType<Button>().Where(x => x.Text == text && x.Visible).ElementAt(index); for (int i = 0; i < 30 && !b.CanSelect; i++) Pump(100); Assert.True(b.CanSelect, text + " cannot be clicked"); b.PerformClick(); Settle(); }
+            // The game folder box; a user may type into it.
+            public TextBox GameBox { get { return One<TextBox>(t => t.Parent.Controls.OfType<Button>().Any(b => b.Text == "选择游戏目录")); } }
             public string Log { get { return One<TextBox>(t => t.Parent.Name == "launcher-log").Text; } }
             public string Label(string start) { return All().OfType<Label>().Select(l => l.Text).First(t => t.StartsWith(start)); }
             public void Dispose() { responder.Dispose(); Form.Close(); Form.Dispose(); Pump(100); F.Dispose(); Directory.Delete(User, true); }
@@ -79,7 +81,9 @@ namespace SYRONEX.Tests
         {
             using (var n = new Native(gamePath: false))
             {
-                Assert.StartsWith("请选择有效游戏安装目录", n.Label("请选择"));
+                n.GameBox.Text = "";
+                n.Pump(1100);
+                Assert.Equal("3D 状态：暂时无法读取", n.Label("3D 状态"));
                 // The folder browser answers with the Steam library folder (Mono's dialog form keeps its owner in "owner").
                 n.OnDialog = d => { var owner = d.GetType().GetField("owner", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic); if (owner != null && owner.GetValue(d) is FolderBrowserDialog) ((FolderBrowserDialog)owner.GetValue(d)).SelectedPath = n.F.Root; };
                 n.Page("组件管理");
