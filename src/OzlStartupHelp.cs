@@ -1024,7 +1024,7 @@ namespace SYRONEX
             {
                 if (operationEngine != null && operationEngine.LastBackup != null) lastBackup = operationEngine.LastBackup;
                 operationEngine = null;
-                LoadReport(); buttons.Enabled = true; path.ReadOnly = false; busy = false; UpdateDashboard();
+                try { LoadReport(); } catch (Exception error) { status.Text = error.Message; } buttons.Enabled = true; path.ReadOnly = false; busy = false; UpdateDashboard();
             }
             if (showLegacyRemediation)
             {

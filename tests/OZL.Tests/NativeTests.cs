@@ -63,7 +63,7 @@ namespace SYRONEX.Tests
             public TextBox GameBox { get { return One<TextBox>(t => t.Parent.Controls.OfType<Button>().Any(b => b.Text == "选择游戏目录")); } }
             public string Log { get { return One<TextBox>(t => t.Parent.Name == "launcher-log").Text; } }
             public string Label(string start) { return All().OfType<Label>().Select(l => l.Text).First(t => t.StartsWith(start)); }
-            public void Dispose() { responder.Dispose(); Form.Close(); Form.Dispose(); Pump(100); F.Dispose(); Directory.Delete(User, true); }
+            public void Dispose() { Form.Close(); Form.Dispose(); responder.Dispose(); Pump(100); F.Dispose(); Directory.Delete(User, true); }
         }
 
         // A recording stand-in for the program that opens addresses and folders (OZL_URL_OPENER).
@@ -92,6 +92,37 @@ namespace SYRONEX.Tests
                 Assert.StartsWith("正常启动配置：3D 未配置 / 配置不完整", n.Label("正常启动配置"));
                 // Then the workshop check starts (it needs the Steam account, see the Steam jobs below).
                 Assert.Contains("正在核对工坊版本", n.Log);
+            }
+        }
+
+        [Fact]
+        public void ButtonsRefuseWithoutAGameFolderAChoiceOrOverUnsavedSettings()
+        {
+            using (var n = new Native(gamePath: false, before: () => File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Zomboid", "viewpoint-live.properties"), "view.verticalFov=70\n")))
+            {
+                n.Page("组件管理");
+                n.GameBox.Text = n.F.User;
+                n.Click("安装");
+                Assert.Contains("请选择有效游戏安装目录：需包含 ProjectZomboid64.exe 与 ProjectZomboid64.json。", n.Log);
+                foreach (var box in n.All().OfType<CheckBox>().Where(c => c.Enabled)) box.Checked = false;
+                Assert.Equal(new[] { "False", "False" }, new[] { "model-pack-enabled.txt", "shoot-selected.txt" }.Select(x => File.ReadAllText(Path.Combine(n.F.Data, x))));
+                n.Click("卸载");
+                Assert.Contains("请先勾选要操作的组件。", n.Log);
+                // An unsaved Viewpoint edit blocks the shader choice (both write viewpoint-live.properties) and asks before closing.
+                n.Page("Viewpoint 中文设置");
+                n.One<DataGridView>(g => g.Columns.Count == 4 && g.Columns[3].Name == "key").Rows[0].Cells[2].Value = "80";
+                n.Page("光影列表");
+                var shaders = n.One<DataGridView>(g => g.Columns.Count == 3 && g.Columns[0].HeaderText == "光影名称");
+                shaders.CurrentCell = shaders.Rows[2].Cells[0];
+                n.Click("启用所选光影（先退出游戏）");
+                Assert.Contains("中文设置页有未保存编辑，请先保存或放弃，避免覆盖。", n.Log);
+                Assert.Equal("view.verticalFov=70\n", File.ReadAllText(Path.Combine(n.User, "viewpoint-live.properties")));
+                n.Answer = DialogResult.Cancel;
+                n.Form.Close();
+                n.Pump(300);
+                Assert.True(n.Form.Visible);
+                Assert.StartsWith("未保存设置|", n.Dialogs.Last());
+                n.Answer = DialogResult.OK;
             }
         }
 
