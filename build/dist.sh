@@ -1,17 +1,20 @@
 #!/usr/bin/env bash
 # Builds the launcher's Velopack portable distribution into dist/OrangeZomboidLauncher (or the folder given):
 #   <root>/Update.exe, <root>/.portable, <root>/current/{橙子启动器.exe, owned files, sq.version, velopack-bootstrap.json/.sig}
+# and the setup program beside it in dist/setup/橙子启动器安装程序.exe, which embeds Setup.Core.zip: the signed core manifest
+# (manifest.json + .sig) and every owned file, the core updater and the uninstaller included (built with the same public key).
 # The release key pair is made once, outside the repository (OZL_RELEASE_KEY_DIR, default ~/.ozl-release-key); the build
 # embeds its public key and the distribution marker, and the inventory is signed with its private key.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 root="$(realpath -m "${1:-dist}")/OrangeZomboidLauncher"
+setup="$(realpath -m "${1:-dist}")/setup"
 keys="${OZL_RELEASE_KEY_DIR:-$HOME/.ozl-release-key}"
 packages="${NUGET_PACKAGES:-$HOME/.nuget/packages}"
 version="$(tr -d '[:space:]' < VERSION)"
 mkdir -p "$keys" && chmod 700 "$keys"
 tool="$(mktemp -d)/ReleaseTool.exe"
-mcs -nologo -out:"$tool" build/dist/ReleaseTool.cs
+mcs -nologo -r:System.IO.Compression.dll -r:System.IO.Compression.FileSystem.dll -out:"$tool" build/dist/ReleaseTool.cs
 mono "$tool" keygen "$keys"
 dotnet build build/Launcher/Launcher.csproj -c Release -nologo -v q -p:ReleasePublicKey="$keys/public.xml"
 bin=bin/Release
@@ -40,4 +43,13 @@ cat > "$cur/sq.version" <<XML
 </package>
 XML
 mono "$tool" inventory "$keys/private.xml" "$cur" VERSION
+for p in Updater Uninstaller; do dotnet build build/$p/$p.csproj -c Release -nologo -v q -p:ReleasePublicKey="$keys/public.xml"; done
+files="$(dirname "$tool")/core" && mkdir -p "$files" && cp -r "$cur/." "$files/" && cp "$bin/橙子更新助手.exe" "$bin/卸载橙子启动器.exe" "$files/"
+mono "$tool" setup "$keys/private.xml" "$files" VERSION "$(dirname "$tool")/Setup.Core.zip"
+dotnet build build/Installer/Installer.csproj -c Release -nologo -v q -p:ReleasePublicKey="$keys/public.xml" \
+  -p:CustomAfterMicrosoftCommonTargets="$PWD/build/dist/Setup.targets" -p:SetupCorePackage="$(dirname "$tool")/Setup.Core.zip"
+rm -rf "$setup" && mkdir -p "$setup"
+cp "$bin/橙子启动器安装程序.exe" "$bin/橙子启动器安装程序.exe.config" "$bin"/*.dll "$setup/"
+for f in Velopack.dll.config libozlwin32.so; do [ -f "$bin/$f" ] && cp "$bin/$f" "$setup/"; done
+echo "setup program: $setup/橙子启动器安装程序.exe"
 echo "distribution: $root"

@@ -1,7 +1,10 @@
 // Release tool for build/dist.sh: makes the release key pair (kept outside the repo) and signs the distribution inventory
-// (velopack-bootstrap.json + .sig) that DistributionBootstrap.Read verifies. Compiled and run with Mono's mcs/mono.
+// (velopack-bootstrap.json + .sig) that DistributionBootstrap.Read verifies, and packs the setup program's Setup.Core.zip
+// (manifest.json + manifest.sig as CoreReleaseProtocol.Verify reads them, and every owned file). Compiled and run with Mono's mcs/mono.
 using System;
+using System.Collections;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -43,7 +46,44 @@ static class ReleaseTool
             }
             return 0;
         }
-        Console.Error.WriteLine("usage: ReleaseTool keygen <dir> | inventory <private.xml> <current> <VERSION>");
+        if (args.Length == 5 && args[0] == "setup")
+        {
+            // The manifest is the launcher's own CoreManifest, serialized by CoreReleaseProtocol.SerializeManifest of the built program;
+            // release asset names are flat (a folder's '/' becomes '.'), as CoreReleaseProtocol.ValidateUrl requires.
+            string files = args[2], version = File.ReadAllText(args[3]).Trim();
+            var program = Assembly.LoadFrom(Path.Combine(files, "橙子启动器.exe"));
+            Type protocol = program.GetType("SYRONEX.CoreReleaseProtocol"), manifestType = program.GetType("SYRONEX.CoreManifest"), fileType = program.GetType("SYRONEX.CoreFile");
+            var owned = (System.Collections.Generic.IEnumerable<string>)protocol.GetField("OwnedPaths").GetValue(null);
+            string release = (string)protocol.GetField("ReleaseBase").GetValue(null) + "v" + version + "/";
+            var list = (IList)Activator.CreateInstance(typeof(System.Collections.Generic.List<>).MakeGenericType(fileType));
+            var content = owned.ToDictionary(p => p, p => File.ReadAllBytes(Path.Combine(files, p.Replace('/', Path.DirectorySeparatorChar))));
+            foreach (var pair in content)
+            {
+                object file = Activator.CreateInstance(fileType);
+                string sha; using (var h = SHA256.Create()) sha = BitConverter.ToString(h.ComputeHash(pair.Value)).Replace("-", "");
+                fileType.GetField("path").SetValue(file, pair.Key); fileType.GetField("sha256").SetValue(file, sha);
+                fileType.GetField("length").SetValue(file, (long)pair.Value.Length); fileType.GetField("url").SetValue(file, release + Uri.EscapeDataString(pair.Key.Replace('/', '.')));
+                list.Add(file);
+            }
+            object manifest = Activator.CreateInstance(manifestType);
+            manifestType.GetField("schema").SetValue(manifest, 1); manifestType.GetField("version").SetValue(manifest, version);
+            manifestType.GetField("platform").SetValue(manifest, "win-x64"); manifestType.GetField("minimumUpdaterVersion").SetValue(manifest, "1.0.0");
+            manifestType.GetField("notes").SetValue(manifest, ""); manifestType.GetField("files").SetValue(manifest, list);
+            byte[] raw = (byte[])protocol.GetMethod("SerializeManifest").Invoke(null, new[] { manifest }), sig;
+            using (var rsa = new RSACryptoServiceProvider { PersistKeyInCsp = false })
+            {
+                rsa.FromXmlString(File.ReadAllText(args[1]));
+                sig = rsa.SignData(raw, CryptoConfig.MapNameToOID("SHA256"));
+            }
+            File.Delete(args[4]);
+            using (var zip = ZipFile.Open(args[4], ZipArchiveMode.Create))
+            {
+                content.Add("manifest.json", raw); content.Add("manifest.sig", sig);
+                foreach (var pair in content) using (Stream s = zip.CreateEntry(pair.Key).Open()) s.Write(pair.Value, 0, pair.Value.Length);
+            }
+            return 0;
+        }
+        Console.Error.WriteLine("usage: ReleaseTool keygen <dir> | inventory <private.xml> <current> <VERSION> | setup <private.xml> <files> <VERSION> <Setup.Core.zip>");
         return 2;
     }
 }
