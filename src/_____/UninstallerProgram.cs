@@ -46,7 +46,7 @@ namespace SYRONEX
         {
             string root = CoreDeployment.Root(args[1]); string id = args[2]; string expected = args[3];
             if (!CoreDeployment.Id(id)) throw new IOException("Invalid uninstall identity.");
-            string worker = Process.GetCurrentProcess().MainModule.FileName;
+            string worker = Type.GetType("Mono.Runtime") != null ? System.Reflection.Assembly.GetEntryAssembly().Location : Process.GetCurrentProcess().MainModule.FileName;
             if (!CoreDeployment.SamePath(worker, Worker(root, id)) || CoreReleaseProtocol.HashFile(worker) != expected)
                 throw new IOException("Unexpected uninstall worker.");
             var rec = CoreDeployment.ReadAuthenticated(root);
@@ -72,7 +72,7 @@ namespace SYRONEX
             {
                 if (args.Length == 6 && args[0] == "--complete-core-uninstall") return Complete(args);
                 Application.EnableVisualStyles();
-                string self = Process.GetCurrentProcess().MainModule.FileName;
+                string self = Type.GetType("Mono.Runtime") != null ? System.Reflection.Assembly.GetEntryAssembly().Location : Process.GetCurrentProcess().MainModule.FileName;
                 string root = Path.GetDirectoryName(self);
                 if (MessageBox.Show("卸载当前目录的 OZL？\n保留个人文件与更新诊断，不删除游戏、存档或工坊模组。\n请先退出 OZL。", "卸载 OZL",
                     MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) return 0;
