@@ -37,7 +37,7 @@ namespace SYRONEX
             {
                 var s = new ProcessStartInfo(worker,
                     "--complete-core-uninstall \"" + root + "\" " + rec.installationId + " " + u.sha256 + " " +
-                    current.Id + " " + current.StartTime.ToUniversalTime().Ticks);
+                    current.Id + " " + MonoProcessIdentity.Started(current));
                 s.UseShellExecute = false; s.CreateNoWindow = true;
                 Process.Start(s).Dispose();
             }
@@ -46,7 +46,7 @@ namespace SYRONEX
         {
             string root = CoreDeployment.Root(args[1]); string id = args[2]; string expected = args[3];
             if (!CoreDeployment.Id(id)) throw new IOException("Invalid uninstall identity.");
-            string worker = Type.GetType("Mono.Runtime") != null ? System.Reflection.Assembly.GetEntryAssembly().Location : Process.GetCurrentProcess().MainModule.FileName;
+            string worker = MonoProcessIdentity.Image(Process.GetCurrentProcess());
             if (!CoreDeployment.SamePath(worker, Worker(root, id)) || CoreReleaseProtocol.HashFile(worker) != expected)
                 throw new IOException("Unexpected uninstall worker.");
             var rec = CoreDeployment.ReadAuthenticated(root);
@@ -57,8 +57,8 @@ namespace SYRONEX
             if (parent != null) using (parent)
             {
                 var started = parent.StartTime;
-                if (started.ToUniversalTime().Ticks != start ||
-                    !CoreDeployment.SamePath(parent.MainModule.FileName, CoreReleaseProtocol.Target(root, u.path)))
+                if (MonoProcessIdentity.Started(parent) != start ||
+                    !CoreDeployment.SamePath(MonoProcessIdentity.Image(parent), CoreReleaseProtocol.Target(root, u.path)))
                     throw new IOException("Uninstaller parent identity changed.");
                 parent.WaitForExit();
             }
@@ -72,7 +72,7 @@ namespace SYRONEX
             {
                 if (args.Length == 6 && args[0] == "--complete-core-uninstall") return Complete(args);
                 Application.EnableVisualStyles();
-                string self = Type.GetType("Mono.Runtime") != null ? System.Reflection.Assembly.GetEntryAssembly().Location : Process.GetCurrentProcess().MainModule.FileName;
+                string self = MonoProcessIdentity.Image(Process.GetCurrentProcess());
                 string root = Path.GetDirectoryName(self);
                 if (MessageBox.Show("卸载当前目录的 OZL？\n保留个人文件与更新诊断，不删除游戏、存档或工坊模组。\n请先退出 OZL。", "卸载 OZL",
                     MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) return 0;
@@ -89,6 +89,25 @@ namespace SYRONEX
                 MessageBox.Show(e.Message, "未完成卸载", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return 1;
             }
+        }
+    }
+    // Under Mono every managed program's process image is mono-sgen and StartTime moves by fractions of a millisecond between
+    // readings: there a process is its program (the entry assembly, or the first argument mono was given) and its start
+    // in clock ticks since boot (/proc). Elsewhere MainModule and StartTime, unchanged.
+    internal static class MonoProcessIdentity
+    {
+        static readonly bool Mono = Type.GetType("Mono.Runtime") != null;
+        internal static string Image(Process p)
+        {
+            if (!Mono) return p.MainModule.FileName;
+            if (p.Id == Process.GetCurrentProcess().Id) return System.Reflection.Assembly.GetEntryAssembly().Location;
+            return File.ReadAllText("/proc/" + p.Id + "/cmdline").Split('\0').Skip(1).First(a => !a.StartsWith("-"));
+        }
+        internal static long Started(Process p)
+        {
+            if (!Mono) return p.StartTime.ToUniversalTime().Ticks;
+            string stat = File.ReadAllText("/proc/" + p.Id + "/stat");
+            return long.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[19]);
         }
     }
 }

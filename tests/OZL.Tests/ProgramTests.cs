@@ -83,6 +83,10 @@ namespace SYRONEX.Tests
                 f.Write(Path.Combine(root, "personal.txt"), "keep");
                 Assert.Equal(0, Run(Path.Combine(root, "卸载橙子启动器.exe"), "", out output, true));
                 Assert.DoesNotContain(owned, p => p != "卸载橙子启动器.exe" && File.Exists(CoreReleaseProtocol.Target(root, p)));
+                // The uninstaller's copy in OrangeLauncherRuntime/CoreUninstall finishes once it has exited: itself and the record go.
+                string self = Path.Combine(root, "卸载橙子启动器.exe"), record = Path.Combine(root, "orange-installation.json");
+                for (var until = DateTime.UtcNow.AddSeconds(30); (File.Exists(self) || File.Exists(record)) && DateTime.UtcNow < until; ) Thread.Sleep(200);
+                Assert.False(File.Exists(self) || File.Exists(record), "delayed completion did not remove the uninstaller and its record");
                 Assert.Equal("keep", File.ReadAllText(Path.Combine(root, "personal.txt")));
             }
         }
