@@ -255,8 +255,8 @@ namespace SYRONEX
                 var receipt = new HealthReceipt
                 {
                     nonce = nonce, pid = current.Id,
-                    startTicks = current.StartTime.ToUniversalTime().Ticks,
-                    path = current.MainModule.FileName
+                    startTicks = MonoProcessIdentity.Started(current),
+                    path = MonoProcessIdentity.Image(current)
                 };
                 CoreDeployment.Atomic(root, Rel(taskId, "health-confirmed"), CoreDeployment.Utf8.GetBytes(CoreDeployment.Json.Serialize(receipt)));
             }
@@ -293,8 +293,8 @@ namespace SYRONEX
             var j = Load(root, task); VerifyStored(root, j, key);
             var receipt = ReadCandidate(root, j);
             if (receipt == null || receipt.state != "Starting") throw new IOException("Candidate spawn intent missing.");
-            if (!CoreDeployment.SamePath(child.MainModule.FileName, receipt.path)) throw new IOException("Candidate executable differs from intent.");
-            receipt.pid = child.Id; receipt.startTicks = child.StartTime.ToUniversalTime().Ticks; receipt.state = "Started";
+            if (!CoreDeployment.SamePath(MonoProcessIdentity.Image(child), receipt.path)) throw new IOException("Candidate executable differs from intent.");
+            receipt.pid = child.Id; receipt.startTicks = MonoProcessIdentity.Started(child); receipt.state = "Started";
             CoreDeployment.Atomic(root, Rel(task, "candidate.json"), CoreDeployment.Utf8.GetBytes(CoreDeployment.Json.Serialize(receipt)));
         }
         internal static void ResolveCandidateAbsent(string root, string task, string key)
@@ -327,8 +327,8 @@ namespace SYRONEX
             var receipt = ReadCandidate(root, j);
             using (var current = Process.GetCurrentProcess())
                 if (receipt == null || receipt.state != "Started" || receipt.pid != current.Id ||
-                    receipt.startTicks != current.StartTime.ToUniversalTime().Ticks ||
-                    !CoreDeployment.SamePath(receipt.path, current.MainModule.FileName)) throw new IOException("Candidate identity is not durably recorded.");
+                    receipt.startTicks != MonoProcessIdentity.Started(current) ||
+                    !CoreDeployment.SamePath(receipt.path, MonoProcessIdentity.Image(current))) throw new IOException("Candidate identity is not durably recorded.");
         }
 
         static void RequireCandidateAbsent(string root, Journal j)
@@ -343,7 +343,7 @@ namespace SYRONEX
             {
                 if (process.HasExited) return;
                 DateTime start = process.StartTime;
-                if (start.ToUniversalTime().Ticks != receipt.startTicks) return;
+                if (MonoProcessIdentity.Started(process) != receipt.startTicks) return;
             }
             throw new IOException("Recorded candidate is still alive or cannot be safely released; recovery is blocked.");
         }

@@ -13,7 +13,7 @@ namespace SYRONEX
     {
         private static Func<CoreFile,bool> Helper=c=>c.path=="橙子更新助手.exe";
         private static string Relative(string task,string name){if(!CoreDeployment.Id(task))throw new InvalidDataException("Invalid task identity.");return "OrangeLauncherRuntime/CoreUpdates/"+task+"/"+name;}
-        private static bool SameProcess(Process process,int pid,long ticks,string path){try{return !process.HasExited&&process.Id==pid&&process.StartTime.ToUniversalTime().Ticks==ticks&&CoreDeployment.SamePath(process.MainModule.FileName,path);}catch{return false;}}
+        private static bool SameProcess(Process process,int pid,long ticks,string path){try{return !process.HasExited&&process.Id==pid&&MonoProcessIdentity.Started(process)==ticks&&CoreDeployment.SamePath(MonoProcessIdentity.Image(process),path);}catch{return false;}}
 
         internal static bool HandoffRecovery(string root,string key)
         {
@@ -34,7 +34,7 @@ namespace SYRONEX
                 if(!recovery&&info.State!="Staged")throw new IOException("Update is no longer prepared.");
                 record=CoreDeployment.ReadAuthenticated(root,key);
                 if(recovery)expected=CoreUpdateTransaction.RecoveryHelper(root,task,key,out source);else{expected=record.files.Single(Helper);CoreDeployment.RequireFile(root,expected.path,expected);source=CoreReleaseProtocol.Target(root,expected.path);}
-                parentPath=CoreReleaseProtocol.Target(root,"橙子启动器.exe");ticks=original.StartTime.ToUniversalTime().Ticks;
+                parentPath=CoreReleaseProtocol.Target(root,"橙子启动器.exe");ticks=MonoProcessIdentity.Started(original);
                 if(!SameProcess(original,original.Id,ticks,parentPath))throw new IOException("Original launcher identity mismatch.");
                 worker=CoreDeployment.Safe(root,Relative(task,recovery?"recovery-helper.exe":"helper.exe"));bytes=CoreDeployment.ReadBytes(source,64*1024*1024);CoreDeployment.Atomic(root,Relative(task,recovery?"recovery-helper.exe":"helper.exe"),bytes,null);if(!CoreDeployment.Matches(worker,expected))throw new IOException("Copied helper hash mismatch.");
                 handoff=new Handoff{task=task,installationId=record.installationId,nonce=info.Nonce,parentPath=parentPath,parentPid=original.Id,parentStartTicks=ticks,helperHash=expected.sha256};
@@ -44,7 +44,7 @@ namespace SYRONEX
             Process helper=Process.Start(si);
             try{
                 ready=CoreDeployment.Safe(root,Relative(task,"helper-ready"));until=DateTime.UtcNow.AddSeconds(10);
-                while(DateTime.UtcNow<until){if(helper.HasExited)throw new IOException("Update helper refused startup.");if(File.Exists(ready)&&CoreDeployment.Utf8.GetString(CoreDeployment.ReadBytes(ready,128))==helper.Id+":"+helper.StartTime.ToUniversalTime().Ticks)return helper;Thread.Sleep(25);}
+                while(DateTime.UtcNow<until){if(helper.HasExited)throw new IOException("Update helper refused startup.");if(File.Exists(ready)&&CoreDeployment.Utf8.GetString(CoreDeployment.ReadBytes(ready,128))==helper.Id+":"+MonoProcessIdentity.Started(helper))return helper;Thread.Sleep(25);}
                 throw new IOException("Update helper did not acknowledge handoff.");
             }catch{if(!helper.HasExited){helper.Kill();helper.WaitForExit(5000);}helper.Dispose();throw;}
         }
@@ -67,11 +67,11 @@ namespace SYRONEX
             var current=Process.GetCurrentProcess();
             try{
                 if(!recovery&&info.State!="Staged")throw new IOException("Helper handoff identity mismatch.");
-                if(handoff.task!=task||handoff.installationId!=record.installationId||handoff.nonce!=info.Nonce||handoff.parentPid<=0||handoff.parentStartTicks<=0||!CoreDeployment.SamePath(handoff.parentPath,CoreReleaseProtocol.Target(root,"橙子启动器.exe"))||handoff.helperHash!=expected.sha256||!CoreDeployment.SamePath(current.MainModule.FileName,CoreDeployment.Safe(root,Relative(task,recovery?"recovery-helper.exe":"helper.exe")))||!CoreDeployment.Matches(current.MainModule.FileName,expected))throw new IOException("Helper handoff identity mismatch.");
+                if(handoff.task!=task||handoff.installationId!=record.installationId||handoff.nonce!=info.Nonce||handoff.parentPid<=0||handoff.parentStartTicks<=0||!CoreDeployment.SamePath(handoff.parentPath,CoreReleaseProtocol.Target(root,"橙子启动器.exe"))||handoff.helperHash!=expected.sha256||!CoreDeployment.SamePath(MonoProcessIdentity.Image(current),CoreDeployment.Safe(root,Relative(task,recovery?"recovery-helper.exe":"helper.exe")))||!CoreDeployment.Matches(MonoProcessIdentity.Image(current),expected))throw new IOException("Helper handoff identity mismatch.");
                 var parent=Process.GetProcessById(handoff.parentPid);
                 try{
                     if(!SameProcess(parent,handoff.parentPid,handoff.parentStartTicks,handoff.parentPath))throw new IOException("Launcher process identity changed.");
-                    CoreDeployment.Atomic(root,Relative(task,"helper-ready"),CoreDeployment.Utf8.GetBytes(current.Id+":"+current.StartTime.ToUniversalTime().Ticks),null);
+                    CoreDeployment.Atomic(root,Relative(task,"helper-ready"),CoreDeployment.Utf8.GetBytes(current.Id+":"+MonoProcessIdentity.Started(current)),null);
                     if(!parent.WaitForExit(60000))throw new IOException("Launcher did not exit; installed files unchanged.");
                 }finally{parent.Dispose();}
             }finally{current.Dispose();}
@@ -96,7 +96,7 @@ namespace SYRONEX
                 spawnAttempted=true;
                 try{process=Process.Start(si);}
                 catch(System.ComponentModel.Win32Exception){spawnRejected=true;throw;}
-                pid=process.Id;ticks=process.StartTime.ToUniversalTime().Ticks;
+                pid=process.Id;ticks=MonoProcessIdentity.Started(process);
                 CoreUpdateTransaction.RecordCandidate(root,task,process,key);CoreUpdateDiagnostics.Write(root,task,"restart","Candidate "+pid);
                 var until=DateTime.UtcNow.AddSeconds(45);
                 while(DateTime.UtcNow<until){if(process.HasExited)return false;var current=CoreUpdateTransaction.GetTaskInfo(root,task,key);if(current.HealthConfirmed&&current.HealthPid==pid&&current.HealthStartTicks==ticks&&CoreDeployment.SamePath(current.HealthPath,exe)&&CoreUpdaterProgram.SameProcess(process,pid,ticks,exe))return true;Thread.Sleep(50);}
@@ -121,7 +121,7 @@ namespace SYRONEX
         {
             if(args.Length!=4||args[0]!="--core-update-health")throw new InvalidDataException("Invalid health startup arguments.");
             root=CoreDeployment.Root(args[1]);task=args[2];nonce=args[3];
-            if(!CoreDeployment.SamePath(Process.GetCurrentProcess().MainModule.FileName,CoreReleaseProtocol.Target(root,"橙子启动器.exe")))throw new InvalidDataException("Health executable path differs from installation.");
+            if(!CoreDeployment.SamePath(MonoProcessIdentity.Image(Process.GetCurrentProcess()),CoreReleaseProtocol.Target(root,"橙子启动器.exe")))throw new InvalidDataException("Health executable path differs from installation.");
             var info=CoreUpdateTransaction.GetTaskInfo(root,task);if(info.State!="PendingHealth"||info.Nonce!=nonce)throw new InvalidDataException("Health task is not pending.");
             var until=DateTime.UtcNow.AddSeconds(10);while(true){try{CoreUpdateTransaction.AssertCandidateStartup(root,task,CoreUpdateTrust.PublicKeyXml);break;}catch(IOException){if(DateTime.UtcNow>=until)throw;Thread.Sleep(25);}}
         }

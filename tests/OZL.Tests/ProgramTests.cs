@@ -54,13 +54,23 @@ namespace SYRONEX.Tests
             XFlush(display); XCloseDisplay(display);
         }
 
-        // An installation as the setup program makes it: its service over the Setup.Core.zip the setup build embeds.
+        // The Setup.Core.zip the setup build embeds.
+        static byte[] CorePackage()
+        {
+            using (Stream s = Assembly.LoadFile(Built("setup", "橙子启动器安装程序.exe")).GetManifestResourceStream(InstallerInstallService.CorePackage))
+            using (var memory = new MemoryStream()) { s.CopyTo(memory); return memory.ToArray(); }
+        }
+        // An installation as the setup program makes it: its service over that package.
         static InstallerInstallResult Install(string root)
         {
-            byte[] package;
-            using (Stream s = Assembly.LoadFile(Built("setup", "橙子启动器安装程序.exe")).GetManifestResourceStream(InstallerInstallService.CorePackage))
-            using (var memory = new MemoryStream()) { s.CopyTo(memory); package = memory.ToArray(); }
+            byte[] package = CorePackage();
             return new InstallerInstallService(name => name == InstallerInstallService.CorePackage ? package : null, Key, AppVersion.Current).Install(root, null);
+        }
+        static void Copy(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (string dir in Directory.GetDirectories(from)) Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
         }
 
         [Fact]
@@ -88,6 +98,59 @@ namespace SYRONEX.Tests
                 for (var until = DateTime.UtcNow.AddSeconds(30); (File.Exists(self) || File.Exists(record)) && DateTime.UtcNow < until; ) Thread.Sleep(200);
                 Assert.False(File.Exists(self) || File.Exists(record), "delayed completion did not remove the uninstaller and its record");
                 Assert.Equal("keep", File.ReadAllText(Path.Combine(root, "personal.txt")));
+            }
+        }
+
+        [Fact]
+        public void CoreUpdaterAppliesASignedUpdateOnceTheNewLauncherConfirmsHealth()
+        {
+            using (var f = new Fixture())
+            {
+                // The portable distribution carrying the core release (OrangeLauncherRuntime/CoreBootstrap), adopted as the uninstaller adopts it.
+                string dist = Path.Combine(f.Root, "OrangeZomboidLauncher"), root = Path.Combine(dist, "current");
+                Copy(Path.GetDirectoryName(Path.GetDirectoryName(Built("OrangeZomboidLauncher", "current", "橙子启动器.exe"))), dist);
+                using (var zip = new System.IO.Compression.ZipArchive(new MemoryStream(CorePackage())))
+                    foreach (var e in zip.Entries.Where(e => e.Name.StartsWith("manifest.") || e.Name.EndsWith("助手.exe") || e.Name.StartsWith("卸载")))
+                    {
+                        string to = e.Name.StartsWith("manifest.") ? Path.Combine(root, "OrangeLauncherRuntime", "CoreBootstrap", e.Name) : Path.Combine(root, e.Name);
+                        Directory.CreateDirectory(Path.GetDirectoryName(to)); using (Stream s = e.Open()) using (var o = File.Create(to)) s.CopyTo(o);
+                    }
+                var baseline = CoreDeployment.AdoptPortable(root, Key);
+                // The next release changes the uninstaller; signed with the release key as the distribution build signs.
+                var v = CoreReleaseProtocol.ParseVersion(AppVersion.Current); string next = v.Major + "." + v.Minor + "." + (v.Build + 1);
+                byte[] uninstaller = File.ReadAllBytes(Path.Combine(root, "卸载橙子启动器.exe")).Concat(new byte[] { 0 }).ToArray();
+                var manifest = new CoreManifest { schema = 1, version = next, platform = "win-x64", minimumUpdaterVersion = "1.0.0", notes = "",
+                    files = baseline.files.Select(x => new CoreFile { path = x.path, sha256 = x.path == "卸载橙子启动器.exe" ? CoreReleaseProtocol.Hash(uninstaller) : x.sha256, length = x.path == "卸载橙子启动器.exe" ? uninstaller.Length : x.length,
+                        url = CoreReleaseProtocol.ReleaseBase + "v" + next + "/" + Uri.EscapeDataString(x.path.Replace('/', '.')) }).ToList() };
+                byte[] raw = CoreReleaseProtocol.SerializeManifest(manifest), sig;
+                using (var rsa = new System.Security.Cryptography.RSACryptoServiceProvider { PersistKeyInCsp = false })
+                {
+                    rsa.FromXmlString(File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("OZL_RELEASE_KEY_DIR") ?? Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".ozl-release-key"), "private.xml")));
+                    sig = rsa.SignData(raw, System.Security.Cryptography.CryptoConfig.MapNameToOID("SHA256"));
+                }
+                string task = CoreUpdateTransaction.Stage(root, CoreReleaseProtocol.Verify(raw, sig, Key, "0.0.0"), new Dictionary<string, byte[]> { { "卸载橙子启动器.exe", uninstaller } }, Key);
+                // The running launcher hands the staged task to the updater; the new launcher it starts answers the page's status.
+                string home = Path.Combine(f.Root, "home"), messages = f.Write(Path.Combine(f.Root, "messages.jsonl"), "{\"id\":\"s\",\"action\":\"status\",\"payload\":{},\"protocol\":1}");
+                f.Write(Path.Combine(home, ".local", "share", "SYRONEXManager", "game-path.txt"), f.Game);
+                var start = new ProcessStartInfo("mono", "\"" + Path.Combine(root, "橙子启动器.exe") + "\"") { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = root };
+                start.EnvironmentVariables["HOME"] = home;
+                using (var original = Process.Start(start))
+                {
+                    original.StandardOutput.ReadLineAsync();
+                    Process helper; string[] saved = { Environment.GetEnvironmentVariable("HOME"), Environment.GetEnvironmentVariable("OZL_WEBVIEW_MESSAGES") };
+                    lock (typeof(ProgramTests))
+                        try { Environment.SetEnvironmentVariable("HOME", home); Environment.SetEnvironmentVariable("OZL_WEBVIEW_MESSAGES", messages); helper = CoreUpdaterProgram.Start(root, task, original, Key); }
+                        finally { Environment.SetEnvironmentVariable("HOME", saved[0]); Environment.SetEnvironmentVariable("OZL_WEBVIEW_MESSAGES", saved[1]); }
+                    using (helper)
+                    {
+                        original.Kill();
+                        Assert.True(helper.WaitForExit(120000), "updater did not finish");
+                        Assert.Equal(0, helper.ExitCode);
+                    }
+                }
+                Assert.Equal("Succeeded", CoreUpdateTransaction.GetTaskInfo(root, task, Key).State);
+                Assert.Equal(next, CoreDeployment.ReadAuthenticated(root, Key).version);
+                Assert.Equal(CoreReleaseProtocol.Hash(uninstaller), CoreReleaseProtocol.HashFile(Path.Combine(root, "卸载橙子启动器.exe")));
             }
         }
     }
