@@ -72,7 +72,7 @@ namespace SYRONEX
                 try{
                     if(!SameProcess(parent,handoff.parentPid,handoff.parentStartTicks,handoff.parentPath))throw new IOException("Launcher process identity changed.");
                     CoreDeployment.Atomic(root,Relative(task,"helper-ready"),CoreDeployment.Utf8.GetBytes(current.Id+":"+MonoProcessIdentity.Started(current)),null);
-                    if(!parent.WaitForExit(60000))throw new IOException("Launcher did not exit; installed files unchanged.");
+                    if(!MonoProcessIdentity.Exited(parent,60000))throw new IOException("Launcher did not exit; installed files unchanged.");
                 }finally{parent.Dispose();}
             }finally{current.Dispose();}
             CoreUpdateDiagnostics.Write(root,task,"apply","Original launcher exited");

@@ -60,7 +60,7 @@ namespace SYRONEX
                 if (MonoProcessIdentity.Started(parent) != start ||
                     !CoreDeployment.SamePath(MonoProcessIdentity.Image(parent), CoreReleaseProtocol.Target(root, u.path)))
                     throw new IOException("Uninstaller parent identity changed.");
-                parent.WaitForExit();
+                MonoProcessIdentity.Exited(parent, System.Threading.Timeout.Infinite);
             }
             CoreDeployment.CompleteUninstall(root, id, expected);
             return 0;
@@ -91,8 +91,8 @@ namespace SYRONEX
             }
         }
     }
-    // Under Mono every managed program's process image is mono-sgen and StartTime moves by fractions of a millisecond between
-    // readings: there a process is its program (the entry assembly, or the first argument mono was given) and its start
+    // Under Mono every managed program's process image is mono-sgen, StartTime moves by fractions of a millisecond between
+    // readings, and another program's exit cannot be waited for: there a process is its program (the entry assembly, or the first argument mono was given) and its start
     // in clock ticks since boot (/proc). Elsewhere MainModule and StartTime, unchanged.
     internal static class MonoProcessIdentity
     {
@@ -108,6 +108,14 @@ namespace SYRONEX
             if (!Mono) return p.StartTime.ToUniversalTime().Ticks;
             string stat = File.ReadAllText("/proc/" + p.Id + "/stat");
             return long.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[19]);
+        }
+        // Mono's WaitForExit returns at once for a process this one did not start; HasExited does follow it.
+        internal static bool Exited(Process p, int milliseconds)
+        {
+            if (!Mono) return p.WaitForExit(milliseconds);
+            for (var until = DateTime.UtcNow.AddMilliseconds(milliseconds); !p.HasExited; System.Threading.Thread.Sleep(50))
+                if (milliseconds >= 0 && DateTime.UtcNow >= until) return false;
+            return true;
         }
     }
 }

@@ -130,7 +130,7 @@ namespace SYRONEX.Tests
                 }
                 string task = CoreUpdateTransaction.Stage(root, CoreReleaseProtocol.Verify(raw, sig, Key, "0.0.0"), new Dictionary<string, byte[]> { { "卸载橙子启动器.exe", uninstaller } }, Key);
                 // The running launcher hands the staged task to the updater; the new launcher it starts answers the page's status.
-                string home = Path.Combine(f.Root, "home"), messages = f.Write(Path.Combine(f.Root, "messages.jsonl"), "{\"id\":\"s\",\"action\":\"status\",\"payload\":{},\"protocol\":1}");
+                string home = Path.Combine(f.Root, "home"), messages = f.Write(Path.Combine(f.Root, "messages.jsonl"), "{\"id\":\"s\",\"action\":\"coreUpdateStatus\",\"payload\":{},\"protocol\":1}");
                 f.Write(Path.Combine(home, ".local", "share", "SYRONEXManager", "game-path.txt"), f.Game);
                 var start = new ProcessStartInfo("mono", "\"" + Path.Combine(root, "橙子启动器.exe") + "\"") { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = root };
                 start.EnvironmentVariables["HOME"] = home;
@@ -145,7 +145,8 @@ namespace SYRONEX.Tests
                     {
                         original.Kill();
                         Assert.True(helper.WaitForExit(120000), "updater did not finish");
-                        Assert.Equal(0, helper.ExitCode);
+                        string history = Path.Combine(root, "OrangeLauncherRuntime", "CoreDiagnostics", "history.jsonl");
+                        Assert.True(helper.ExitCode == 0, "exit " + helper.ExitCode + ": " + (File.Exists(history) ? File.ReadAllText(history) : ""));
                     }
                 }
                 Assert.Equal("Succeeded", CoreUpdateTransaction.GetTaskInfo(root, task, Key).State);
