@@ -138,9 +138,9 @@ namespace SYRONEX.Tests
                 {
                     original.StandardOutput.ReadLineAsync();
                     Process helper; string[] saved = { Environment.GetEnvironmentVariable("HOME"), Environment.GetEnvironmentVariable("OZL_WEBVIEW_MESSAGES") };
-                    lock (typeof(ProgramTests))
-                        try { Environment.SetEnvironmentVariable("HOME", home); Environment.SetEnvironmentVariable("OZL_WEBVIEW_MESSAGES", messages); helper = CoreUpdaterProgram.Start(root, task, original, Key); }
-                        finally { Environment.SetEnvironmentVariable("HOME", saved[0]); Environment.SetEnvironmentVariable("OZL_WEBVIEW_MESSAGES", saved[1]); }
+                    // Its children inherit the environment: the new launcher gets the test's home and page messages (test classes run one at a time).
+                    try { Environment.SetEnvironmentVariable("HOME", home); Environment.SetEnvironmentVariable("OZL_WEBVIEW_MESSAGES", messages); helper = CoreUpdaterProgram.Start(root, task, original, Key); }
+                    finally { Environment.SetEnvironmentVariable("HOME", saved[0]); Environment.SetEnvironmentVariable("OZL_WEBVIEW_MESSAGES", saved[1]); }
                     using (helper)
                     {
                         original.Kill();
