@@ -136,6 +136,8 @@ namespace SYRONEX.Tests
                 start.EnvironmentVariables["HOME"] = home;
                 using (var original = Process.Start(start))
                 {
+                    // Only the installed launcher may hand over: this process (mono-sgen too, under Mono) is refused before anything is written.
+                    using (var other = Process.GetCurrentProcess()) Assert.Equal("Original launcher identity mismatch.", Assert.Throws<IOException>(() => CoreUpdaterProgram.Start(root, task, other, Key)).Message);
                     original.StandardOutput.ReadLineAsync();
                     Process helper; string[] saved = { Environment.GetEnvironmentVariable("HOME"), Environment.GetEnvironmentVariable("OZL_WEBVIEW_MESSAGES") };
                     // Its children inherit the environment: the new launcher gets the test's home and page messages (test classes run one at a time).
