@@ -239,30 +239,27 @@ namespace SYRONEX.Tests
         }
 
         [Fact]
-        public void ForceTakeoverClearsSteamOptionsAndAgentsThenRecovers()
+        public void ForceTakeoverClearsAllSteamOptionsAndJavaAgents()
         {
             using (var f = OldBuddy())
             {
                 var steam = new TestSteam(f, "-javaagent:ZombieBuddy.jar -Dsteam=1");
-                byte[] vdf = File.ReadAllBytes(steam.Vdf);
                 using (var c = Controller(f, steam))
                 {
                     var preview = Fixture.Json(c.Execute("forceTakeoverPreview", null));
                     Assert.True((bool)preview["supported"], (string)preview["message"]);
                     var done = Fixture.Json(c.Execute("forceTakeoverApply", Fixture.P("stamp", preview["stamp"], "confirmed", true)));
-                    Assert.Equal("completed", done["status"]);
-                    Assert.Equal("", steam.Options); Assert.DoesNotContain("javaagent", Config(f)); Assert.DoesNotContain("javaagent", Bat(f));
-                    Assert.Contains("-Dkeep=1", Config(f));
-                    var recovery = Fixture.Json(c.Execute("forceTakeoverRecovery", null));
-                    Assert.True((bool)recovery["pending"]); Assert.True((bool)recovery["supported"]);
-                    Assert.Equal("recovered", Fixture.Json(c.Execute("forceTakeoverRecover", Fixture.P("stamp", recovery["stamp"], "confirmed", true)))["status"]);
-                    Assert.Equal(OldJson, Config(f)); Assert.Equal(OldBat, Bat(f)); Assert.Equal(vdf, File.ReadAllBytes(steam.Vdf));
+                    Assert.Equal("completed", done["status"]); Assert.False((bool)done["recoveryPending"]);
+                    Assert.Equal("", steam.Options); Assert.Contains("\"friends\"", File.ReadAllText(steam.Vdf));
+                    Assert.DoesNotContain("javaagent", Config(f)); Assert.Contains("-Dkeep=1", Config(f)); Assert.DoesNotContain("javaagent", Bat(f));
+                    Assert.Equal(1, steam.Shutdowns); Assert.Equal(1, steam.Reopens);
+                    Assert.False((bool)Fixture.Json(c.Execute("forceTakeoverRecovery", null))["pending"]);
                 }
             }
         }
 
         [Fact]
-        public void ForceTakeoverArchivesAnInterruptedOrdinaryJournalAndPutsItBackOnRecovery()
+        public void InterruptedForceTakeoverOverAnOrdinaryJournalRecoversBothItsFilesAndTheJournal()
         {
             using (var f = OldBuddy())
             {
@@ -272,16 +269,21 @@ namespace SYRONEX.Tests
                 using (var c = Controller(f, steam))
                 {
                     var stamp = Fixture.Json(c.Execute("buddyPreview", null))["stamp"];
-                    c.Execute("buddyTakeover", Fixture.P("stamp", stamp, "confirmed", true, "steamExitConfirmed", true));
-                    steam.OnExited = null;
+                    Assert.Equal("recoveryRequired", Fixture.Json(c.Execute("buddyTakeover", Fixture.P("stamp", stamp, "confirmed", true, "steamExitConfirmed", true)))["status"]);
                     byte[] journal = File.ReadAllBytes(BuddyTakeover.PendingForForce(e));
                     var preview = Fixture.Json(c.Execute("forceTakeoverPreview", null));
                     Assert.True((bool)preview["supported"], (string)preview["message"]);
                     Assert.Contains(((System.Collections.ArrayList)preview["locations"]).Cast<string>(), l => l.Contains("普通接管"));
-                    Assert.Equal("completed", Fixture.Json(c.Execute("forceTakeoverApply", Fixture.P("stamp", preview["stamp"], "confirmed", true)))["status"]);
-                    Assert.False(BuddyTakeover.Pending(e));
+                    // Steam is started again just before the .bat is written: the force takeover stops with its Steam edit in place.
+                    steam.Exits = 0; steam.OnExited = n => { if (n == 4) steam.Running = true; };
+                    var done = Fixture.Json(c.Execute("forceTakeoverApply", Fixture.P("stamp", preview["stamp"], "confirmed", true)));
+                    Assert.Equal("recoveryRequired", done["status"]); Assert.True((bool)done["recoveryPending"]);
+                    Assert.Equal("", steam.Options); Assert.Equal(OldBat, Bat(f)); Assert.False(BuddyTakeover.Pending(e));
+                    steam.OnExited = null;
                     var recovery = Fixture.Json(c.Execute("forceTakeoverRecovery", null));
+                    Assert.True((bool)recovery["supported"], (string)recovery["message"]);
                     Assert.Equal("recovered", Fixture.Json(c.Execute("forceTakeoverRecover", Fixture.P("stamp", recovery["stamp"], "confirmed", true)))["status"]);
+                    Assert.Equal("-javaagent:ZombieBuddy.jar", steam.Options);
                     Assert.Equal(journal, File.ReadAllBytes(BuddyTakeover.PendingForForce(e)));
                 }
             }
