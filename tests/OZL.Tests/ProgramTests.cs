@@ -96,7 +96,7 @@ namespace SYRONEX.Tests
                 // The uninstaller's copy in OrangeLauncherRuntime/CoreUninstall finishes once it has exited: itself and the record go.
                 string self = Path.Combine(root, "卸载橙子启动器.exe"), record = Path.Combine(root, "orange-installation.json");
                 for (var until = DateTime.UtcNow.AddSeconds(30); (File.Exists(self) || File.Exists(record)) && DateTime.UtcNow < until; ) Thread.Sleep(200);
-                Assert.False(File.Exists(self) || File.Exists(record), "delayed completion did not remove the uninstaller and its record");
+                Assert.False(File.Exists(self) || File.Exists(record), "delayed completion did not remove the uninstaller and its record" + output);
                 Assert.Equal("keep", File.ReadAllText(Path.Combine(root, "personal.txt")));
             }
         }
