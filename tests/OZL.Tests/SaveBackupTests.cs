@@ -254,5 +254,67 @@ namespace SYRONEX.Tests
                 Assert.Equal("unreadable", Fixture.Json(c.Execute("houseCatalogList", Fixture.P("sourceId", "Sandbox/Town")))["state"]);
             }
         }
+
+        // WorldDictionary.bin (format 1, every table empty) and a B42 world249 chunk with a valid CRC, as SafehouseTransferFormat reads them.
+        static byte[] Dictionary() { var b = new byte[43]; b[3] = 1; return b; }
+        static byte[] Chunk(string text)
+        {
+            var payload = Encoding.UTF8.GetBytes(text); var b = new byte[17 + payload.Length]; payload.CopyTo(b, 17);
+            Action<int, int> i = (at, v) => { b[at] = (byte)(v >> 24); b[at + 1] = (byte)(v >> 16); b[at + 2] = (byte)(v >> 8); b[at + 3] = (byte)v; };
+            uint crc = uint.MaxValue; for (int k = 17; k < b.Length; k++) { crc ^= b[k]; for (int bit = 0; bit < 8; bit++) crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1; }
+            i(1, 249); i(5, b.Length); i(13, unchecked((int)~crc)); return b;
+        }
+        static string[] Houses(Fixture f)
+        {
+            foreach (string id in new[] { "Sandbox/Source", "Sandbox/Target" })
+            {
+                string root = Path.Combine(f.User, "Saves", "Sandbox", id.Split('/')[1]);
+                Directory.CreateDirectory(Path.Combine(root, "map", "12")); File.WriteAllBytes(Path.Combine(root, "WorldDictionary.bin"), Dictionary());
+                File.WriteAllBytes(Path.Combine(root, "map", "12", "25.bin"), Chunk("house in " + id));
+            }
+            string source = Path.Combine(f.User, "Saves", "Sandbox", "Source");
+            File.WriteAllBytes(Path.Combine(source, "map_meta.bin"), MapMeta(100, 200, 10, 6, "Kate", "Farmhouse"));
+            return new[] { source, Path.Combine(f.User, "Saves", "Sandbox", "Target") };
+        }
+        static Dictionary<string, object> Preview(ModernController c)
+        {
+            var catalog = Fixture.Json(c.Execute("houseCatalogList", Fixture.P("sourceId", "Sandbox/Source")));
+            string house = (string)((Dictionary<string, object>)((ArrayList)catalog["houses"])[0])["id"];
+            return Fixture.Json(c.Execute("houseTransferPreview", Fixture.P("sourceId", "Sandbox/Source", "targetId", "Sandbox/Target", "houseId", house, "catalogStamp", catalog["stamp"], "marginChunks", 0)));
+        }
+        [Fact]
+        public void HouseTransferPreviewCountsTheChunksOfTheChosenHouse()
+        {
+            using (var f = new Fixture())
+            using (var c = f.Controller())
+            {
+                Houses(f);
+                var view = Preview(c);
+                Assert.Empty((ArrayList)view["errors"]);
+                Assert.Equal(true, view["canTransfer"]); Assert.Equal(1, view["chunkCount"]); Assert.Equal(1, view["overwrittenChunks"]);
+                Assert.StartsWith("autoHouse:", (string)view["previewStamp"]);
+            }
+        }
+        [Fact]
+        public void HouseTransferApplyMovesTheHouseAndWorldEditRecoverUndoesIt()
+        {
+            using (var f = new Fixture())
+            using (var c = f.Controller())
+            {
+                var roots = Houses(f); string chunk = Path.Combine(roots[1], "map", "12", "25.bin");
+                var result = Fixture.Json(c.Execute("houseTransferApply", Fixture.P("previewStamp", Preview(c)["previewStamp"], "confirmed", true)));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(roots[0], "map", "12", "25.bin")), File.ReadAllBytes(chunk));
+                Assert.True(File.Exists(Path.Combine(roots[1], "WorldDictionary.bin")));
+                var backup = Archives(c, "Sandbox/Target").Cast<Dictionary<string, object>>().Single();
+                Assert.Equal("房屋迁移前的完整存档", backup["label"]); Assert.Equal(true, backup["recovery"]);
+                var recovery = Fixture.Json(c.Execute("worldEditRecovery", Fixture.P()));
+                var entry = (Dictionary<string, object>)((ArrayList)recovery["entries"])[0];
+                Assert.Equal(result["recoveryId"], entry["id"]); Assert.Equal(true, entry["supported"]); Assert.Equal(false, recovery["pending"]);
+                Assert.Throws<InvalidOperationException>(() => c.Execute("worldEditRecover", Fixture.P("id", entry["id"], "stamp", "worldEdit:0", "confirmed", true)));
+                c.Execute("worldEditRecover", Fixture.P("id", entry["id"], "stamp", entry["stamp"], "confirmed", true));
+                Assert.Equal(Chunk("house in Sandbox/Target"), File.ReadAllBytes(chunk));
+                Assert.Empty((ArrayList)Fixture.Json(c.Execute("worldEditRecovery", Fixture.P()))["entries"]);
+            }
+        }
     }
 }
