@@ -38,6 +38,8 @@ namespace SYRONEX.Tests
                     Assert.Equal(false, ((System.Collections.Generic.Dictionary<string, object>)((ArrayList)stored["jars"])[0])["decision"]);
                     Assert.NotEqual(list["stamp"], stored["stamp"]);
                     Assert.Contains("授权快照无效", Assert.Throws<Exception>(() => c.Execute("javaSave", Fixture.P("stamp", "stale", "hash", sha, "decision", true))).Message);
+                    c.Execute("javaSave", Fixture.P("stamp", stored["stamp"], "hash", sha, "decision", true));
+                    Assert.Equal(true, ((System.Collections.Generic.Dictionary<string, object>)((ArrayList)Fixture.Json(c.Execute("javaList", Fixture.P()))["jars"])[0])["decision"]);
                     f.Write(Path.Combine(config, "mod_approvals.json"), "{\"formatVersion\":1,\"mods\":[]}");
                     var old = Fixture.Json(c.Execute("javaList", Fixture.P()));
                     Assert.False((bool)old["supported"]); Assert.Contains("v2", (string)((ArrayList)old["notes"])[0]);
