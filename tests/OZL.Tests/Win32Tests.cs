@@ -271,12 +271,18 @@ int main(int argc, char **argv) {
                 f.Write(Path.Combine(home, ".local", "share", "SYRONEXManager", "game-path.txt"), f.Game);
                 f.Write(Path.Combine(user, "console.txt"), "LOG  : General      f:0> Loading Scripts\n");
                 f.Write(Path.Combine(user, "Saves", "Sandbox", "S1", "map_t.bin"), "x");
+                StandInGame(f);
+                string log = Path.Combine(f.Root, "opened.txt"), opener = f.Write(Path.Combine(f.Root, "opener.sh"), "#!/bin/sh\necho \"$1\" >> '" + log + "'\nOZL_GAME_USER='" + user + "' OZL_GAME_SECONDS=3 '" + Path.Combine(f.Game, "ProjectZomboid64.exe") + "' >/dev/null 2>&1 &\n");
+                using (var chmod = Process.Start("chmod", "+x \"" + opener + "\"")) chmod.WaitForExit();
                 string messages = f.Write(Path.Combine(f.Root, "messages.jsonl"), string.Join("\n",
                     "{\"id\":\"m\",\"action\":\"memoryGet\",\"payload\":{},\"protocol\":1}",
                     "{\"id\":\"d\",\"action\":\"gameDiagnostics\",\"payload\":{},\"protocol\":1}",
-                    "{\"id\":\"s\",\"action\":\"saveDeletePreview\",\"payload\":{\"id\":\"Sandbox/S1\"},\"protocol\":1}"));
+                    "{\"id\":\"s\",\"action\":\"saveDeletePreview\",\"payload\":{\"id\":\"Sandbox/S1\"},\"protocol\":1}",
+                    "{\"id\":\"b\",\"action\":\"startupBegin\",\"payload\":{\"targetKind\":\"normal\",\"targetId\":\"\"},\"protocol\":1}",
+                    "{\"id\":\"p\",\"action\":\"launchPreflight\",\"payload\":{\"targetKind\":\"normal\",\"startupId\":\"{{b.startupId}}\"},\"protocol\":1}",
+                    "{\"id\":\"l\",\"action\":\"launch\",\"payload\":{\"startupId\":\"{{b.startupId}}\"},\"protocol\":1}"));
                 var start = new ProcessStartInfo("mono", "橙子启动器.exe") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = current };
-                start.EnvironmentVariables["HOME"] = home; start.EnvironmentVariables["OZL_WEBVIEW_MESSAGES"] = messages; start.EnvironmentVariables["OZL_WEBVIEW_CLOSE"] = "1";
+                start.EnvironmentVariables["HOME"] = home; start.EnvironmentVariables["OZL_WEBVIEW_MESSAGES"] = messages; start.EnvironmentVariables["OZL_WEBVIEW_CLOSE"] = "1"; start.EnvironmentVariables["OZL_URL_OPENER"] = opener;
                 List<Dictionary<string, object>> replies;
                 using (var p = Process.Start(start))
                 {
@@ -290,6 +296,13 @@ int main(int argc, char **argv) {
                 Assert.Equal(16, value("m")["value"]);
                 Assert.Equal("read", Items(value("d")["sources"]).Single(x => Equals(x["id"], "console"))["status"]);
                 Assert.StartsWith("saveDelete:", (string)value("s")["stamp"]);
+                // The launch from the page: Steam asked through the opener, the game started, and the launcher's play-time worker
+                // (started from its BackgroundWorkers copy) records the session.
+                Assert.Equal("游戏启动请求已发送", value("l")["stage"]);
+                Assert.Equal("steam://rungameid/108600", File.ReadAllText(log).Trim());
+                string time = Path.Combine(home, ".local", "share", "SYRONEXManager", "playtime", "time.json");
+                for (var until = DateTime.UtcNow.AddSeconds(60); !File.Exists(time) && DateTime.UtcNow < until; ) Thread.Sleep(250);
+                Assert.True(File.Exists(time), "play-time worker recorded nothing");
             }
         }
     }

@@ -3,13 +3,15 @@
 // the mapped folder, raises the navigation events, and drives the page contract by hand. The page's messages come from
 // the file named by OZL_WEBVIEW_MESSAGES (one JSON message a line, each sent after the reply to the previous one) and from
 // lines typed into the control; every PostWebMessageAsJson is shown in the control and written to standard output.
-// With OZL_WEBVIEW_CLOSE=1 the window is closed once the message file has been answered.
+// With OZL_WEBVIEW_CLOSE=1 the window is closed once the message file has been answered. As the page takes values from
+// earlier replies (a startupId, a stamp), "{{<id>.<field>.<field>}}" in a message is replaced by that field of the reply to <id>.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -67,6 +69,7 @@ namespace Microsoft.Web.WebView2.Core
         readonly object gate = new object();
         string awaited, source = "about:blank";
         readonly AutoResetEvent replied = new AutoResetEvent(false);
+        readonly Dictionary<string, object> values = new Dictionary<string, object>();
         Thread driver;
 
         internal CoreWebView2(Control host, Action<string> show) { this.host = host; this.show = show; Settings = new CoreWebView2Settings(); }
@@ -124,9 +127,11 @@ namespace Microsoft.Web.WebView2.Core
 
         void Drive()
         {
-            foreach (string line in outgoing.GetConsumingEnumerable())
+            foreach (string queued in outgoing.GetConsumingEnumerable())
             {
+                string line = queued;
                 if (line == null) { host.BeginInvoke(new Action(() => { Form form = host.FindForm(); if (form != null) form.Close(); })); continue; }
+                line = Regex.Replace(line, @"\{\{([^.{}]+)\.([^{}]+)\}\}", m => Field(m.Groups[1].Value, m.Groups[2].Value));
                 string id = "";
                 try { var parsed = new JavaScriptSerializer().DeserializeObject(line) as Dictionary<string, object>; object value; if (parsed != null && parsed.TryGetValue("id", out value) && value is string) id = (string)value; }
                 catch (Exception) { }
@@ -138,6 +143,14 @@ namespace Microsoft.Web.WebView2.Core
             }
         }
 
+        string Field(string id, string path)
+        {
+            object value; lock (gate) values.TryGetValue(id, out value);
+            foreach (string key in path.Split('.')) { var d = value as Dictionary<string, object>; value = d != null && d.ContainsKey(key) ? d[key] : null; }
+            string text = new JavaScriptSerializer().Serialize(value == null ? "" : value is string ? value : value.ToString());
+            return text.Substring(1, text.Length - 2);
+        }
+
         // Host → page: shown, written to standard output, and matched against the awaited reply.
         public void PostWebMessageAsJson(string webMessageAsJson)
         {
@@ -147,7 +160,11 @@ namespace Microsoft.Web.WebView2.Core
             {
                 var value = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.DeserializeObject(webMessageAsJson) as Dictionary<string, object>;
                 object id;
-                if (value != null && value.ContainsKey("ok") && value.TryGetValue("id", out id)) lock (gate) if (Equals(id, awaited)) { awaited = null; replied.Set(); }
+                if (value != null && value.ContainsKey("ok") && value.TryGetValue("id", out id)) lock (gate)
+                {
+                    if (id is string && value.ContainsKey("value")) values[(string)id] = value["value"];
+                    if (Equals(id, awaited)) { awaited = null; replied.Set(); }
+                }
             }
             catch (Exception) { }
         }

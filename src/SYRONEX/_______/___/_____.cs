@@ -66,6 +66,8 @@ namespace SYRONEX
                 }
                 if (!CoreDeployment.Matches(image, record)) throw new IOException("后台监控缓存校验失败。");
             }
+            // Mono：Windows 替代库的 dllmap 配置与库文件随程序副本一起放置。
+            if (Type.GetType("Mono.Runtime") != null) foreach (string extra in new[] { relativePath + ".config", "libozlwin32.so" }) if (File.Exists(Path.Combine(sourceDir, extra))) File.Copy(Path.Combine(sourceDir, extra), Path.Combine(Path.GetDirectoryName(image), extra), true);
             return image;
         }
 
