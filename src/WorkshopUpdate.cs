@@ -52,7 +52,7 @@ namespace SYRONEX
         }
         public static Dictionary<ulong,string> Query(ulong[] ids, CancellationToken cancel)
         {
-            var request=(HttpWebRequest)WebRequest.Create("https://api.steampowered.com/ISteamRemoteStorage/GetPublishedFileDetails/v1/");
+            var request=(HttpWebRequest)WebRequest.Create(RemoteAddress.Map("https://api.steampowered.com/ISteamRemoteStorage/GetPublishedFileDetails/v1/"));
             request.Method="POST";request.ContentType="application/x-www-form-urlencoded";request.Timeout=15000;request.ReadWriteTimeout=15000;
             string body="itemcount="+ids.Length+string.Concat(ids.Select((id,i)=>"&publishedfileids%5B"+i+"%5D="+id));
             byte[] data=Encoding.UTF8.GetBytes(body);request.ContentLength=data.Length;
