@@ -1,0 +1,100 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace SYRONEX.Tests
+{
+    // The launcher's own Steam code against the Steam stand-in (stubs/steam): the library the game's steam_api64.dll maps to,
+    // its steam.exe and registry values (stubs/steam/setup.sh) and its Web API server, all serving one folder (OZL_STEAM_DIR).
+    sealed class SteamStandIn : IDisposable
+    {
+        public static readonly string Bin = Path.GetDirectoryName(typeof(SteamStandIn).Assembly.Location), Repo = Path.GetFullPath(Path.Combine(Bin, "..", "..", "..", "..", ".."));
+        public readonly string Root, Dir, Workshop; readonly int steam;
+        public SteamStandIn(Fixture f)
+        {
+            Root = f.Root; Dir = Path.Combine(f.Root, "ozl-steam"); Workshop = Path.Combine(f.Root, "steamapps", "workshop", "content", "108600");
+            Environment.SetEnvironmentVariable("OZL_STEAM_BIN", Bin); Environment.SetEnvironmentVariable("OZL_STEAM_DIR", Dir);
+            steam = int.Parse(Regex.Match(Run("sh", Path.Combine(Repo, "stubs", "steam", "setup.sh"), f.Root), @"steam=(\d+)").Groups[1].Value);
+        }
+        public static string Run(string program, params string[] args)
+        {
+            var start = new ProcessStartInfo(program, string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var p = Process.Start(start)) { string output = p.StandardOutput.ReadToEnd(), error = p.StandardError.ReadToEnd(); p.WaitForExit(); Assert.True(p.ExitCode == 0, program + ": " + error + output); return output; }
+        }
+        // items/<id>/item.json and the item's files under items/<id>/content.
+        public void Item(ulong id, string json, params string[] files)
+        {
+            string folder = Path.Combine(Dir, "items", id.ToString());
+            Directory.CreateDirectory(Path.Combine(folder, "content"));
+            File.WriteAllText(Path.Combine(folder, "item.json"), json);
+            for (int i = 0; i < files.Length; i += 2) { string path = Path.Combine(folder, "content", files[i]); Directory.CreateDirectory(Path.GetDirectoryName(path)); File.WriteAllText(path, files[i + 1]); }
+        }
+        public void Subscribe(params ulong[] ids) { File.WriteAllLines(Path.Combine(Dir, "subscriptions.txt"), ids.Select(id => id.ToString())); }
+        public void Dispose()
+        {
+            Run(Path.Combine(Root, "steam.exe"), "-shutdown");
+            try { using (var p = Process.GetProcessById(steam)) p.WaitForExit(5000); } catch (ArgumentException) { }
+            Environment.SetEnvironmentVariable("OZL_STEAM_DIR", null);
+        }
+    }
+
+    public class SteamStubTests
+    {
+        static string S(object row, string key) { return Convert.ToString(Fixture.Json(row)[key]); }
+
+        [Fact]
+        public void WorkshopJobsServeTheStandInsItemsAndDownloadIntoTheLibrary()
+        {
+            using (var f = new Fixture())
+            using (var s = new SteamStandIn(f))
+            using (var c = f.Controller())
+            {
+                s.Item(111, "{\"title\": \"Alpha 地图\", \"description\": \"长描述\", \"tags\": [\"Build 42\", \"Map\"], \"updated\": 1700000000, \"children\": [\"222\"], \"manifest\": \"5\", \"preview\": \"https://images.steamusercontent.com/ugc/1/a.jpg\"}", "mods/A/mod.info", "id=A");
+                s.Item(222, "{\"title\": \"Beta\", \"updated\": 1600000000, \"manifest\": \"7\"}", "mods/B/mod.info", "id=B");
+                s.Item(333, "{\"title\": \"Other game\", \"app\": 4000}");
+                s.Subscribe(222);
+                var connection = Fixture.Json(c.Execute("steamConnection", Fixture.P()));
+                Assert.Equal(new object[] { true, "OZL" }, new[] { connection["steamRunning"], connection["persona"] });
+                var subscribed = (IList)Fixture.Json(c.Execute("steamSubscriptions", Fixture.P()))["items"];
+                Assert.Equal(new object[] { "222", "Beta", true, false }, new[] { S(subscribed[0], "id"), S(subscribed[0], "title"), Fixture.Json(subscribed[0])["subscribed"], Fixture.Json(subscribed[0])["installed"] });
+                // Newest first; the search text matches title, description or tags; the other game's item is not listed.
+                var page = Fixture.Json(c.Execute("steamSearch", Fixture.P("query", "", "page", 1)));
+                Assert.Equal(new[] { "111", "222" }, ((IList)page["items"]).Cast<object>().Select(i => S(i, "id")));
+                Assert.Equal(new object[] { 2, false }, new[] { page["total"], page["hasNext"] });
+                Assert.Equal(new[] { "111" }, ((IList)Fixture.Json(c.Execute("steamSearch", Fixture.P("query", "map", "page", 1)))["items"]).Cast<object>().Select(i => S(i, "id")));
+                var detail = Fixture.Json(Fixture.Json(c.Execute("steamDetails", Fixture.P("id", "111")))["item"]);
+                Assert.Equal(new object[] { "Alpha 地图", "长描述", "222", "https://images.steamusercontent.com/ugc/1/a.jpg" }, new[] { detail["title"], detail["description"], string.Join(",", ((IList)detail["children"]).Cast<string>()), detail["preview"] });
+                Assert.Contains("App108600", Assert.Throws<Exception>(() => c.Execute("steamDetails", Fixture.P("id", "333"))).Message);
+                // Download subscribes, copies the item's folder into the library's workshop folder and reports the install Steam confirmed.
+                Assert.Equal("111", S(c.Execute("steamDownload", Fixture.P("id", "111", "confirmed", true)), "workshopId"));
+                Assert.Equal("id=A", File.ReadAllText(Path.Combine(s.Workshop, "111", "mods", "A", "mod.info")));
+                Assert.Contains("111", File.ReadAllLines(Path.Combine(s.Dir, "subscriptions.txt")));
+                Assert.Contains("已存在的本地文件", S(c.Execute("steamDownload", Fixture.P("id", "111", "confirmed", true)), "message"));
+            }
+        }
+
+        [Fact]
+        public void ServerHallListsTheStandInsServers()
+        {
+            using (var f = new Fixture())
+            using (var s = new SteamStandIn(f))
+            using (var c = f.Controller())
+            {
+                File.WriteAllText(Path.Combine(s.Dir, "servers.json"), "[{\"name\": \"Alpha 服\", \"map\": \"Muldraugh\", \"description\": \"Muldraugh, KY\", \"ip\": \"127.0.0.2\", \"port\": 16261, \"queryPort\": 16262, \"players\": 3, \"maxPlayers\": 32, \"password\": true},"
+                    + "{\"name\": \"Beta\", \"description\": \"Riverside\", \"ip\": \"127.0.0.3\", \"port\": 16261}, {\"name\": \"Other\", \"ip\": \"127.0.0.4\", \"port\": 1, \"app\": 4000}]");
+                var batches = new List<object>();
+                c.Event = (name, value) => { if (name == "hallBatch") batches.Add(value); };
+                var rows = (IList)Fixture.Json(c.Execute("serverHall", Fixture.P("query", "", "requestId", "h1")))["servers"];
+                Assert.Equal(new[] { "127.0.0.2:16261", "127.0.0.3:16261" }, rows.Cast<object>().Select(r => S(r, "id")));
+                Assert.Equal(new object[] { "Alpha 服", "Muldraugh, KY", 16262, 3, 32, true }, new[] { "name", "map", "queryPort", "players", "maxPlayers", "password" }.Select(k => Fixture.Json(rows[0])[k]));
+                Assert.NotEmpty(batches);
+                Assert.Equal(new[] { "127.0.0.3:16261" }, ((IList)Fixture.Json(c.Execute("serverHall", Fixture.P("query", "river", "requestId", "h2")))["servers"]).Cast<object>().Select(r => S(r, "id")));
+            }
+        }
+    }
+}
