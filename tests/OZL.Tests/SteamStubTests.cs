@@ -14,7 +14,7 @@ namespace SYRONEX.Tests
     sealed class SteamStandIn : IDisposable
     {
         public static readonly string Bin = Path.GetDirectoryName(typeof(SteamStandIn).Assembly.Location), Repo = Path.GetFullPath(Path.Combine(Bin, "..", "..", "..", "..", ".."));
-        public readonly string Root, Dir, Workshop; readonly int steam;
+        public readonly string Root, Dir, Workshop; readonly int steam; Process web;
         public SteamStandIn(Fixture f)
         {
             Root = f.Root; Dir = Path.Combine(f.Root, "ozl-steam"); Workshop = Path.Combine(f.Root, "steamapps", "workshop", "content", "108600");
@@ -34,11 +34,18 @@ namespace SYRONEX.Tests
             File.WriteAllText(Path.Combine(folder, "item.json"), json);
             for (int i = 0; i < files.Length; i += 2) { string path = Path.Combine(folder, "content", files[i]); Directory.CreateDirectory(Path.GetDirectoryName(path)); File.WriteAllText(path, files[i + 1]); }
         }
+        // The Web API stand-in on loopback, where OZL_REMOTE points the launcher's api.steampowered.com address.
+        public void WebApi()
+        {
+            web = Process.Start(new ProcessStartInfo(Path.Combine(Bin, "ozl-steam-webapi")) { UseShellExecute = false, RedirectStandardOutput = true });
+            Environment.SetEnvironmentVariable("OZL_REMOTE", "https://api.steampowered.com/=" + web.StandardOutput.ReadLine());
+        }
         public void Subscribe(params ulong[] ids) { File.WriteAllLines(Path.Combine(Dir, "subscriptions.txt"), ids.Select(id => id.ToString())); }
         public void Dispose()
         {
             Run(Path.Combine(Root, "steam.exe"), "-shutdown");
             try { using (var p = Process.GetProcessById(steam)) p.WaitForExit(5000); } catch (ArgumentException) { }
+            if (web != null) { web.Kill(); web.WaitForExit(); web.Dispose(); Environment.SetEnvironmentVariable("OZL_REMOTE", null); }
             Environment.SetEnvironmentVariable("OZL_STEAM_DIR", null);
         }
     }
@@ -94,6 +101,47 @@ namespace SYRONEX.Tests
                 Assert.Equal(new object[] { "Alpha 服", "Muldraugh, KY", 16262, 3, 32, true }, new[] { "name", "map", "queryPort", "players", "maxPlayers", "password" }.Select(k => Fixture.Json(rows[0])[k]));
                 Assert.NotEmpty(batches);
                 Assert.Equal(new[] { "127.0.0.3:16261" }, ((IList)Fixture.Json(c.Execute("serverHall", Fixture.P("query", "river", "requestId", "h2")))["servers"]).Cast<object>().Select(r => S(r, "id")));
+            }
+        }
+    
+        const string BuddyJson = "{\"title\": \"ZombieBuddy\", \"updated\": 1700000000, \"manifest\": \"101\"}";
+
+        [Fact]
+        public void ComponentInstallAndUpdateDownloadThroughTheWorkshopWorker()
+        {
+            // Test mode forbids real workshop downloads, so this controller is the program's own (test = false).
+            using (var f = new Fixture())
+            using (var s = new SteamStandIn(f))
+            using (var c = new ModernController(f.Game, f.User, f.Data, false))
+            {
+                s.Item(3619862853, BuddyJson, "mods/ZombieBuddy/libs/ZombieBuddy.jar", "jar 1", "mods/ZombieBuddy/libs/zbNative.dll", "native");
+                s.WebApi();
+                var done = Fixture.Json(c.Execute("componentsAction", Fixture.P("component", "buddy", "operation", "install", "confirmed", true)));
+                Assert.Equal("completed", done["status"]);
+                Assert.Equal("jar 1", File.ReadAllText(Path.Combine(s.Workshop, "3619862853", "mods", "ZombieBuddy", "libs", "ZombieBuddy.jar")));
+                s.Item(3619862853, BuddyJson.Replace("101", "102"), "mods/ZombieBuddy/libs/ZombieBuddy.jar", "jar 2", "mods/ZombieBuddy/libs/zbNative.dll", "native");
+                done = Fixture.Json(c.Execute("componentsAction", Fixture.P("component", "buddy", "operation", "update", "confirmed", true)));
+                Assert.Equal("completed", done["status"]);
+                Assert.Equal("jar 2", File.ReadAllText(Path.Combine(s.Workshop, "3619862853", "mods", "ZombieBuddy", "libs", "ZombieBuddy.jar")));
+            }
+        }
+
+        [Fact]
+        public void UpdatesCompareTheLibrarysManifestsWithTheWebApi()
+        {
+            using (var f = new Fixture())
+            using (var s = new SteamStandIn(f))
+            using (var c = f.Controller())
+            {
+                s.Item(3619862853, BuddyJson, "mods/ZombieBuddy/libs/ZombieBuddy.jar", "jar", "mods/ZombieBuddy/libs/zbNative.dll", "native");
+                s.Item(3809306528, "{\"title\": \"Viewpoint\", \"manifest\": \"201\"}", "mods/Viewpoint/mod.info", "id=Viewpoint");
+                c.Execute("steamDownload", Fixture.P("id", "3619862853", "confirmed", true)); c.Execute("steamDownload", Fixture.P("id", "3809306528", "confirmed", true));
+                s.Item(3809306528, "{\"title\": \"Viewpoint\", \"manifest\": \"202\"}");
+                s.WebApi();
+                var rows = ((IList)Fixture.Json(c.Execute("updatesGet", Fixture.P()))["items"]).Cast<object>().Select(Fixture.Json).ToDictionary(r => (string)r["id"]);
+                Assert.Equal(new[] { "101", "101", "latest" }, new[] { "local", "latest", "status" }.Select(k => (string)rows["3619862853"][k]));
+                Assert.Equal(new[] { "201", "202", "available" }, new[] { "local", "latest", "status" }.Select(k => (string)rows["3809306528"][k]));
+                Assert.Equal("unknown", rows["3810302175"]["status"]);
             }
         }
     }
