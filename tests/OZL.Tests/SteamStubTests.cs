@@ -144,5 +144,52 @@ namespace SYRONEX.Tests
                 Assert.Equal("unknown", rows["3810302175"]["status"]);
             }
         }
+    
+        [Fact]
+        public void ServerWorkshopPrepareDownloadsTheImportedItems()
+        {
+            using (var f = new Fixture())
+            using (var s = new SteamStandIn(f))
+            using (var c = f.Controller())
+            {
+                s.Item(111, "{\"title\": \"Map\"}", "mods/M/mod.info", "id=M");
+                var list = Fixture.Json(c.Execute("serverUpsert", Fixture.P("stamp", Fixture.Json(c.Execute("serverList", Fixture.P()))["stamp"], "id", "", "name", "S", "host", "localhost", "port", 16261, "queryPort", 0, "username", "", "useSteamRelay", false, "description", "")));
+                string server = S(((IList)list["servers"])[0], "id");
+                var view = Fixture.Json(c.Execute("serverWorkshopGet", Fixture.P("id", server)));
+                view = Fixture.Json(c.Execute("serverWorkshopImport", Fixture.P("id", server, "stamp", view["stamp"], "text", "WorkshopItems=111;444", "confirmed", true)));
+                c.Execute("serverWorkshopPrepare", Fixture.P("id", server, "stamp", view["stamp"], "confirmed", true));
+                Dictionary<string, object> status = null;
+                for (int i = 0; i < 600 && (status == null || (string)status["state"] == "running"); i++) { System.Threading.Thread.Sleep(50); status = Fixture.Json(c.Execute("serverWorkshopStatus", Fixture.P())); }
+                var items = ((IList)status["items"]).Cast<IDictionary>().ToArray();
+                // 444 is not in the stand-in's folder: Steam has no such item, so it is not verified and not downloaded.
+                Assert.Equal(new[] { "completed", "failed" }, items.Select(i => (string)i["state"]));
+                Assert.True(File.Exists(Path.Combine(s.Workshop, "111", "mods", "M", "mod.info")));
+                Assert.False(Directory.Exists(Path.Combine(s.Workshop, "444")));
+            }
+        }
+
+        [Fact]
+        public void WorkshopRebuildRedownloadsEverySubscriptionAndSnapshotListsThem()
+        {
+            using (var f = new Fixture())
+            using (var s = new SteamStandIn(f))
+            using (var c = f.Controller())
+            {
+                s.Item(111, "{\"title\": \"A\"}", "mods/A/mod.info", "id=A");
+                s.Item(222, "{\"title\": \"B\"}", "mods/B/mod.info", "id=B");
+                s.Subscribe(111, 222);
+                f.Write(Path.Combine(s.Workshop, "111", "mods", "A", "stale.txt"), "old");
+                f.Write(Path.Combine(s.Workshop, "999", "left.txt"), "unsubscribed");
+                // The snapshot mode, started as the program is: the subscriptions and their download size.
+                string launcher = typeof(ModernController).Assembly.Location;
+                var snapshot = Fixture.Json(new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(SteamStandIn.Run("mono", launcher, "--launcher-workshop-snapshot", f.Game, f.User, f.Data)));
+                Assert.Equal(new object[] { 108600, "111,222", 8 }, new[] { snapshot["appId"], string.Join(",", ((IList)snapshot["subscribed"]).Cast<object>()), snapshot["requiredBytes"] });
+                var done = Fixture.Json(c.Execute("maintenance", Fixture.P("kind", "workshop", "confirmed", true)));
+                Assert.Contains("2 项订阅", (string)done["message"]);
+                Assert.Equal(new[] { "111", "222" }, Directory.GetDirectories(s.Workshop).Select(Path.GetFileName).OrderBy(n => n));
+                Assert.False(File.Exists(Path.Combine(s.Workshop, "111", "mods", "A", "stale.txt")));
+                Assert.False(File.Exists(Path.Combine(f.Data, "workshop-rebuild.pending")));
+            }
+        }
     }
 }
