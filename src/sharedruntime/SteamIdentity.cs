@@ -63,9 +63,16 @@ namespace SYRONEX {
                 if (all.Length != 1) throw new InvalidOperationException();
                 Process p = all[0]; string exe = p.MainModule.FileName;
                 if (p.HasExited || !string.Equals(Path.GetFullPath(exe), Path.Combine(reg, "steam.exe"), StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException();
-                SteamNativeEvidence e = new SteamNativeEvidence { root = reg, exe = exe, pid = p.Id, birth = p.StartTime.ToUniversalTime().Ticks, registryAccount = account, registryPid = regPid };
+                SteamNativeEvidence e = new SteamNativeEvidence { root = reg, exe = exe, pid = p.Id, birth = Type.GetType("Mono.Runtime") != null ? KernelBirth(p.Id) : p.StartTime.ToUniversalTime().Ticks, registryAccount = account, registryPid = regPid };
                 return e;
             } finally { foreach (Process p in all) p.Dispose(); }
+        }
+        // Mono 在每个进程里由开机时长推算 StartTime，不同进程得到的值相差约 1 毫秒；Linux 下读内核记录的启动时刻（/proc/stat 的 btime 加 /proc/<pid>/stat 第 22 项，单位 1/100 秒），各进程一致。
+        internal static long KernelBirth(int pid) {
+            string stat = File.ReadAllText("/proc/" + pid + "/stat");
+            long ticks = long.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[19], CultureInfo.InvariantCulture);
+            long boot = long.Parse(File.ReadAllLines("/proc/stat").First(l => l.StartsWith("btime ", StringComparison.Ordinal)).Substring(6), CultureInfo.InvariantCulture);
+            return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(boot).Ticks + ticks * (TimeSpan.TicksPerSecond / 100);
         }
         internal static SteamNativeEvidence Probe(Engine e) {
             SteamNativeEvidence a = Observe();

@@ -40,6 +40,8 @@ namespace SYRONEX.Tests
             web = Process.Start(new ProcessStartInfo(Path.Combine(Bin, "ozl-steam-webapi")) { UseShellExecute = false, RedirectStandardOutput = true });
             Environment.SetEnvironmentVariable("OZL_REMOTE", "https://api.steampowered.com/=" + web.StandardOutput.ReadLine());
         }
+        // The pid Steam's registry values name (the running steam.exe).
+        public int SteamPid() { return (int)Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam\ActiveProcess").GetValue("pid"); }
         public void Subscribe(params ulong[] ids) { File.WriteAllLines(Path.Combine(Dir, "subscriptions.txt"), ids.Select(id => id.ToString())); }
         public void Dispose()
         {
@@ -189,6 +191,28 @@ namespace SYRONEX.Tests
                 Assert.Equal(new[] { "111", "222" }, Directory.GetDirectories(s.Workshop).Select(Path.GetFileName).OrderBy(n => n));
                 Assert.False(File.Exists(Path.Combine(s.Workshop, "111", "mods", "A", "stale.txt")));
                 Assert.False(File.Exists(Path.Combine(f.Data, "workshop-rebuild.pending")));
+            }
+        }
+    
+        [Fact]
+        public void BuddyTakeoverExitsTheStandInSteamRewritesItsLaunchOptionsAndReopensIt()
+        {
+            // The native Buddy environment (test = false): identity through the worker, Steam exit with steam.exe -shutdown, reopen.
+            using (var f = new Fixture())
+            using (var s = new SteamStandIn(f))
+            using (var c = new ModernController(f.Game, f.User, f.Data, false))
+            {
+                f.Write(Path.Combine(f.Game, "ProjectZomboid64.json"), "{\"mainClass\":\"zombie/gameStates/MainScreenState\",\"classpath\":[\"projectzomboid.jar\"],\"vmArgs\":[\"-javaagent:ZombieBuddy.jar\",\"-Xmx16g\"]}");
+                string vdf = Path.Combine(f.Root, "userdata", "22202", "config", "localconfig.vdf");
+                File.WriteAllText(vdf, File.ReadAllText(vdf).Replace("\"LaunchOptions\"\t\t\"\"", "\"LaunchOptions\"\t\t\"-javaagent:ZombieBuddy.jar -Dsteam=1\""));
+                int before = s.SteamPid();
+                var preview = Fixture.Json(c.Execute("buddyPreview", null));
+                Assert.Equal(new object[] { true, true, true }, new[] { preview["supported"], preview["hasConflicts"], preview["requiresSteamExit"] });
+                var done = Fixture.Json(c.Execute("buddyTakeover", Fixture.P("stamp", preview["stamp"], "confirmed", true, "steamExitConfirmed", true)));
+                Assert.Equal(new object[] { "completed", true }, new[] { done["status"], done["steamVerified"] });
+                Assert.Contains("\"LaunchOptions\"\t\t\"-Dsteam=1\"", File.ReadAllText(vdf));
+                Assert.DoesNotContain("ZombieBuddy", File.ReadAllText(Path.Combine(f.Game, "ProjectZomboid64.json")));
+                Assert.NotEqual(before, s.SteamPid());
             }
         }
     }
