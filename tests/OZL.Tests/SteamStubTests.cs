@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace SYRONEX.Tests
@@ -14,12 +13,12 @@ namespace SYRONEX.Tests
     sealed class SteamStandIn : IDisposable
     {
         public static readonly string Bin = Path.GetDirectoryName(typeof(SteamStandIn).Assembly.Location), Repo = Path.GetFullPath(Path.Combine(Bin, "..", "..", "..", "..", ".."));
-        public readonly string Root, Dir, Workshop; readonly int steam; Process web;
+        public readonly string Root, Dir, Workshop; Process web;
         public SteamStandIn(Fixture f)
         {
             Root = f.Root; Dir = Path.Combine(f.Root, "ozl-steam"); Workshop = Path.Combine(f.Root, "steamapps", "workshop", "content", "108600");
             Environment.SetEnvironmentVariable("OZL_STEAM_BIN", Bin); Environment.SetEnvironmentVariable("OZL_STEAM_DIR", Dir);
-            steam = int.Parse(Regex.Match(Run("sh", Path.Combine(Repo, "stubs", "steam", "setup.sh"), f.Root), @"steam=(\d+)").Groups[1].Value);
+            Run("sh", Path.Combine(Repo, "stubs", "steam", "setup.sh"), f.Root);
         }
         public static string Run(string program, params string[] args)
         {
@@ -45,8 +44,9 @@ namespace SYRONEX.Tests
         public void Subscribe(params ulong[] ids) { File.WriteAllLines(Path.Combine(Dir, "subscriptions.txt"), ids.Select(id => id.ToString())); }
         public void Dispose()
         {
-            Run(Path.Combine(Root, "steam.exe"), "-shutdown");
-            try { using (var p = Process.GetProcessById(steam)) p.WaitForExit(5000); } catch (ArgumentException) { }
+            // Until the process is gone (not only exited), so the next test's Steam is the one process named steam.
+            int running = SteamPid(); Run(Path.Combine(Root, "steam.exe"), "-shutdown");
+            for (int i = 0; i < 100 && Directory.Exists("/proc/" + running); i++) System.Threading.Thread.Sleep(50);
             if (web != null) { web.Kill(); web.WaitForExit(); web.Dispose(); Environment.SetEnvironmentVariable("OZL_REMOTE", null); }
             Environment.SetEnvironmentVariable("OZL_STEAM_DIR", null);
         }
