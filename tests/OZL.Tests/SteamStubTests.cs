@@ -40,7 +40,7 @@ namespace SYRONEX.Tests
             Environment.SetEnvironmentVariable("OZL_REMOTE", "https://api.steampowered.com/=" + web.StandardOutput.ReadLine());
         }
         // The pid Steam's registry values name (the running steam.exe).
-        public int SteamPid() { return (int)Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam\ActiveProcess").GetValue("pid"); }
+        public int SteamPid() { using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam\ActiveProcess")) return (int)key.GetValue("pid"); }
         public void Subscribe(params ulong[] ids) { File.WriteAllLines(Path.Combine(Dir, "subscriptions.txt"), ids.Select(id => id.ToString())); }
         public void Dispose()
         {
