@@ -345,7 +345,7 @@ sealed class NativeBuddyTakeoverEnvironment : BuddyTakeoverEnvironment {
     internal override BuddySteamIdentity Capture(){return SteamLaunchOptions.NativeCurrent(engine);}
     internal override BuddySteamState Inspect(BuddySteamIdentity id){
         if(id==null || id.Pid<=0 || string.IsNullOrEmpty(id.Executable))return BuddySteamState.Changed;
-        try{using(Process p=Process.GetProcessById(id.Pid)){if(!p.HasExited && p.StartTime.ToUniversalTime().Ticks==id.Birth && BuddyTakeover.Same(p.MainModule.FileName,id.Executable))return BuddySteamState.Unchanged;}}
+        try{using(Process p=Process.GetProcessById(id.Pid)){if(!p.HasExited && (Type.GetType("Mono.Runtime")!=null?SteamNativeEvidence.KernelBirth(p.Id):p.StartTime.ToUniversalTime().Ticks)==id.Birth && BuddyTakeover.Same(p.MainModule.FileName,id.Executable))return BuddySteamState.Unchanged;}}
         catch(ArgumentException){}catch(InvalidOperationException){}catch{return BuddySteamState.Changed;}
         Process[] all=Process.GetProcessesByName("steam");
         try{foreach(Process p in all){try{if(BuddyTakeover.Same(p.MainModule.FileName,id.Executable))return BuddySteamState.Changed;}catch{return BuddySteamState.Changed;}}}
