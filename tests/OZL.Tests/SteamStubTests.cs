@@ -44,9 +44,9 @@ namespace SYRONEX.Tests
         public void Subscribe(params ulong[] ids) { File.WriteAllLines(Path.Combine(Dir, "subscriptions.txt"), ids.Select(id => id.ToString())); }
         public void Dispose()
         {
-            // Until the process is gone (not only exited), so the next test's Steam is the one process named steam.
-            int running = SteamPid(); Run(Path.Combine(Root, "steam.exe"), "-shutdown");
-            for (int i = 0; i < 100 && Directory.Exists("/proc/" + running); i++) System.Threading.Thread.Sleep(50);
+            // Until no process named steam is left (exited ones too), so the next test's Steam is the one process named steam.
+            Run(Path.Combine(Root, "steam.exe"), "-shutdown");
+            for (int i = 0; i < 200 && Process.GetProcessesByName("steam").Length > 0; i++) System.Threading.Thread.Sleep(50);
             if (web != null) { web.Kill(); web.WaitForExit(); web.Dispose(); Environment.SetEnvironmentVariable("OZL_REMOTE", null); }
             Environment.SetEnvironmentVariable("OZL_STEAM_DIR", null);
         }
@@ -194,6 +194,15 @@ namespace SYRONEX.Tests
             }
         }
     
+        // Old Buddy launch arguments in the game's configuration and in the stand-in account's Steam launch options.
+        static string OldBuddy(Fixture f)
+        {
+            f.Write(Path.Combine(f.Game, "ProjectZomboid64.json"), "{\"mainClass\":\"zombie/gameStates/MainScreenState\",\"classpath\":[\"projectzomboid.jar\"],\"vmArgs\":[\"-javaagent:ZombieBuddy.jar\",\"-Xmx16g\"]}");
+            string vdf = Path.Combine(f.Root, "userdata", "22202", "config", "localconfig.vdf");
+            File.WriteAllText(vdf, File.ReadAllText(vdf).Replace("\"LaunchOptions\"\t\t\"\"", "\"LaunchOptions\"\t\t\"-javaagent:ZombieBuddy.jar -Dsteam=1\""));
+            return vdf;
+        }
+
         [Fact]
         public void BuddyTakeoverExitsTheStandInSteamRewritesItsLaunchOptionsAndReopensIt()
         {
@@ -202,9 +211,7 @@ namespace SYRONEX.Tests
             using (var s = new SteamStandIn(f))
             using (var c = new ModernController(f.Game, f.User, f.Data, false))
             {
-                f.Write(Path.Combine(f.Game, "ProjectZomboid64.json"), "{\"mainClass\":\"zombie/gameStates/MainScreenState\",\"classpath\":[\"projectzomboid.jar\"],\"vmArgs\":[\"-javaagent:ZombieBuddy.jar\",\"-Xmx16g\"]}");
-                string vdf = Path.Combine(f.Root, "userdata", "22202", "config", "localconfig.vdf");
-                File.WriteAllText(vdf, File.ReadAllText(vdf).Replace("\"LaunchOptions\"\t\t\"\"", "\"LaunchOptions\"\t\t\"-javaagent:ZombieBuddy.jar -Dsteam=1\""));
+                string vdf = OldBuddy(f);
                 int before = s.SteamPid();
                 var preview = Fixture.Json(c.Execute("buddyPreview", null));
                 Assert.Equal(new object[] { true, true, true }, new[] { preview["supported"], preview["hasConflicts"], preview["requiresSteamExit"] });
@@ -213,6 +220,43 @@ namespace SYRONEX.Tests
                 Assert.Contains("\"LaunchOptions\"\t\t\"-Dsteam=1\"", File.ReadAllText(vdf));
                 Assert.DoesNotContain("ZombieBuddy", File.ReadAllText(Path.Combine(f.Game, "ProjectZomboid64.json")));
                 Assert.NotEqual(before, s.SteamPid());
+            }
+        }
+    
+        [Fact]
+        public void BuddyPreviewChecksSteamOptionsOnlyWhileTheRegisteredSteamRuns()
+        {
+            using (var f = new Fixture())
+            using (var s = new SteamStandIn(f))
+            using (var c = new ModernController(f.Game, f.User, f.Data, false))
+            {
+                OldBuddy(f);
+                Assert.True((bool)Fixture.Json(c.Execute("buddyPreview", null))["requiresSteamExit"]);
+                // A second process named steam: the identity is no longer the one registered Steam.
+                var other = Process.Start(new ProcessStartInfo(Path.Combine(f.Root, "steam.exe")) { UseShellExecute = false, EnvironmentVariables = { ["HOME"] = f.Root } });
+                try { Assert.Contains("未能核实当前 Steam 账号", (string)Fixture.Json(c.Execute("buddyPreview", null))["message"]); }
+                finally { other.Kill(); other.WaitForExit(); other.Dispose(); }
+                SteamStandIn.Run(Path.Combine(f.Root, "steam.exe"), "-shutdown");
+                for (int i = 0; i < 100 && s.SteamPid() != 0; i++) System.Threading.Thread.Sleep(50);
+                var stopped = Fixture.Json(c.Execute("buddyPreview", null));
+                Assert.Equal(false, stopped["requiresSteamExit"]); Assert.Contains("未能核实当前 Steam 账号", (string)stopped["message"]);
+            }
+        }
+
+        [Fact]
+        public void SearchPagesAndCursorsWalkTheWholeCatalogue()
+        {
+            using (var f = new Fixture())
+            using (var s = new SteamStandIn(f))
+            using (var c = f.Controller())
+            {
+                for (ulong id = 1; id <= 51; id++) s.Item(id, "{\"title\": \"Item " + id + "\", \"updated\": " + (1600000000 + id) + "}");
+                var first = Fixture.Json(c.Execute("steamSearch", Fixture.P("query", "", "page", 1)));
+                Assert.Equal(new object[] { 50, true, 2, 51, "51" }, new[] { ((IList)first["items"]).Count, first["hasNext"], first["totalPages"], first["total"], S(((IList)first["items"])[0], "id") });
+                var second = Fixture.Json(c.Execute("steamSearch", Fixture.P("query", "", "page", 2)));
+                Assert.Equal(new object[] { "1", false }, new[] { S(((IList)second["items"])[0], "id"), second["hasNext"] });
+                var next = Fixture.Json(c.Execute("steamSearch", Fixture.P("query", "", "page", 1, "cursor", first["nextCursor"])));
+                Assert.Equal(new object[] { 1, false }, new[] { ((IList)next["items"]).Count, next["hasNext"] });
             }
         }
     }
