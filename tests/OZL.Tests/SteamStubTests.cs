@@ -105,7 +105,7 @@ namespace SYRONEX.Tests
                 Assert.Equal(new[] { "127.0.0.3:16261" }, ((IList)Fixture.Json(c.Execute("serverHall", Fixture.P("query", "river", "requestId", "h2")))["servers"]).Cast<object>().Select(r => S(r, "id")));
             }
         }
-    
+
         const string BuddyJson = "{\"title\": \"ZombieBuddy\", \"updated\": 1700000000, \"manifest\": \"101\"}";
 
         [Fact]
