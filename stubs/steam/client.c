@@ -5,7 +5,7 @@
                            (~/.mono/registry/CurrentUser/software/valve/steam): SteamPath = its folder,
                            ActiveProcess\ActiveUser = the account of OZL_STEAM_DIR/account.json, ActiveProcess\pid = its pid;
                            on exit it sets pid and ActiveUser to 0, as Steam does.
-     steam.exe -shutdown   asks the running steam.exe of the same folder to exit, as Steam's -shutdown does. */
+     steam.exe -shutdown   asks the running steam.exe of the same file to exit, as Steam's -shutdown does. */
 #include "steam_api.c"
 #include <signal.h>
 #include <errno.h>
@@ -44,11 +44,14 @@ int main(int argc, char **argv) {
     ssize_t n = readlink("/proc/self/exe", exe, sizeof exe - 1); if (n <= 0) return 1; exe[n] = 0;
     snprintf(root, sizeof root, "%s", exe); *strrchr(root, '/') = 0;
     if (argc > 1 && !strcmp(argv[1], "-shutdown")) {
-        int pid = registered_pid(); char link[64], target[4096]; snprintf(link, sizeof link, "/proc/%d/exe", pid);
-        ssize_t m = pid > 0 ? readlink(link, target, sizeof target - 1) : -1;
-        if (m <= 0) return 0;
-        target[m] = 0; if (strcmp(target, exe)) return 0;
-        kill(pid, SIGTERM); return 0;
+        DIR *d = opendir("/proc"); struct dirent *e;
+        while (d && (e = readdir(d))) {
+            int pid = atoi(e->d_name); char link[64], target[4096]; if (pid <= 0 || pid == (int)getpid()) continue;
+            snprintf(link, sizeof link, "/proc/%d/exe", pid); ssize_t m = readlink(link, target, sizeof target - 1);
+            if (m > 0) { target[m] = 0; if (!strcmp(target, exe)) kill(pid, SIGTERM); }
+        }
+        if (d) closedir(d);
+        return 0;
     }
     const char *dir = getenv("OZL_STEAM_DIR"); char p[4096]; uint32_t account = 0;
     if (dir) { snprintf(p, sizeof p, "%s/account.json", dir); J *a = jload(p); account = (uint32_t)jid(jget(a, "steamId")); jfree(a); }

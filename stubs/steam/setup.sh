@@ -42,6 +42,10 @@ old=$(running || true)
 if [ -n "$old" ] && [ "$old" != 0 ] && [ "$(basename "$(readlink "/proc/$old/exe" 2>/dev/null)")" = steam.exe ]; then
   kill "$old"; while kill -0 "$old" 2>/dev/null; do sleep 0.1; done
 fi
+if [ -x "$root/steam.exe" ]; then
+  "$root/steam.exe" -shutdown
+  for i in $(seq 100); do ls -l /proc/[0-9]*/exe 2>/dev/null | grep -q -- "-> $root/steam.exe\$" || break; sleep 0.1; done
+fi
 cp "$bin/ozl-steam-client" "$root/steam.exe"
 OZL_STEAM_DIR=$dir setsid "$root/steam.exe" < /dev/null > /dev/null 2>&1 &
 pid=$!
