@@ -302,6 +302,111 @@ namespace SYRONEX.Tests
             }
         }
 
+        // Jobs that check the Steam account (Engine.Guard) run against the Steam stand-in (stubs/steam), whose Steam folder is the
+        // fixture's root.
+        const string Buddy = "{\"title\": \"ZombieBuddy\", \"manifest\": \"101\"}", View = "{\"title\": \"Viewpoint\", \"manifest\": \"201\"}";
+
+        [Fact]
+        public void RedetectFindsTheGameThroughSteamAndRemembersIt()
+        {
+            using (var n = new Native(gamePath: false))
+            {
+                n.GameBox.Text = "";
+                using (new SteamStandIn(n.F))
+                {
+                    n.Page("更新与下载");
+                    n.Click("重新自动识别游戏目录");
+                    Assert.Equal(n.F.Game, File.ReadAllText(Path.Combine(n.F.Data, "game-path.txt")));
+                    Assert.StartsWith("正常启动配置：3D 未配置 / 配置不完整", n.Label("正常启动配置"));
+                }
+            }
+        }
+
+        [Fact]
+        public void ComponentsInstallDownloadsAndEnablesThenUninstallDisables()
+        {
+            using (var n = new Native())
+            using (var s = new SteamStandIn(n.F))
+            {
+                s.Item(3619862853, Buddy, "mods/ZombieBuddy/libs/ZombieBuddy.jar", "jar", "mods/ZombieBuddy/libs/zbNative.dll", "native");
+                s.Item(3809306528, View, "mods/Viewpoint/mod.info", "id=Viewpoint");
+                s.WebApi();
+                n.Page("组件管理");
+                n.One<CheckBox>(c => c.Text == "额外 3D 物件模型").Checked = false;
+                n.One<CheckBox>(c => c.Text == "Shoot to Thrill 作者枪械模组").Checked = false;
+                Assert.Equal("False", File.ReadAllText(Path.Combine(n.F.Data, "shoot-selected.txt")));
+                n.Click("安装");
+                Assert.True(File.Exists(Path.Combine(s.Workshop, "3619862853", "mods", "ZombieBuddy", "libs", "ZombieBuddy.jar")));
+                Assert.Contains("mod = Viewpoint", File.ReadAllText(Path.Combine(n.User, "mods", "default.txt")));
+                Assert.Equal("jar", File.ReadAllText(Path.Combine(n.F.Game, "ZombieBuddy.jar")));
+                Assert.Equal("3D 状态：下次启动启用", n.Label("3D 状态"));
+                n.Click("卸载");
+                Assert.DoesNotContain("mod = Viewpoint", File.ReadAllText(Path.Combine(n.User, "mods", "default.txt")));
+                Assert.Equal("3D 状态：未启用 · 下次启动不启用 3D", n.Label("3D 状态"));
+                Assert.Contains("卸载完成", n.Log);
+            }
+        }
+
+        [Fact]
+        public void CheckForUpdatesDownloadsTheNewerBuddy()
+        {
+            using (var n = new Native())
+            using (var s = new SteamStandIn(n.F))
+            {
+                s.Item(3619862853, Buddy, "mods/ZombieBuddy/libs/ZombieBuddy.jar", "jar 1", "mods/ZombieBuddy/libs/zbNative.dll", "native");
+                s.Item(3809306528, View, "mods/Viewpoint/mod.info", "id=Viewpoint");
+                s.WebApi();
+                n.Page("更新与下载");
+                n.Click("检查并下载所需更新");
+                Assert.Equal("jar 1", File.ReadAllText(Path.Combine(s.Workshop, "3619862853", "mods", "ZombieBuddy", "libs", "ZombieBuddy.jar")));
+                s.Item(3619862853, Buddy.Replace("101", "102"), "mods/ZombieBuddy/libs/ZombieBuddy.jar", "jar 2", "mods/ZombieBuddy/libs/zbNative.dll", "native");
+                n.Page("组件管理");
+                n.Click("检查更新");
+                Assert.Equal("jar 2", File.ReadAllText(Path.Combine(s.Workshop, "3619862853", "mods", "ZombieBuddy", "libs", "ZombieBuddy.jar")));
+                Assert.Contains("3619862853", File.ReadAllText(Path.Combine(n.F.Data, "workshop-paths.json")));
+                Assert.Contains("基础依赖已核对；启用状态保留。", n.Log);
+            }
+        }
+
+        [Fact]
+        public void LaunchAsksSteamToStartTheGame()
+        {
+            using (var n = new Native())
+            using (new SteamStandIn(n.F))
+            {
+                string record = Opener(n);
+                try
+                {
+                    n.Click("启动游戏  →");
+                    Assert.Equal(new[] { "steam://rungameid/108600" }, Opened(record));
+                    Assert.Contains("已向 Steam 发送启动请求。", n.Log);
+                }
+                finally { Environment.SetEnvironmentVariable("OZL_URL_OPENER", null); }
+            }
+        }
+
+        [Fact]
+        public void MaintenanceClearsTheMultiplayerMapCacheAndRebuildsTheWorkshop()
+        {
+            using (var n = new Native())
+            using (var s = new SteamStandIn(n.F))
+            {
+                string server = Path.Combine(n.User, "Saves", "Multiplayer", "1.2.3.4_16261_x");
+                n.F.Write(Path.Combine(server, "map_1_2.bin"), "chunk"); n.F.Write(Path.Combine(server, "players.db"), "db");
+                s.Item(111, "{\"title\": \"A\"}", "mods/A/mod.info", "id=A");
+                s.Subscribe(111);
+                n.F.Write(Path.Combine(s.Workshop, "111", "stale.txt"), "old");
+                n.Page("维护与诊断");
+                n.Click("清除多人地图缓存");
+                Assert.Equal(new[] { "players.db" }, Directory.GetFiles(server).Select(Path.GetFileName));
+                Assert.Contains("已清除 1 个多人地图区块缓存文件", n.Log);
+                n.Click("清空工坊文件并重新下载");
+                Assert.False(File.Exists(Path.Combine(s.Workshop, "111", "stale.txt")), n.Log);
+                Assert.True(File.Exists(Path.Combine(s.Workshop, "111", "mods", "A", "mod.info")));
+                Assert.Equal(new[] { "清除多人缓存", "工坊全量重下载" }, n.Dialogs.Select(d => d.Split('|')[0]));
+            }
+        }
+
         [Fact]
         public void BuddyTakeoverScansTakesOverAndRecoversTheOldLaunchArgument()
         {
