@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
+using static SYRONEX.ForceTakeover;
 
 namespace SYRONEX {
 // 退役旧“瞄准桥接”：OrangeShootPresentation 代理、启动参数与模组行。
@@ -17,13 +18,6 @@ internal sealed class PresentationBridge {
     public string LastBackup { get; private set; }
     static string[] Files(Engine e) { return new[]{Path.Combine(e.Game,LegacyPresentationBridge.Name),Path.Combine(e.Game,LegacyPresentationBridge.ConfigName)}; }
     static bool IsAgent(string argument) { return argument.IndexOf(Agent,StringComparison.OrdinalIgnoreCase)>=0; }
-    static byte[] Read(string path) { LauncherMaintenance.NoReparse(path); if(!File.Exists(path))return null; if(new FileInfo(path).Length>2097152)throw new IOException("文件超过安全读取大小："+Path.GetFileName(path)); return File.ReadAllBytes(path); }
-    static void Atomic(string path,byte[] bytes) {
-        LauncherMaintenance.NoReparse(path);
-        string temp=path+".new-"+Guid.NewGuid().ToString("N");
-        try { using(var stream=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){stream.Write(bytes,0,bytes.Length);stream.Flush(true);} if(File.Exists(path))File.Replace(temp,path,null);else File.Move(temp,path); }
-        finally { if(File.Exists(temp))File.Delete(temp); }
-    }
     static IEnumerable<Dictionary<string,object>> Branches(Dictionary<string,object> node) {
         object value;
         if(node.TryGetValue("vmArgs",out value)) {
@@ -57,13 +51,13 @@ internal sealed class PresentationBridge {
         var done=new List<string>();var left=new List<string>();
         try {
             byte[] before=Read(e.Config);bool found;
-            if(before!=null){byte[] after=Detached(before,out found);if(found){Atomic(e.Config,after);done.Add("已移除旧瞄准桥接启动参数");}}
+            if(before!=null){byte[] after=Detached(before,out found);if(found){Durable(e.Config,after);done.Add("已移除旧瞄准桥接启动参数");}}
         } catch(Exception ex) { left.Add("启动参数："+ex.Message); }
         try {
             byte[] before=Read(e.Mods);byte[] after=before==null?null:RemoveRow(before);
             byte[] record=LaunchProfiles.RetirePresentationRecord(e,before,after);
-            if(before!=null && !before.SequenceEqual(after)){Atomic(e.Mods,after);done.Add("已从默认模组列表移除旧瞄准桥接");}
-            if(record!=null){Atomic(LaunchProfiles.Journal(e),record);done.Add("已同步本次启动会话的恢复记录");}
+            if(before!=null && !before.SequenceEqual(after)){Durable(e.Mods,after);done.Add("已从默认模组列表移除旧瞄准桥接");}
+            if(record!=null){Durable(LaunchProfiles.Journal(e),record);done.Add("已同步本次启动会话的恢复记录");}
         } catch(Exception ex) { left.Add("模组列表："+ex.Message); }
         string[] present=Files(e).Where(p=>{LauncherMaintenance.NoReparse(p);return File.Exists(p);}).ToArray();
         if(present.Length>0) {

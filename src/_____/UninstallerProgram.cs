@@ -93,7 +93,7 @@ namespace SYRONEX
     }
     // Under Mono every managed program's process image is mono-sgen, StartTime moves by fractions of a millisecond between
     // readings, and another program's exit cannot be waited for: there a process is its program (the entry assembly, or the first argument mono was given) and its start
-    // in clock ticks since boot (/proc). Elsewhere MainModule and StartTime, unchanged.
+    // as the kernel records it (/proc). Elsewhere MainModule and StartTime, unchanged.
     internal static class MonoProcessIdentity
     {
         static readonly bool Mono = Type.GetType("Mono.Runtime") != null;
@@ -105,9 +105,7 @@ namespace SYRONEX
         }
         internal static long Started(Process p)
         {
-            if (!Mono) return p.StartTime.ToUniversalTime().Ticks;
-            string stat = File.ReadAllText("/proc/" + p.Id + "/stat");
-            return long.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[19]);
+            return Mono ? SteamNativeEvidence.KernelBirth(p.Id) : p.StartTime.ToUniversalTime().Ticks;
         }
         // Mono's WaitForExit returns at once for a process this one did not start; HasExited does follow it.
         internal static bool Exited(Process p, int milliseconds)

@@ -7,6 +7,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
+using static SYRONEX.ForceTakeover;
 
 namespace SYRONEX
 {
@@ -35,20 +36,6 @@ namespace SYRONEX
         internal JavaComponents(Engine e, Action<int, string> progress, string owner = null, byte[] cleanMain = null) { engine = e; this.progress = progress; this.owner = owner; this.cleanMain = cleanMain; folder = Path.Combine(Path.GetFullPath(e.Data), "java-components"); pending = Path.Combine(folder, "pending.json"); }
         static JavaScriptSerializer Json() { return new JavaScriptSerializer { MaxJsonLength = 8 << 20, RecursionLimit = 64 }; }
         static string Hash(byte[] bytes) { return bytes == null ? "missing" : DlssInstaller.Hash(bytes).ToLowerInvariant(); }
-        static string Full(string path) { return Path.GetFullPath(path).TrimEnd('\\', '/'); }
-        static byte[] Read(string path, int max = 2 << 20)
-        {
-            LauncherMaintenance.NoReparse(path); if (!File.Exists(path)) return null;
-            if (new FileInfo(path).Length > max) throw new IOException("Java 组件文件异常过大。");
-            return File.ReadAllBytes(path);
-        }
-        static void Durable(string path, byte[] bytes)
-        {
-            LauncherMaintenance.NoReparse(path);
-            var temp = path + ".orange-" + Guid.NewGuid().ToString("N") + ".tmp";
-            try { using (var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { stream.Write(bytes, 0, bytes.Length); stream.Flush(true); } if (File.Exists(path)) File.Replace(temp, path, null); else File.Move(temp, path); }
-            finally { if (File.Exists(temp)) File.Delete(temp); }
-        }
         internal string TakeoverStorePath { get { return Full(Path.Combine(folder, "receipts.json")); } }
         string Backup(string id, int index, bool after) { return Path.Combine(folder, id, index + (after ? ".after" : ".before")); }
         static bool Target(Change c) { return c != null && Path.IsPathRooted(c.target ?? "") && Path.GetFileName(c.target) == "mod.info" && Regex.IsMatch(c.before ?? "", "^[a-f0-9]{64}$") && Regex.IsMatch(c.after ?? "", "^[a-f0-9]{64}$"); }

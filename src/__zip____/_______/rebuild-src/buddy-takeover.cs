@@ -4,12 +4,11 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Security.AccessControl;
-using System.Security.Principal;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
+using static SYRONEX.ForceTakeover;
 
 namespace SYRONEX {
 // Ordinary takeover of old Buddy launch arguments; ForceTakeover (force-takeover.cs) is its sibling.
@@ -23,25 +22,6 @@ static class BuddyTakeover {
     static string Folder(Engine e){return Path.GetDirectoryName(PendingForForce(e));}
     static string Last(Engine e){return Path.Combine(Folder(e),"last.json");}
     static JavaScriptSerializer Json(){return new JavaScriptSerializer{MaxJsonLength=8388608,RecursionLimit=64};}
-    static string Full(string path){return Path.GetFullPath(path).TrimEnd('\\','/');}
-    internal static bool Same(string a,string b){return !string.IsNullOrEmpty(a) && !string.IsNullOrEmpty(b) && string.Equals(Full(a),Full(b),StringComparison.OrdinalIgnoreCase);}
-    internal static string Hash(byte[] bytes){return bytes==null?"absent":DlssInstaller.Hash(bytes);}
-    internal static byte[] Read(string path,int maximum=16777216){LauncherMaintenance.NoReparse(path);if(!File.Exists(path))return null;using(FileStream stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read)){if(stream.Length>maximum)throw new IOException("接管文件超过安全读取大小。");byte[] data=new byte[(int)stream.Length];int offset=0,n;while(offset<data.Length && (n=stream.Read(data,offset,data.Length-offset))>0)offset+=n;if(offset!=data.Length)throw new IOException(Changed);return data;}}
-    static string Text(byte[] bytes,out Encoding encoding,out byte[] bom){int skip=0;encoding=Utf8;if(bytes.Length>=3 && bytes[0]==0xef && bytes[1]==0xbb && bytes[2]==0xbf)skip=3;else if(bytes.Length>=2 && bytes[0]==0xff && bytes[1]==0xfe){skip=2;encoding=new UnicodeEncoding(false,false,true);}else if(bytes.Length>=2 && bytes[0]==0xfe && bytes[1]==0xff){skip=2;encoding=new UnicodeEncoding(true,false,true);}bom=bytes.Take(skip).ToArray();return encoding.GetString(bytes,skip,bytes.Length-skip);}
-    static void Private(string path){
-        LauncherMaintenance.NoReparse(path);
-        if(Type.GetType("Mono.Runtime")!=null){Directory.CreateDirectory(path);return;}
-        DirectorySecurity security=new DirectorySecurity();
-        security.SetAccessRuleProtection(true,false);
-        security.SetOwner(WindowsIdentity.GetCurrent().User);
-        security.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User,FileSystemRights.FullControl,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow));
-        if(Directory.Exists(path))Directory.SetAccessControl(path,security);else Directory.CreateDirectory(path,security);
-    }
-    static void Durable(string path,byte[] bytes){
-        LauncherMaintenance.NoReparse(path);
-        string temp=path+"."+Guid.NewGuid().ToString("N")+".tmp";
-        try{using(FileStream stream=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){stream.Write(bytes,0,bytes.Length);stream.Flush(true);}if(File.Exists(path))File.Replace(temp,path,null);else File.Move(temp,path);}finally{if(File.Exists(temp))File.Delete(temp);}
-    }
     static BuddyTakeoverEnvironment Env(Engine e,BuddyTakeoverEnvironment env){return env ?? (e.TestMode?(BuddyTakeoverEnvironment)new DisabledBuddyTakeoverEnvironment():new NativeBuddyTakeoverEnvironment(e));}
     static bool Known(BuddySteamIdentity id){
         if(id==null || id.Options==null || !id.Options.KnownIdentity || id.Pid<=0 || id.Birth<=0 || !Same(id.Executable,Path.Combine(id.Options.Root,"steam.exe")))return false;
@@ -345,10 +325,10 @@ sealed class NativeBuddyTakeoverEnvironment : BuddyTakeoverEnvironment {
     internal override BuddySteamIdentity Capture(){return SteamLaunchOptions.NativeCurrent(engine);}
     internal override BuddySteamState Inspect(BuddySteamIdentity id){
         if(id==null || id.Pid<=0 || string.IsNullOrEmpty(id.Executable))return BuddySteamState.Changed;
-        try{using(Process p=Process.GetProcessById(id.Pid)){if(!p.HasExited && (Type.GetType("Mono.Runtime")!=null?SteamNativeEvidence.KernelBirth(p.Id):p.StartTime.ToUniversalTime().Ticks)==id.Birth && BuddyTakeover.Same(p.MainModule.FileName,id.Executable))return BuddySteamState.Unchanged;}}
+        try{using(Process p=Process.GetProcessById(id.Pid)){if(!p.HasExited && (Type.GetType("Mono.Runtime")!=null?SteamNativeEvidence.KernelBirth(p.Id):p.StartTime.ToUniversalTime().Ticks)==id.Birth && ForceTakeover.Same(p.MainModule.FileName,id.Executable))return BuddySteamState.Unchanged;}}
         catch(ArgumentException){}catch(InvalidOperationException){}catch{return BuddySteamState.Changed;}
         Process[] all=Process.GetProcessesByName("steam");
-        try{foreach(Process p in all){try{if(BuddyTakeover.Same(p.MainModule.FileName,id.Executable))return BuddySteamState.Changed;}catch{return BuddySteamState.Changed;}}}
+        try{foreach(Process p in all){try{if(ForceTakeover.Same(p.MainModule.FileName,id.Executable))return BuddySteamState.Changed;}catch{return BuddySteamState.Changed;}}}
         finally{foreach(Process p in all)p.Dispose();}
         return BuddySteamState.Exited;
     }

@@ -19,23 +19,22 @@ internal sealed class ForceTakeover : IDisposable {
     int busy;bool disposed;string handledStamp;
     public void Dispose(){disposed=true;}
     JavaScriptSerializer Json(){return new JavaScriptSerializer{MaxJsonLength=8388608,RecursionLimit=64};}
-    static string Full(string path){return Path.GetFullPath(path).TrimEnd('\\','/');}
-    static bool Same(string a,string b){return !string.IsNullOrEmpty(a) && !string.IsNullOrEmpty(b) && string.Equals(Full(a),Full(b),StringComparison.OrdinalIgnoreCase);}
-    static string Hash(byte[] bytes){return bytes==null?"absent":DlssInstaller.Hash(bytes);}
+    internal static string Full(string path){return Path.GetFullPath(path).TrimEnd('\\','/');}
+    internal static bool Same(string a,string b){return !string.IsNullOrEmpty(a) && !string.IsNullOrEmpty(b) && string.Equals(Full(a),Full(b),StringComparison.OrdinalIgnoreCase);}
+    internal static string Hash(byte[] bytes){return bytes==null?"absent":DlssInstaller.Hash(bytes);}
     static bool Nonce(string value){return Regex.IsMatch(value??"","^[a-f0-9]{32}$");}
-    static byte[] Read(string path,int maximum=16777216){LauncherMaintenance.NoReparse(path);if(!File.Exists(path))return null;using(FileStream stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read)){if(stream.Length>maximum)throw new IOException("接管文件超过安全读取大小。");byte[] data=new byte[(int)stream.Length];int offset=0,n;while(offset<data.Length && (n=stream.Read(data,offset,data.Length-offset))>0)offset+=n;if(offset!=data.Length)throw new IOException(Changed);return data;}}
-    static string Text(byte[] bytes,out Encoding encoding,out byte[] bom){int skip=0;encoding=Utf8;if(bytes.Length>=3 && bytes[0]==0xef && bytes[1]==0xbb && bytes[2]==0xbf)skip=3;else if(bytes.Length>=2 && bytes[0]==0xff && bytes[1]==0xfe){skip=2;encoding=new UnicodeEncoding(false,false,true);}else if(bytes.Length>=2 && bytes[0]==0xfe && bytes[1]==0xff){skip=2;encoding=new UnicodeEncoding(true,false,true);}bom=bytes.Take(skip).ToArray();return encoding.GetString(bytes,skip,bytes.Length-skip);}
-    static void Private(string path){
+    internal static byte[] Read(string path,int maximum=16777216){LauncherMaintenance.NoReparse(path);if(!File.Exists(path))return null;using(FileStream stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read)){if(stream.Length>maximum)throw new IOException("接管文件超过安全读取大小。");byte[] data=new byte[(int)stream.Length];int offset=0,n;while(offset<data.Length && (n=stream.Read(data,offset,data.Length-offset))>0)offset+=n;if(offset!=data.Length)throw new IOException(Changed);return data;}}
+    internal static string Text(byte[] bytes,out Encoding encoding,out byte[] bom){int skip=0;encoding=Utf8;if(bytes.Length>=3 && bytes[0]==0xef && bytes[1]==0xbb && bytes[2]==0xbf)skip=3;else if(bytes.Length>=2 && bytes[0]==0xff && bytes[1]==0xfe){skip=2;encoding=new UnicodeEncoding(false,false,true);}else if(bytes.Length>=2 && bytes[0]==0xfe && bytes[1]==0xff){skip=2;encoding=new UnicodeEncoding(true,false,true);}bom=bytes.Take(skip).ToArray();return encoding.GetString(bytes,skip,bytes.Length-skip);}
+    internal static void Private(string path){
         LauncherMaintenance.NoReparse(path);
         if(Type.GetType("Mono.Runtime")!=null){Directory.CreateDirectory(path);return;}
         DirectorySecurity security=new DirectorySecurity();
         security.SetAccessRuleProtection(true,false);
-        SecurityIdentifier user=Type.GetType("Mono.Runtime")!=null?new SecurityIdentifier("S-1-22-1-"+WindowsIdentity.GetCurrent().Token):WindowsIdentity.GetCurrent().User;
-        security.SetOwner(user);
-        security.AddAccessRule(new FileSystemAccessRule(user,FileSystemRights.FullControl,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow));
-        if(Directory.Exists(path)){if(Type.GetType("Mono.Runtime")==null)Directory.SetAccessControl(path,security);}else Directory.CreateDirectory(path,security);
+        security.SetOwner(WindowsIdentity.GetCurrent().User);
+        security.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User,FileSystemRights.FullControl,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow));
+        if(Directory.Exists(path))Directory.SetAccessControl(path,security);else Directory.CreateDirectory(path,security);
     }
-    static void Durable(string path,byte[] bytes){
+    internal static void Durable(string path,byte[] bytes){
         LauncherMaintenance.NoReparse(path);
         string temp=path+"."+Guid.NewGuid().ToString("N")+".tmp";
         try{using(FileStream stream=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){stream.Write(bytes,0,bytes.Length);stream.Flush(true);}if(File.Exists(path))File.Replace(temp,path,null);else File.Move(temp,path);}finally{if(File.Exists(temp))File.Delete(temp);}
