@@ -81,7 +81,7 @@ namespace SYRONEX
             try {
                 string now = Fingerprint(e, key),receipt=Receipt(e,key);LauncherMaintenance.NoReparse(receipt);string saved = "", at = ""; if(File.Exists(receipt)){if(new FileInfo(receipt).Length>8192)throw new Exception();var r=Json().Deserialize<Dictionary<string,string>>(File.ReadAllText(receipt));saved=r["hash"];at=r["appliedUtc"];}
                 if((key=="buddy"||key=="viewpoint")&&saved==""){string legacyPath=Receipt(e,"base");LauncherMaintenance.NoReparse(legacyPath);if(File.Exists(legacyPath)&&new FileInfo(legacyPath).Length<=8192){var legacy=Json().Deserialize<Dictionary<string,string>>(File.ReadAllText(legacyPath));if(legacy.TryGetValue("appliedUtc",out string legacyAt)){d["legacyAppliedUtc"]=legacyAt;d["legacyEvidenceWarning"]="此前为合并组件记录；独立组件尚未重新核对。";}}}
-                bool configured = (bool)d["configured"]; d["sourceFingerprint"] = now; d["sourceState"] = now == "" ? "missing" : saved == "" ? "unrecorded" : now == saved ? "same" : "changed"; d["appliedUtc"] = at;
+                bool configured = (bool)d["enabled"]; d["sourceFingerprint"] = now; d["sourceState"] = now == "" ? "missing" : saved == "" ? "unrecorded" : now == saved ? "same" : "changed"; d["appliedUtc"] = at;
                 d["runtimeState"] = configured ? "下次启动启用" : "当前本地清单未启用";
                 d["manifests"] = Items(key).Select(i => new { id = i.ToString(), manifest = Manifest(e, i) }).ToArray();
                 if (key == "base" || key == "buddy")

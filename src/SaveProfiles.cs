@@ -93,7 +93,7 @@ namespace SYRONEX {
             var warnings = new List<string>(); var result = new List<object>();
             foreach (var root in Dirs(Path.Combine(e.User, "Saves"), warnings)) foreach (var child in Dirs(root, warnings)) {
                 var id = Path.GetFileName(root) + "/" + Path.GetFileName(child);
-                    try { bool inherited; var d = Load(e, ResolveSave(e, id), out inherited); result.Add(new { id, folder = Path.GetFileName(child), group = Path.GetFileName(root), updated = Directory.GetLastWriteTimeUtc(child).ToString("o"), count = d.Mods.Length, multiplayer = !Path.GetFileName(root).Equals("Multiplayer", StringComparison.OrdinalIgnoreCase) }); }
+                    try { bool inherited; var d = Load(e, ResolveSave(e, id), out inherited); result.Add(new { id, folder = Path.GetFileName(child), group = Path.GetFileName(root), updated = Directory.GetLastWriteTimeUtc(child).ToString("o"), count = d.Mods.Length, multiplayer = Path.GetFileName(root).Equals("Multiplayer", StringComparison.OrdinalIgnoreCase) }); }
                     catch (Exception exception) { warnings.Add(id + "：" + exception.Message); }
             }
             return new { profiles = result, warnings };

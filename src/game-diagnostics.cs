@@ -80,7 +80,7 @@ namespace SYRONEX {
                 if (e == null) throw new ArgumentException();
                 Collect(state, At(Path.Combine(e.User, "console.txt"), "console", "game-log", "游戏控制台"));
                 Collect(state, At(Path.Combine(e.Data, "diagnostics", "launcher.log"), "launcher", "launcher-log", "启动器任务日志"));
-                List<Candidate> logs = Discover(state, Path.Combine(e.User, "logs"), "user-logs", false, "game-log", "游戏日志");
+                List<Candidate> logs = Discover(state, Path.Combine(e.User, "Logs"), "user-logs", false, "game-log", "游戏日志");
                 int count = 0;
                 foreach (Candidate c in logs.OrderByDescending(c => c.Modified).ThenBy(c => c.Path, StringComparer.Ordinal).Take(4)) {
                     c.Source.id = "user-log-" + (++count);

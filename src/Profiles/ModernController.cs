@@ -1203,7 +1203,7 @@ namespace SYRONEX {
             try {
                 string name = key == "base" || key == "viewpoint" ? "Viewpoint" : key == "models" ?
                     "PZVoxelStudioViewpoint" : key == "shoot" ? "ShootToThrillMultiplayer" :
-                    "AmuTranslationJava";
+                    ChinesePatch.Id;
                 AddonFiles found = ViewpointAddons.Find(e, new ViewpointAddon(key, item, name, key, "", ""));
                 string version;
                 if (found.Metadata.TryGetValue("modversion", out version) || found.Metadata.TryGetValue("version", out version)) return version;

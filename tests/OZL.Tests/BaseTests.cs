@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Xunit;
 
@@ -29,6 +30,23 @@ namespace SYRONEX.Tests
                 Assert.Equal("41.78", version["value"]);
                 Assert.Equal("projectzomboid.jar", version["source"]);
                 Assert.Equal("未检测", ((IDictionary)status["hardware"])["gpu"]);
+            }
+        }
+
+        [Fact]
+        public void StatusCardCarriesItsSourceEvidenceAndTheInstalledModVersion()
+        {
+            using (var f = new Fixture())
+            using (var c = f.Controller())
+            {
+                f.Write(Path.GetFullPath(Path.Combine(f.Game, "..", "..", "workshop", "content", "108600", "3810637496", "mods", "LaoYuTranslationJava", "mod.info")), "name=Chinese\nid=LaoYuTranslationJava\nmodversion=3.0\n");
+                f.Write(Path.Combine(f.User, "mods", "default.txt"), "VERSION = 1,\nmods\n{\n    mod = LaoYuTranslationJava,\n}\n");
+                f.Write(Path.Combine(f.Data, "component-receipts", "chinese.json"), "{\"hash\":\"recorded-before\",\"appliedUtc\":\"2026-01-01T00:00:00Z\"}");
+                var card = ((ArrayList)Fixture.Json(c.Execute("status", Fixture.P()))["items"]).Cast<IDictionary>().Single(i => (string)i["id"] == "chinese");
+                Assert.Equal("3.0", card["localVersion"]);
+                Assert.Equal("changed", card["sourceState"]);
+                Assert.Equal(true, card["needsReapply"]);
+                Assert.Equal("下次启动启用", card["runtimeState"]);
             }
         }
 
@@ -169,7 +187,9 @@ namespace SYRONEX.Tests
             using (var f = new Fixture())
             using (var c = f.Controller())
             {
+                f.Write(Path.Combine(f.User, "Logs", "2026-01-01_DebugLog.txt"), "LOG  : General     , 1> game started\n");
                 var report = Fixture.Json(c.Execute("gameDiagnostics", Fixture.P()));
+                Assert.Contains(((ArrayList)report["sources"]).Cast<IDictionary>(), s => (string)s["id"] == "user-log-1");
                 var console = (IDictionary)((ArrayList)report["sources"])[0];
                 Assert.Equal("console", console["id"]);
                 Assert.Equal("missing", console["status"]);

@@ -156,6 +156,7 @@ namespace SYRONEX.Tests
                 Assert.Equal(new[] { "Multiplayer/srv_16261", "Sandbox/World1" }, rows.Keys.OrderBy(k => k, StringComparer.Ordinal));
                 Assert.Equal(1, rows["Sandbox/World1"]["count"]);
                 Assert.Equal("Sandbox", rows["Sandbox/World1"]["group"]);
+                Assert.Equal(false, rows["Sandbox/World1"]["multiplayer"]); Assert.Equal(true, rows["Multiplayer/srv_16261"]["multiplayer"]);
             }
         }
 
