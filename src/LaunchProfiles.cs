@@ -267,18 +267,18 @@ namespace SYRONEX
 			Version version = GameVersionProbe.Read(e.Game);
 			return version != null && version.Major == 41;
 		}
-		static Dictionary<string, byte[]> BridgeFiles(string folder, bool legacy)
+		static Dictionary<string, byte[]> BridgeFiles(string folder, bool legacy, byte[] script)
 		{
 			byte[] info = Encoding.UTF8.GetBytes(
 				"name=Orange Launcher Session\nid=OrangeLauncherSession\n" +
 				"description=一次性客户端启动桥接，不修改服务器。\n");
 			if (legacy) return new Dictionary<string, byte[]> {
 				{ Path.Combine(folder, "mod.info"), info },
-				{ Path.Combine(folder, "media", "lua", "client", "OrangeLaunchBridge.lua"), Script() } };
+				{ Path.Combine(folder, "media", "lua", "client", "OrangeLaunchBridge.lua"), script } };
 			return new Dictionary<string, byte[]> {
 				{ Path.Combine(folder, "common", "mod.info"), info },
 				{ Path.Combine(folder, "42", "mod.info"), Encoding.UTF8.GetBytes("name=Orange Launcher Session\nid=OrangeLauncherSession\n") },
-				{ Path.Combine(folder, "42", "media", "lua", "client", "OrangeLaunchBridge.lua"), Script() } };
+				{ Path.Combine(folder, "42", "media", "lua", "client", "OrangeLaunchBridge.lua"), script } };
 		}
 		static string QuoteArgument(string value)
 		{
@@ -398,7 +398,7 @@ namespace SYRONEX
 				try { record.CaptureRevision = ServerWorkshopCatalog.Revision(e.Data, record.CaptureEndpoint); }
 				catch { record.CaptureRevision = null; }
 			}
-			var files = BridgeFiles(bridge, LegacyBuild(e));
+			var files = BridgeFiles(bridge, LegacyBuild(e), Script());
 			foreach (var translation in translations) files.Add(translation.Key, translation.Value);
 			foreach (var file in files) record.Files[file.Key] = DlssInstaller.Hash(file.Value);
 			ValidateRecord(e, record);
@@ -435,7 +435,7 @@ namespace SYRONEX
 				throw new Exception("启动恢复记录缺少有效会话及文件校验。");
 			string bridge = Path.Combine(e.User, "mods", ModId);
 			var allowed = new HashSet<string>(BridgeFiles(bridge,
-				record.Files.ContainsKey(Path.Combine(bridge, "mod.info"))).Keys
+				record.Files.ContainsKey(Path.Combine(bridge, "mod.info")), null).Keys
 				.Select(Path.GetFullPath), StringComparer.OrdinalIgnoreCase);
 			var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 			foreach (var item in record.Files)

@@ -5,7 +5,10 @@
                            (~/.mono/registry/CurrentUser/software/valve/steam): SteamPath = its folder,
                            ActiveProcess\ActiveUser = the account of OZL_STEAM_DIR/account.json, ActiveProcess\pid = its pid;
                            on exit it sets pid and ActiveUser to 0, as Steam does.
-     steam.exe -shutdown   asks the running steam.exe of the same file to exit, as Steam's -shutdown does. */
+     steam.exe -shutdown   asks the running steam.exe of the same file to exit, as Steam's -shutdown does.
+     steam.exe steam://rungameid/108600          starts the game of App 108600 from this Steam folder's library
+                           (steamapps/common/<installdir of appmanifest_108600.acf>/ProjectZomboid64.exe) and returns;
+     steam.exe steam://nav/games/details/108600  is accepted (the library page). */
 #include "steam_api.c"
 #include <signal.h>
 #include <errno.h>
@@ -53,6 +56,17 @@ int main(int argc, char **argv) {
         if (d) closedir(d);
         return 0;
     }
+    if (argc > 1 && !strcmp(argv[1], "steam://nav/games/details/108600")) return 0;
+    if (argc > 1 && !strcmp(argv[1], "steam://rungameid/108600")) {
+        char acf[4096], game[4096], exe_path[4096]; snprintf(acf, sizeof acf, "%s/steamapps/appmanifest_108600.acf", root);
+        char *text = slurp(acf, NULL), *at = text ? strstr(text, "\"installdir\"") : NULL, *end;
+        if (!at || !(at = strchr(at + 12, '"')) || !(end = strchr(++at, '"'))) { fprintf(stderr, "steam.exe: %s names no installdir\n", acf); return 1; }
+        *end = 0; snprintf(game, sizeof game, "%s/steamapps/common/%s", root, at); free(text); path(exe_path, game, "ProjectZomboid64.exe");
+        pid_t child = fork();
+        if (child == 0) { setsid(); int null = open("/dev/null", O_RDWR); dup2(null, 0); dup2(null, 1); dup2(null, 2); if (chdir(game) == 0) execl(exe_path, exe_path, (char *)NULL); _exit(127); }
+        return child > 0 ? 0 : 1;
+    }
+    if (argc > 1 && !strncmp(argv[1], "steam://", 8)) { fprintf(stderr, "steam.exe: unsupported address %s\n", argv[1]); return 2; }
     const char *dir = getenv("OZL_STEAM_DIR"); char p[4096]; uint32_t account = 0;
     if (dir) { snprintf(p, sizeof p, "%s/account.json", dir); J *a = jload(p); account = (uint32_t)jid(jget(a, "steamId")); jfree(a); }
     if (!account) { fprintf(stderr, "steam.exe: OZL_STEAM_DIR/account.json names no steamId\n"); return 2; }

@@ -5,8 +5,9 @@
 #                                          Mono's file registry, ~/.mono/registry
 #   <root>/userdata/<account>/config/localconfig.vdf
 #   <root>/steamapps/appmanifest_108600.acf, steamapps/workshop/content/108600/
-#   <root>/steamapps/common/ProjectZomboid  the game folder: steam_api64.dll (a regular file) and beside it
-#                                          libsteam_api64.so, the library the Windows stand-in loads for it
+#   <root>/steamapps/common/ProjectZomboid  the game folder: ProjectZomboid64.exe (the game stand-in, stubs/game),
+#                                          steam_api64.dll (a regular file) and beside it libsteam_api64.so, the library
+#                                          the Windows stand-in loads for it
 #   $OZL_STEAM_DIR (default <root>/ozl-steam) the stand-in's folder (format: stubs/steam/steam_api.c), created if absent
 # Usage: stubs/steam/setup.sh <root>   (OZL_STEAM_BIN: the built files, default bin/Debug)
 # It prints OZL_STEAM_DIR=..., the game folder and the steam.exe pid.
@@ -17,7 +18,7 @@ bin=${OZL_STEAM_BIN:-$here/../../bin/Debug}
 mkdir -p "$1"; root=$(cd "$1" && pwd)
 dir=${OZL_STEAM_DIR:-$root/ozl-steam}
 game=$root/steamapps/common/ProjectZomboid
-for f in libsteam_api64.so ozl-steam-client; do [ -f "$bin/$f" ] || { echo "$bin/$f is missing: build first" >&2; exit 1; }; done
+for f in libsteam_api64.so ozl-steam-client ozl-game; do [ -f "$bin/$f" ] || { echo "$bin/$f is missing: build first" >&2; exit 1; }; done
 
 mkdir -p "$dir/items"
 [ -f "$dir/account.json" ] || printf '{"steamId": "76561197960287930", "persona": "OZL"}\n' > "$dir/account.json"
@@ -30,10 +31,9 @@ mkdir -p "$root/userdata/$account/config" "$game" "$root/steamapps/workshop/cont
 config=$root/userdata/$account/config/localconfig.vdf
 [ -f "$config" ] || printf '"UserLocalConfigStore"\n{\n\t"Software"\n\t{\n\t\t"Valve"\n\t\t{\n\t\t\t"Steam"\n\t\t\t{\n\t\t\t\t"apps"\n\t\t\t\t{\n\t\t\t\t\t"108600"\n\t\t\t\t\t{\n\t\t\t\t\t\t"LaunchOptions"\t\t""\n\t\t\t\t\t}\n\t\t\t\t}\n\t\t\t}\n\t\t}\n\t}\n}\n' > "$config"
 [ -f "$root/steamapps/appmanifest_108600.acf" ] || printf '"AppState"\n{\n\t"appid"\t\t"108600"\n\t"name"\t\t"Project Zomboid"\n\t"installdir"\t\t"ProjectZomboid"\n\t"StateFlags"\t\t"4"\n\t"LastOwner"\t\t"%s"\n}\n' "$steamid" > "$root/steamapps/appmanifest_108600.acf"
-[ -f "$game/ProjectZomboid64.exe" ] || printf 'exe' > "$game/ProjectZomboid64.exe"
 [ -f "$game/ProjectZomboid64.json" ] || printf '{"mainClass":"zombie/gameStates/MainScreenState","classpath":["projectzomboid.jar"],"vmArgs":["-Xms16g","-Xmx16g"]}' > "$game/ProjectZomboid64.json"
 [ -f "$game/steam_api64.dll" ] || printf 'steam_api64' > "$game/steam_api64.dll"
-cp "$bin/libsteam_api64.so" "$game/libsteam_api64.so"
+cp "$bin/libsteam_api64.so" "$game/libsteam_api64.so" && cp "$bin/ozl-game" "$game/ProjectZomboid64.exe"
 
 # One Steam process: stop the one the registry names, then start this root's steam.exe.
 values=$HOME/.mono/registry/CurrentUser/software/valve/steam/activeprocess/values.xml

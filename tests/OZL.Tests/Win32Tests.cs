@@ -10,49 +10,26 @@ using Xunit;
 namespace SYRONEX.Tests
 {
     // Jobs that reach Windows itself, run on the Windows stand-in (stubs/win32, mapped by build/App.config) and the Mono
-    // branches: the game is a stand-in executable that writes console.txt lines and stays up a few seconds.
+    // branches: the game is its stand-in (stubs/game), which writes console.txt lines and stays up a few seconds.
     public class Win32Tests
     {
-        const string GameSource = @"#include <stdio.h>
-#include <stdlib.h>
-#include <string.h>
-#include <unistd.h>
-int main(int argc, char **argv) {
-  char path[4096]; const char *user = getenv(""OZL_GAME_USER""); const char *stay = getenv(""OZL_GAME_SECONDS"");
-  for (int i = 1; i < argc; i++) if (!strncmp(argv[i], ""-cachedir="", 10)) user = argv[i] + 10;
-  if (!user) return 2;
-  snprintf(path, sizeof path, ""%s/console.txt"", user);
-  const char *lines[] = { ""LOG  : General      f:0> Loading Scripts"", ""LOG  : General      f:0> Loading Lua"" };
-  for (int i = 0; i < 2; i++) { FILE *f = fopen(path, ""a""); if (f) { fprintf(f, ""%s\n"", lines[i]); fclose(f); } usleep(500000); }
-  sleep(stay ? atoi(stay) : 4);
-  return 0;
-}
-";
-        static readonly object Compile = new object();
-        static string compiled;
+        // The game stand-in (stubs/game, built as ozl-game beside the tests) copied over the fixture's ProjectZomboid64.exe.
+        static void StandInGame(Fixture f) { File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ozl-game"), Path.Combine(f.Game, "ProjectZomboid64.exe"), true); }
 
-        // The stand-in game executable, compiled once, copied over the fixture's ProjectZomboid64.exe.
-        static void StandInGame(Fixture f)
+        static string Current()
         {
-            lock (Compile)
-                if (compiled == null)
-                {
-                    string dir = Path.Combine(Path.GetTempPath(), "ozl-standin-game-" + Guid.NewGuid().ToString("N"));
-                    Directory.CreateDirectory(dir);
-                    File.WriteAllText(Path.Combine(dir, "game.c"), GameSource);
-                    using (var gcc = Process.Start(new ProcessStartInfo("gcc", "-O2 -o ProjectZomboid64.exe game.c") { UseShellExecute = false, WorkingDirectory = dir }))
-                    { gcc.WaitForExit(); Assert.Equal(0, gcc.ExitCode); }
-                    compiled = Path.Combine(dir, "ProjectZomboid64.exe");
-                }
-            File.Copy(compiled, Path.Combine(f.Game, "ProjectZomboid64.exe"), true);
+            string current = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "dist", "OrangeZomboidLauncher", "current"));
+            Assert.True(File.Exists(Path.Combine(current, "橙子启动器.exe")), "run build/dist.sh first (the README's command does)");
+            return current;
         }
 
-        static string LauncherExe() { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "橙子启动器.exe"); }
+        // The launcher's copy of the distribution's program for its workers, in BackgroundWorkers/<sha>/ under the runtime folder.
+        static string WorkerImage(string runtime) { return ManagedBackgroundWorker.PrepareDistribution(Path.Combine(Current(), "橙子启动器.exe"), File.ReadAllText(Path.Combine(Current(), "release-public-key.xml")), runtime); }
 
-        // A worker mode of the launcher, started as the program (mono 橙子启动器.exe <mode> …) with its own HOME.
-        static int Worker(string home, params string[] args)
+        // A worker mode of the launcher, started as the launcher starts it: mono <copy> <mode> …, with its own HOME.
+        static int Worker(string image, string home, params string[] args)
         {
-            var start = new ProcessStartInfo("mono", "\"" + LauncherExe() + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false };
+            var start = new ProcessStartInfo("mono", "\"" + image + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(image) };
             start.EnvironmentVariables["HOME"] = home;
             using (var p = Process.Start(start)) { Assert.True(p.WaitForExit(120000)); return p.ExitCode; }
         }
@@ -64,7 +41,7 @@ int main(int argc, char **argv) {
         // Steam launch through the URL opener (OZL_URL_OPENER): a script that records the address and, like Steam, starts the game.
         static Dictionary<string, object> LaunchNormal(Fixture f, ModernController c, string log, bool startGame)
         {
-            string opener = f.Write(Path.Combine(f.Root, "opener.sh"), "#!/bin/sh\necho \"$1\" >> '" + log + "'\n" + (startGame ? "case \"$1\" in steam://rungameid/108600) OZL_GAME_USER='" + f.User + "' OZL_GAME_SECONDS=3 '" + Path.Combine(f.Game, "ProjectZomboid64.exe") + "' >/dev/null 2>&1 & ;; esac\n" : ""));
+            string opener = f.Write(Path.Combine(f.Root, "opener.sh"), "#!/bin/sh\necho \"$1\" >> '" + log + "'\n" + (startGame ? "case \"$1\" in steam://rungameid/108600) OZL_GAME_SECONDS=3 '" + Path.Combine(f.Game, "ProjectZomboid64.exe") + "' '-cachedir=" + f.User + "' >/dev/null 2>&1 & ;; esac\n" : ""));
             using (var chmod = Process.Start("chmod", "+x \"" + opener + "\"")) chmod.WaitForExit();
             string previous = Environment.GetEnvironmentVariable("OZL_URL_OPENER");
             Environment.SetEnvironmentVariable("OZL_URL_OPENER", opener);
@@ -114,8 +91,8 @@ int main(int argc, char **argv) {
         // The stand-in game started as the client is: from the game folder, writing into the user folder's console.txt.
         static Process StartGame(Fixture f, string user, int seconds)
         {
-            var start = new ProcessStartInfo(Path.Combine(f.Game, "ProjectZomboid64.exe")) { UseShellExecute = false, WorkingDirectory = f.Game };
-            start.EnvironmentVariables["OZL_GAME_USER"] = user; start.EnvironmentVariables["OZL_GAME_SECONDS"] = seconds.ToString();
+            var start = new ProcessStartInfo(Path.Combine(f.Game, "ProjectZomboid64.exe"), "\"-cachedir=" + user + "\"") { UseShellExecute = false, WorkingDirectory = f.Game };
+            start.EnvironmentVariables["OZL_GAME_SECONDS"] = seconds.ToString();
             return Process.Start(start);
         }
 
@@ -130,7 +107,8 @@ int main(int argc, char **argv) {
                 f.Write(Path.Combine(user, "Saves", "Sandbox", "S1", "map_t.bin"), "x");
                 Directory.CreateDirectory(data);
                 string original = File.ReadAllText(mods), request = Path.Combine(user, "Lua", "OrangeLauncherSession.request.txt");
-                Environment.SetEnvironmentVariable("OZL_GAME_USER", user); Environment.SetEnvironmentVariable("OZL_GAME_SECONDS", "5");
+                string previousHome = Environment.GetEnvironmentVariable("HOME");
+                Environment.SetEnvironmentVariable("HOME", home); Environment.SetEnvironmentVariable("OZL_GAME_SECONDS", "5");
                 Dictionary<string, object> outcome;
                 var c = new ModernController(f.Game, user, data, false);
                 try
@@ -139,7 +117,7 @@ int main(int argc, char **argv) {
                     Run(c, "launchPreflight", Fixture.P("targetKind", "save", "startupId", id, "targetId", "Sandbox/S1"));
                     outcome = Run(c, "profileLaunch", Fixture.P("startupId", id, "kind", "save", "id", "Sandbox/S1"));
                 }
-                finally { Environment.SetEnvironmentVariable("OZL_GAME_USER", null); Environment.SetEnvironmentVariable("OZL_GAME_SECONDS", null); }
+                finally { Environment.SetEnvironmentVariable("HOME", previousHome); Environment.SetEnvironmentVariable("OZL_GAME_SECONDS", null); }
                 Assert.Equal("游戏启动请求已发送", outcome["stage"]);
                 var e = new Engine(f.Game, user, data, false);
                 var record = Fixture.Json(new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(File.ReadAllText(LaunchProfiles.Journal(e))));
@@ -150,8 +128,9 @@ int main(int argc, char **argv) {
                 string nonce = Guid.NewGuid().ToString("N");
                 SaveBackups.SaveSettings(e, Path.Combine(f.Root, "backups"), 10, true);
                 LauncherNativeState.Write(Path.Combine(data, "playtime", "launch-" + nonce + ".json"), new PlaytimeRequest { game = f.Game, user = user, data = data, nonce = nonce, backupIdentity = SaveBackups.ExitIdentity(e), created = DateTime.UtcNow.AddSeconds(-10).Ticks });
-                var playtime = Task.Run(() => Worker(home, "--playtime-watch", data, nonce));
-                Assert.Equal(0, Worker(home, "--session-watch", LaunchProfiles.Key(e), (string)record["Nonce"]));
+                string image = WorkerImage(Path.Combine(home, "runtime"));
+                var playtime = Task.Run(() => Worker(image, home, "--playtime-watch", data, nonce));
+                Assert.Equal(0, Worker(image, home, "--session-watch", LaunchProfiles.Key(e), (string)record["Nonce"]));
                 Assert.Equal(0, playtime.Result);
                 Assert.Equal(original, File.ReadAllText(mods));
                 Assert.False(File.Exists(request));
@@ -265,15 +244,17 @@ int main(int argc, char **argv) {
         {
             using (var f = new Fixture())
             {
-                string current = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "dist", "OrangeZomboidLauncher", "current");
-                Assert.True(File.Exists(Path.Combine(current, "橙子启动器.exe")), "run build/dist.sh first (the README's command does)");
+                string current = Current();
                 string home = Path.Combine(f.Root, "home"), user = Path.Combine(home, "Zomboid");
                 f.Write(Path.Combine(home, ".local", "share", "SYRONEXManager", "game-path.txt"), f.Game);
                 f.Write(Path.Combine(user, "console.txt"), "LOG  : General      f:0> Loading Scripts\n");
                 f.Write(Path.Combine(user, "Saves", "Sandbox", "S1", "map_t.bin"), "x");
+                string mods = f.Write(Path.Combine(user, "mods", "default.txt"), "VERSION = 1,\n\nmods\n{\n}\n"), original = File.ReadAllText(mods);
+                // The Steam stand-in's steam.exe opens the address: its library (the fixture's root) holds the game stand-in.
                 StandInGame(f);
-                string log = Path.Combine(f.Root, "opened.txt"), opener = f.Write(Path.Combine(f.Root, "opener.sh"), "#!/bin/sh\necho \"$1\" >> '" + log + "'\nOZL_GAME_USER='" + user + "' OZL_GAME_SECONDS=3 '" + Path.Combine(f.Game, "ProjectZomboid64.exe") + "' >/dev/null 2>&1 &\n");
-                using (var chmod = Process.Start("chmod", "+x \"" + opener + "\"")) chmod.WaitForExit();
+                string opener = Path.Combine(f.Root, "steam.exe");
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ozl-steam-client"), opener);
+                f.Write(Path.Combine(f.Root, "steamapps", "appmanifest_108600.acf"), "\"AppState\"\n{\n\t\"appid\"\t\t\"108600\"\n\t\"installdir\"\t\t\"ProjectZomboid\"\n}\n");
                 string messages = f.Write(Path.Combine(f.Root, "messages.jsonl"), string.Join("\n",
                     "{\"id\":\"m\",\"action\":\"memoryGet\",\"payload\":{},\"protocol\":1}",
                     "{\"id\":\"d\",\"action\":\"gameDiagnostics\",\"payload\":{},\"protocol\":1}",
@@ -282,7 +263,7 @@ int main(int argc, char **argv) {
                     "{\"id\":\"p\",\"action\":\"launchPreflight\",\"payload\":{\"targetKind\":\"normal\",\"startupId\":\"{{b.startupId}}\"},\"protocol\":1}",
                     "{\"id\":\"l\",\"action\":\"launch\",\"payload\":{\"startupId\":\"{{b.startupId}}\"},\"protocol\":1}"));
                 var start = new ProcessStartInfo("mono", "橙子启动器.exe") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = current };
-                start.EnvironmentVariables["HOME"] = home; start.EnvironmentVariables["OZL_WEBVIEW_MESSAGES"] = messages; start.EnvironmentVariables["OZL_WEBVIEW_CLOSE"] = "1"; start.EnvironmentVariables["OZL_URL_OPENER"] = opener;
+                start.EnvironmentVariables["HOME"] = home; start.EnvironmentVariables["OZL_WEBVIEW_MESSAGES"] = messages; start.EnvironmentVariables["OZL_WEBVIEW_CLOSE"] = "1"; start.EnvironmentVariables["OZL_URL_OPENER"] = opener; start.EnvironmentVariables["OZL_GAME_SECONDS"] = "3";
                 List<Dictionary<string, object>> replies;
                 using (var p = Process.Start(start))
                 {
@@ -296,13 +277,14 @@ int main(int argc, char **argv) {
                 Assert.Equal(16, value("m")["value"]);
                 Assert.Equal("read", Items(value("d")["sources"]).Single(x => Equals(x["id"], "console"))["status"]);
                 Assert.StartsWith("saveDelete:", (string)value("s")["stamp"]);
-                // The launch from the page: Steam asked through the opener, the game started, and the launcher's play-time worker
-                // (started from its BackgroundWorkers copy) records the session.
+                // The launch from the page: Steam asked through the opener, the game started, and the launcher's workers (started
+                // from their BackgroundWorkers copy) record the session and, once the game has exited, restore the staged files.
                 Assert.Equal("游戏启动请求已发送", value("l")["stage"]);
-                Assert.Equal("steam://rungameid/108600", File.ReadAllText(log).Trim());
-                string time = Path.Combine(home, ".local", "share", "SYRONEXManager", "playtime", "time.json");
-                for (var until = DateTime.UtcNow.AddSeconds(60); !File.Exists(time) && DateTime.UtcNow < until; ) Thread.Sleep(250);
+                string time = Path.Combine(home, ".local", "share", "SYRONEXManager", "playtime", "time.json"), request = Path.Combine(user, "Lua", "OrangeLauncherSession.request.txt");
+                for (var until = DateTime.UtcNow.AddSeconds(60); (!File.Exists(time) || File.Exists(request)) && DateTime.UtcNow < until; ) Thread.Sleep(250);
                 Assert.True(File.Exists(time), "play-time worker recorded nothing");
+                Assert.False(File.Exists(request), "session watcher left the request");
+                Assert.Equal(original, File.ReadAllText(mods));
             }
         }
     }
