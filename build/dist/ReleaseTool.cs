@@ -1,6 +1,7 @@
 // Release tool for build/dist.sh: makes the release key pair (kept outside the repo) and signs the distribution inventory
 // (velopack-bootstrap.json + .sig) that DistributionBootstrap.Read verifies, and packs the setup program's Setup.Core.zip
-// (manifest.json + manifest.sig as CoreReleaseProtocol.Verify reads them, and every owned file). Compiled and run with Mono's mcs/mono.
+// (manifest.json + manifest.sig as CoreReleaseProtocol.Verify reads them, and every owned file), and zips the next release's
+// update package. Compiled and run with Mono's mcs/mono.
 using System;
 using System.Collections;
 using System.IO;
@@ -83,7 +84,13 @@ static class ReleaseTool
             }
             return 0;
         }
-        Console.Error.WriteLine("usage: ReleaseTool keygen <dir> | inventory <private.xml> <current> <VERSION> | setup <private.xml> <files> <VERSION> <Setup.Core.zip>");
+        if (args.Length == 3 && args[0] == "package")
+        {
+            // The next release's Velopack full package: the folder's files (the nuspec, lib/app/…) at their relative paths.
+            File.Delete(args[2]); ZipFile.CreateFromDirectory(args[1], args[2]);
+            return 0;
+        }
+        Console.Error.WriteLine("usage: ReleaseTool keygen <dir> | inventory <private.xml> <current> <VERSION> | setup <private.xml> <files> <VERSION> <Setup.Core.zip> | package <folder> <nupkg>");
         return 2;
     }
 }

@@ -43,6 +43,8 @@ namespace SYRONEX
             writer.Write(b.Length); writer.Write(b); writer.Flush();
         }
         internal static NamedPipeServerStream Server(string name) {
+            // Mono：管道为 Unix 套接字，不支持 Windows ACL（PipeSecurity、WindowsIdentity.User）；对端进程仍由 Peer 核对。
+            if (Type.GetType("Mono.Runtime") != null) return new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096);
             PipeSecurity security = new PipeSecurity();
             security.SetAccessRuleProtection(true, false);
             security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
@@ -57,8 +59,8 @@ namespace SYRONEX
             if (!(server ? GetNamedPipeClientProcessId(pipe.SafePipeHandle.DangerousGetHandle(), out actual) : GetNamedPipeServerProcessId(pipe.SafePipeHandle.DangerousGetHandle(), out actual)) || actual != pid) throw new IOException("Update lease process identity mismatch.");
         }
         internal static void ValidatePaths(ApplyLeaseRequest request, Process parent, VelopackFeed feed) {
-            string current = Path.GetDirectoryName(parent.MainModule.FileName), root = Path.GetDirectoryName(current), localRoot = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            if (Path.GetFileName(parent.MainModule.FileName) != "橙子启动器.exe" || !CoreDeployment.SamePath(request.Root, root) || !CoreDeployment.SamePath(request.Current, current)) throw new IOException("Update parent is not the installed launcher.");
+            string image = MonoProcessIdentity.Image(parent), current = Path.GetDirectoryName(image), root = Path.GetDirectoryName(current), localRoot = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            if (Path.GetFileName(image) != "橙子启动器.exe" || !CoreDeployment.SamePath(request.Root, root) || !CoreDeployment.SamePath(request.Current, current)) throw new IOException("Update parent is not the installed launcher.");
             string localRootPath = Path.Combine(localRoot, "OrangeZomboidLauncher");
             string packages = Path.GetDirectoryName(request.Package);
             if ((!CoreDeployment.SamePath(packages, Path.Combine(root, "packages")) && !CoreDeployment.SamePath(packages, Path.Combine(localRootPath, "packages"))) || Path.GetFileName(request.Package) != feed.FileName || (!CoreDeployment.SamePath(request.Updater, Path.Combine(root, "Update.exe")) && !CoreDeployment.SamePath(request.Updater, Path.Combine(localRootPath, "Update.exe")))) throw new IOException("Invalid framework paths.");
@@ -113,7 +115,7 @@ namespace SYRONEX
                         NativeApplyGuard.Check(request.Root, request.Current, parentPid);
                         Write(writer, "ARMED");
                         if (Read(reader) != "COMMIT") throw new IOException("Update handoff was not committed.");
-                        if (!parent.WaitForExit(60000)) throw new IOException("Launcher did not exit; update was not started.");
+                        if (!MonoProcessIdentity.Exited(parent, 60000)) throw new IOException("Launcher did not exit; update was not started.");
                         using (NativeApplyGuard.Instance(request.Root)) {
                             NativeApplyGuard.Check(request.Root, request.Current, -1);
                             using (Process update = Start(request.Updater, command)) {

@@ -2,7 +2,8 @@
 // Each https://<host>/<path> below is served as http://127.0.0.1:<port>/<host>/<path> from files/<host>/<path> beside this file:
 //   a folder is sent as a zip archive of its files (a folder named *.exe as an x64 PE stub followed by that zip, as a self-extracting setup is),
 //   a *.dll or *.addon64 text file as that text behind a minimal x64 PE header, and velopack-release.json/.sig are made from the folder's
-//   *-full.nupkg and signed RSA-SHA256 with the release key (OZL_RELEASE_KEY_DIR/private.xml, default ~/.ozl-release-key, as build/dist.sh makes it).
+//   *-full.nupkg (the next release's package, which build/dist.sh builds there) and signed RSA-SHA256 with the release key
+//   (OZL_RELEASE_KEY_DIR/private.xml, default ~/.ozl-release-key, as build/dist.sh makes it).
 // POST launcher.example/api/feedback checks and stores the upload in <store>/feedback/<requestId>.json and answers its receipt.
 // recommendations.example/api/recommended-servers gets {port} replaced by this port, where UDP answers A2S_INFO and A2S_RULES as a game server.
 // Build: mcs -out:remote.exe -r:System.IO.Compression -r:System.Web.Extensions stubs/remote/RemoteStandIn.cs
@@ -87,7 +88,7 @@ static class RemoteStandIn
         if (Directory.Exists(file)) { byte[] zip = Zip(file); return name.EndsWith(".exe") ? Pe(new byte[0]).Concat(zip).ToArray() : zip; }
         if (File.Exists(file)) return name.EndsWith(".dll") || name.EndsWith(".addon64") ? Pe(File.ReadAllBytes(file)) : File.ReadAllBytes(file);
         if ((name != "velopack-release.json" && name != "velopack-release.sig") || !Directory.Exists(folder)) return null;
-        string package = Directory.GetDirectories(folder, "OrangeZomboidLauncher-*-full.nupkg").Single(); byte[] bytes = Body(package);
+        string package = Directory.GetFileSystemEntries(folder, "OrangeZomboidLauncher-*-full.nupkg").Single(); byte[] bytes = Body(package);
         string version = Path.GetFileName(package).Substring("OrangeZomboidLauncher-".Length).Replace("-full.nupkg", "");
         byte[] feed = Encoding.UTF8.GetBytes("{\"schema\":1,\"packageId\":\"OrangeZomboidLauncher\",\"version\":\"" + version + "\",\"fileName\":\"" + Path.GetFileName(package) + "\",\"length\":" + bytes.Length
             + ",\"sha256\":\"" + BitConverter.ToString(SHA256.Create().ComputeHash(bytes)).Replace("-", "").ToLowerInvariant() + "\"}");

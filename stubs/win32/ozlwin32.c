@@ -8,6 +8,8 @@
    - a file handle is a file descriptor: Mono's own FileStream.SafeFileHandle holds the descriptor, so handles from
      FileStream and from CreateFile below are interchangeable;
    - a process handle is a pidfd (it pins the process: its pid cannot be reused while the handle is open);
+   - a named pipe handle is a socket descriptor: Mono's NamedPipeServer/ClientStream are Unix domain sockets, and
+     SafePipeHandle holds the socket's descriptor;
    - for SetLastError=true Mono takes errno right after the call as Marshal.GetLastWin32Error(), so failures set errno
      to the Windows error code;
    - LoadLibraryEx of a file named steam_api64.dll loads libsteam_api64.so from the same folder (the Steam stand-in). */
@@ -26,6 +28,7 @@
 #include <time.h>
 #include <sys/stat.h>
 #include <sys/syscall.h>
+#include <sys/socket.h>
 
 typedef int32_t BOOL;
 typedef struct { uint32_t low, high; } FILETIME;
@@ -368,6 +371,16 @@ uint32_t ozl_WaitForSingleObject(intptr_t handle, uint32_t milliseconds) {
     if (r == 0) return 0x102;
     if (p.revents & POLLNVAL) { fail(ERROR_INVALID_HANDLE); return 0xFFFFFFFFu; }
     return 0;
+}
+
+/* kernel32!GetNamedPipeClientProcessId / GetNamedPipeServerProcessId: the process at the other end of the pipe's
+   socket (SO_PEERCRED: the process that connected, or the one that listened). */
+BOOL ozl_GetNamedPipePeerProcessId(intptr_t pipe, uint32_t *pid) {
+    struct ucred peer; socklen_t n = sizeof peer;
+    if (!pid) return fail(ERROR_INVALID_PARAMETER);
+    if (getsockopt((int)pipe, SOL_SOCKET, SO_PEERCRED, &peer, &n) != 0) return fail_errno();
+    *pid = (uint32_t)peer.pid;
+    return 1;
 }
 
 /* ---------------------------------------------------------------- libraries */

@@ -14,13 +14,13 @@ namespace SYRONEX.Tests
     // under Mono, on folders the tests build.
     public class ProgramTests
     {
-        static string Repository()
+        internal static string Repository()
         {
             for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
                 if (File.Exists(Path.Combine(d.FullName, "OZL.slnx"))) return d.FullName;
             throw new DirectoryNotFoundException("OZL.slnx");
         }
-        static string Built(params string[] path)
+        internal static string Built(params string[] path)
         {
             string file = Path.Combine(new[] { Repository(), "dist" }.Concat(path).ToArray());
             Assert.True(File.Exists(file), "run build/dist.sh first (the README's command does): " + file);
@@ -66,7 +66,7 @@ namespace SYRONEX.Tests
             byte[] package = CorePackage();
             return new InstallerInstallService(name => name == InstallerInstallService.CorePackage ? package : null, Key, AppVersion.Current).Install(root, null);
         }
-        static void Copy(string from, string to)
+        internal static void Copy(string from, string to)
         {
             Directory.CreateDirectory(to);
             foreach (string file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));

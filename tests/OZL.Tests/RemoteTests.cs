@@ -29,7 +29,7 @@ namespace SYRONEX.Tests
         });
 
         // The stand-in process; its first line is the OZL_REMOTE value for its port, then one line per request.
-        sealed class StandIn : IDisposable
+        internal sealed class StandIn : IDisposable
         {
             readonly Process process; public readonly List<string> Lines = new List<string>(); public readonly string Store;
             public StandIn(string store)

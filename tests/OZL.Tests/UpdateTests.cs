@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -8,6 +9,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Web.Script.Serialization;
 using Velopack.Locators;
 using Xunit;
 
@@ -100,8 +102,28 @@ namespace SYRONEX.Tests
             Assert.Throws<InvalidDataException>(() => VelopackFeed.Verify(renamed, Sign(renamed), Key, "1.0.0"));
         }
 
+        // The distribution's launcher as users start it: page messages from a file and from standard input, OZL_REMOTE for it alone.
+        static Process Launcher(Fixture f, string current, string remote, string messages, bool close)
+        {
+            f.Write(Path.Combine(f.Root, "home", ".local", "share", "SYRONEXManager", "game-path.txt"), f.Game);
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(current, "橙子启动器.exe") + "\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = current };
+            start.EnvironmentVariables["HOME"] = Path.Combine(f.Root, "home"); start.EnvironmentVariables["OZL_WEBVIEW_MESSAGES"] = messages; start.EnvironmentVariables[RemoteAddress.Setting] = remote;
+            if (close) start.EnvironmentVariables["OZL_WEBVIEW_CLOSE"] = "1";
+            var launcher = Process.Start(start); launcher.StandardError.ReadToEndAsync(); return launcher;
+        }
+        // The next reply to <id> on the launchers' standard output; pushes and other replies are passed over.
+        static Dictionary<string, object> Reply(Process launcher, string id)
+        {
+            while (true)
+            {
+                var line = launcher.StandardOutput.ReadLineAsync(); Assert.True(line.Wait(120000) && line.Result != null, "no reply to " + id);
+                if (line.Result.StartsWith("{\"id\":\"" + id + "\",\"ok\"")) return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<Dictionary<string, object>>(line.Result);
+            }
+        }
+        static string State(Dictionary<string, object> reply, string field) { return (string)((Dictionary<string, object>)reply["value"])[field]; }
+
         [Fact]
-        public void BackendChecksAndDownloadsASignedUpdateFromTheLoopbackFeed()
+        public void BackendChecksAndDownloadsASignedUpdateAndTheLauncherAppliesIt()
         {
             using (var f = new Fixture())
             using (var server = new FeedServer())
@@ -121,12 +143,45 @@ namespace SYRONEX.Tests
                     Assert.Equal(package, File.ReadAllBytes(Path.Combine(root, "packages", "OrangeZomboidLauncher-1.0.1-full.nupkg")));
                     Assert.Equal(package.Length, status.receivedBytes); Assert.Equal("1.0.1", backend.PreparedTask());
                     lock (seen) Assert.Contains("Ready", seen);
-                    // Velopack's apply command must pass the lease's own check; the handoff itself (kernel32, pipe ACLs, Update.exe) is Windows-only,
-                    // and a handoff that fails leaves the verified download ready.
+                    // Velopack's apply command must pass the lease's own check; from this process, not the distribution's launcher, the handoff
+                    // fails and leaves the verified download ready.
                     File.WriteAllText(Path.Combine(root, "Update.exe"), "updater");
                     var e = Record.Exception(() => backend.Apply());
                     Assert.NotNull(e); Assert.NotEqual("Unexpected SDK apply command; update stopped.", e.Message); Assert.Equal("Ready", backend.Status().state);
                 }
+                // The launcher applies an update from its start (README: examples/update.jsonl): a copy of build/dist.sh's distribution
+                // against stubs/remote's feed, which serves the next release build/dist.sh built, signed with the release key.
+                string app = Path.Combine(f.Root, "OrangeZomboidLauncher"), current = Path.Combine(app, "current"), failure = Path.Combine(app, "OrangeLauncherRuntime", "last-apply-error.txt");
+                ProgramTests.Copy(Path.GetDirectoryName(ProgramTests.Built("OrangeZomboidLauncher", "Update.exe")), app);
+                string example = Path.Combine(ProgramTests.Repository(), "examples", "update.jsonl"), launcherHash = CoreReleaseProtocol.HashFile(Path.Combine(current, "橙子启动器.exe"));
+                var v = CoreReleaseProtocol.ParseVersion(AppVersion.Current); string next = v.Major + "." + v.Minor + "." + (v.Build + 1);
+                using (var remote = new RemoteTests.StandIn(Path.Combine(f.Root, "remote")))
+                {
+                    // A package changed after its verified download: the lease refuses it before anything is replaced, and the launcher stays.
+                    string[] download = File.ReadAllLines(example).Where(l => !l.Contains("coreUpdatePreflight") && !l.Contains("coreUpdateApply")).ToArray();
+                    using (var launcher = Launcher(f, current, remote.Remote("github.com"), f.Write(Path.Combine(f.Root, "download.jsonl"), string.Join("\n", download)), false))
+                    {
+                        Assert.Equal("Ready", State(Reply(launcher, "ds"), "state"));
+                        using (var package = new FileStream(Path.Combine(app, "packages", "OrangeZomboidLauncher-" + next + "-full.nupkg"), FileMode.Open, FileAccess.ReadWrite)) { package.Seek(-1, SeekOrigin.End); int last = package.ReadByte(); package.Seek(-1, SeekOrigin.End); package.WriteByte((byte)(last ^ 1)); }
+                        launcher.StandardInput.WriteLine("{\"id\":\"a\",\"action\":\"coreUpdateApply\",\"payload\":{},\"protocol\":1}"); launcher.StandardInput.Flush();
+                        Assert.Contains("Leased package differs from signed release.", (string)Reply(launcher, "a")["error"]);
+                        Assert.False(launcher.HasExited); launcher.Kill(); launcher.WaitForExit();
+                    }
+                    Assert.Equal("Leased package differs from signed release.", File.ReadAllText(failure));
+                    Assert.Equal(launcherHash, CoreReleaseProtocol.HashFile(Path.Combine(current, "橙子启动器.exe"))); Assert.Equal(AppVersion.Current, File.ReadAllText(Path.Combine(current, "VERSION")).Trim());
+                    // The signed package: the launcher closes, Velopack's Update.exe (stubs/velopack) replaces current/ with the package's lib/app/,
+                    // and the next release starts from there with the same page messages: its status shows its version, it has nothing to apply.
+                    using (var launcher = Launcher(f, current, remote.Remote("github.com"), example, true))
+                    {
+                        var status = Reply(launcher, "s"); Assert.Equal(AppVersion.Current, State(status, "currentVersion")); Assert.Contains("上次更新未完成", State(status, "message"));
+                        Assert.Equal("Restarting", State(Reply(launcher, "a"), "state"));
+                        Assert.True(launcher.WaitForExit(60000), "launcher did not close");
+                        status = Reply(launcher, "s"); Assert.Equal(next, State(status, "currentVersion")); Assert.Equal("Idle", State(status, "state"));
+                        Assert.Equal(false, Reply(launcher, "a")["ok"]); Assert.True(launcher.StandardOutput.ReadToEndAsync().Wait(120000), "the new launcher did not close");
+                    }
+                }
+                Assert.Equal(next, File.ReadAllText(Path.Combine(current, "VERSION")).Trim()); Assert.False(File.Exists(failure));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(app, "Update.exe")), File.ReadAllBytes(Path.Combine(current, "Squirrel.exe")));
             }
         }
 

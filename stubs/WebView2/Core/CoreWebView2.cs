@@ -5,6 +5,8 @@
 // lines typed into the control; every PostWebMessageAsJson is shown in the control and written to standard output.
 // With OZL_WEBVIEW_CLOSE=1 the window is closed once the message file has been answered. As the page takes values from
 // earlier replies (a startupId, a stamp), "{{<id>.<field>.<field>}}" in a message is replaced by that field of the reply to <id>.
+// As the page waits for a job it started, a line "while <field>=<value> <message>" sends the message again (every 200 ms)
+// while its reply's field has that value. Lines on standard input are sent as typed ones.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -121,6 +123,7 @@ namespace Microsoft.Web.WebView2.Core
                 foreach (string line in File.ReadAllLines(file)) if (line.Trim().Length > 0) outgoing.Add(line);
             if (Environment.GetEnvironmentVariable("OZL_WEBVIEW_CLOSE") == "1") outgoing.Add(null);
             driver.Start();
+            new Thread(() => { try { string typed; while ((typed = Console.In.ReadLine()) != null) Send(typed); } catch (InvalidOperationException) { } }) { IsBackground = true, Name = "WebView2 stand-in input" }.Start();
         }
 
         internal void Send(string line) { outgoing.Add(line); }
@@ -131,6 +134,9 @@ namespace Microsoft.Web.WebView2.Core
             {
                 string line = queued;
                 if (line == null) { host.BeginInvoke(new Action(() => { Form form = host.FindForm(); if (form != null) form.Close(); })); continue; }
+                Match loop = Regex.Match(line, @"\Awhile ([^=\s]+)=(\S*) (.*)\z");
+                if (loop.Success) line = loop.Groups[3].Value;
+                again:
                 line = Regex.Replace(line, @"\{\{([^.{}]+)\.([^{}]+)\}\}", m => Field(m.Groups[1].Value, m.Groups[2].Value));
                 string id = "";
                 try { var parsed = new JavaScriptSerializer().DeserializeObject(line) as Dictionary<string, object>; object value; if (parsed != null && parsed.TryGetValue("id", out value) && value is string) id = (string)value; }
@@ -140,6 +146,7 @@ namespace Microsoft.Web.WebView2.Core
                 show("→ " + line);
                 host.BeginInvoke(new Action(() => { var received = WebMessageReceived; if (received != null) received(this, new CoreWebView2WebMessageReceivedEventArgs { Source = from, WebMessageAsJson = line }); }));
                 replied.WaitOne(TimeSpan.FromMinutes(2));
+                if (loop.Success && Field(id, loop.Groups[1].Value) == loop.Groups[2].Value) { Thread.Sleep(200); goto again; }
             }
         }
 
