@@ -120,7 +120,7 @@ namespace SYRONEX.Tests
                 if (line.Result.StartsWith("{\"id\":\"" + id + "\",\"ok\"")) return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<Dictionary<string, object>>(line.Result);
             }
         }
-        static string State(Dictionary<string, object> reply, string field) { return (string)((Dictionary<string, object>)reply["value"])[field]; }
+        static string State(Dictionary<string, object> reply, string field) { Assert.True(Equals(reply["ok"], true), Convert.ToString(reply.ContainsKey("error") ? reply["error"] : null)); return (string)((Dictionary<string, object>)reply["value"])[field]; }
 
         [Fact]
         public void BackendChecksAndDownloadsASignedUpdateAndTheLauncherAppliesIt()
@@ -154,23 +154,26 @@ namespace SYRONEX.Tests
                 string app = Path.Combine(f.Root, "OrangeZomboidLauncher"), current = Path.Combine(app, "current"), failure = Path.Combine(app, "OrangeLauncherRuntime", "last-apply-error.txt");
                 ProgramTests.Copy(Path.GetDirectoryName(ProgramTests.Built("OrangeZomboidLauncher", "Update.exe")), app);
                 string example = Path.Combine(ProgramTests.Repository(), "examples", "update.jsonl"), launcherHash = CoreReleaseProtocol.HashFile(Path.Combine(current, "橙子启动器.exe"));
-                var v = CoreReleaseProtocol.ParseVersion(AppVersion.Current); string next = v.Major + "." + v.Minor + "." + (v.Build + 1);
+                var v = CoreReleaseProtocol.ParseVersion(AppVersion.Current); string next = v.Major + "." + v.Minor + "." + (v.Build + 1), nupkg = Path.Combine(app, "packages", "OrangeZomboidLauncher-" + next + "-full.nupkg");
                 using (var remote = new RemoteTests.StandIn(Path.Combine(f.Root, "remote")))
                 {
                     // A package changed after its verified download: the lease refuses it before anything is replaced, and the launcher stays.
                     string[] download = File.ReadAllLines(example).Where(l => !l.Contains("coreUpdatePreflight") && !l.Contains("coreUpdateApply")).ToArray();
                     using (var launcher = Launcher(f, current, remote.Remote("github.com"), f.Write(Path.Combine(f.Root, "download.jsonl"), string.Join("\n", download)), false))
                     {
-                        Assert.Equal("Ready", State(Reply(launcher, "ds"), "state"));
-                        using (var package = new FileStream(Path.Combine(app, "packages", "OrangeZomboidLauncher-" + next + "-full.nupkg"), FileMode.Open, FileAccess.ReadWrite)) { package.Seek(-1, SeekOrigin.End); int last = package.ReadByte(); package.Seek(-1, SeekOrigin.End); package.WriteByte((byte)(last ^ 1)); }
+                        string state; do state = State(Reply(launcher, "ds"), "state"); while (state == "Downloading");
+                        Assert.Equal("Ready", state);
+                        using (var downloaded = new FileStream(nupkg, FileMode.Open, FileAccess.ReadWrite)) { downloaded.Seek(-1, SeekOrigin.End); int last = downloaded.ReadByte(); downloaded.Seek(-1, SeekOrigin.End); downloaded.WriteByte((byte)(last ^ 1)); }
                         launcher.StandardInput.WriteLine("{\"id\":\"a\",\"action\":\"coreUpdateApply\",\"payload\":{},\"protocol\":1}"); launcher.StandardInput.Flush();
                         Assert.Contains("Leased package differs from signed release.", (string)Reply(launcher, "a")["error"]);
                         Assert.False(launcher.HasExited); launcher.Kill(); launcher.WaitForExit();
                     }
                     Assert.Equal("Leased package differs from signed release.", File.ReadAllText(failure));
                     Assert.Equal(launcherHash, CoreReleaseProtocol.HashFile(Path.Combine(current, "橙子启动器.exe"))); Assert.Equal(AppVersion.Current, File.ReadAllText(Path.Combine(current, "VERSION")).Trim());
-                    // The signed package: the launcher closes, Velopack's Update.exe (stubs/velopack) replaces current/ with the package's lib/app/,
-                    // and the next release starts from there with the same page messages: its status shows its version, it has nothing to apply.
+                    // With the altered download removed (Velopack keeps a package it finds there), the signed package: the launcher closes,
+                    // Velopack's Update.exe (stubs/velopack) replaces current/ with the package's lib/app/, and the next release starts from
+                    // there with the same page messages: its status shows its version, and it has nothing to apply.
+                    File.Delete(nupkg);
                     using (var launcher = Launcher(f, current, remote.Remote("github.com"), example, true))
                     {
                         var status = Reply(launcher, "s"); Assert.Equal(AppVersion.Current, State(status, "currentVersion")); Assert.Contains("上次更新未完成", State(status, "message"));
