@@ -101,8 +101,13 @@ namespace SYRONEX
         {
             if (!Mono) return p.MainModule.FileName;
             if (p.Id == Process.GetCurrentProcess().Id) return System.Reflection.Assembly.GetEntryAssembly().Location;
-            return File.ReadAllText("/proc/" + p.Id + "/cmdline").Split('\0').Skip(1).First(a => !a.StartsWith("-"));
+            string program = File.ReadAllText("/proc/" + p.Id + "/cmdline").Split('\0').Skip(1).First(a => !a.StartsWith("-"));
+            if (Path.IsPathRooted(program)) return program;
+            byte[] cwd = new byte[4096]; int n = readlink("/proc/" + p.Id + "/cwd", cwd, cwd.Length);
+            return Path.GetFullPath(Path.Combine(System.Text.Encoding.UTF8.GetString(cwd, 0, n), program));
         }
+        // A relative program argument is relative to that process's working directory (Linux: /proc/<pid>/cwd).
+        [System.Runtime.InteropServices.DllImport("libc")] static extern int readlink(string path, byte[] buffer, int size);
         internal static long Started(Process p)
         {
             return Mono ? SteamNativeEvidence.KernelBirth(p.Id) : p.StartTime.ToUniversalTime().Ticks;

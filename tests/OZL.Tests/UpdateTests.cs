@@ -106,7 +106,7 @@ namespace SYRONEX.Tests
         static Process Launcher(Fixture f, string current, string remote, string messages, bool close)
         {
             f.Write(Path.Combine(f.Root, "home", ".local", "share", "SYRONEXManager", "game-path.txt"), f.Game);
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(current, "橙子启动器.exe") + "\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = current };
+            var start = new ProcessStartInfo("mono", "橙子启动器.exe") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = current };
             start.EnvironmentVariables["HOME"] = Path.Combine(f.Root, "home"); start.EnvironmentVariables["OZL_WEBVIEW_MESSAGES"] = messages; start.EnvironmentVariables[RemoteAddress.Setting] = remote;
             if (close) start.EnvironmentVariables["OZL_WEBVIEW_CLOSE"] = "1";
             var launcher = Process.Start(start); launcher.StandardError.ReadToEndAsync(); return launcher;
