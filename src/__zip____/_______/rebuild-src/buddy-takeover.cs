@@ -113,15 +113,7 @@ static class BuddyTakeover {
         cancel.ThrowIfCancellationRequested();
         if(env.Inspect(id)!=BuddySteamState.Unchanged)throw new IOException(Changed);
         env.Shutdown(id);requested=true;
-        long started=env.Milliseconds;
-        while(true){
-            cancel.ThrowIfCancellationRequested();
-            BuddySteamState state=env.Inspect(id);
-            if(state==BuddySteamState.Exited)return;
-            if(state==BuddySteamState.Changed)throw new IOException(Changed);
-            long elapsed=env.Milliseconds-started;if(elapsed<0 || elapsed>=30000)throw new IOException("Steam 在 30 秒内未正常退出，未修改启动选项。");
-            env.Wait((int)Math.Min(100,30000-elapsed));
-        }
+        ForceTakeover.AwaitExit(env,id,cancel,Changed);
     }
     static void Reopen(BuddyTakeoverEnvironment env,BuddySteamIdentity id,BuddyTakeoverResult result,string done){
         bool reopened=false;try{reopened=env.Reopen(id);}catch{}

@@ -213,12 +213,16 @@ internal sealed class ForceTakeover : IDisposable {
         cancel.ThrowIfCancellationRequested();
         if(env.Inspect(id)!=BuddySteamState.Unchanged)throw new IOException(Changed);
         Save(r,"exiting");env.Shutdown(id);result.steamExitRequested=true;
+        AwaitExit(env,id,cancel,Changed);
+    }
+    // Waits up to 30 seconds for the Steam that was asked to shut down; BuddyTakeover waits through it too.
+    internal static void AwaitExit(BuddyTakeoverEnvironment env,BuddySteamIdentity id,CancellationToken cancel,string changed){
         long started=env.Milliseconds;
         while(true){
             cancel.ThrowIfCancellationRequested();
             BuddySteamState state=env.Inspect(id);
             if(state==BuddySteamState.Exited)return;
-            if(state==BuddySteamState.Changed)throw new IOException(Changed);
+            if(state==BuddySteamState.Changed)throw new IOException(changed);
             long elapsed=env.Milliseconds-started;if(elapsed<0 || elapsed>=30000)throw new IOException("Steam 在 30 秒内未退出，未修改启动选项。");
             env.Wait((int)Math.Min(100,30000-elapsed));
         }
