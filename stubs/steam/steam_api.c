@@ -475,7 +475,7 @@ EXPORT void *SteamAPI_ISteamMatchmakingServers_RequestInternetServerList(void *s
         uint16_t port = (uint16_t)jnum(s, "port", 0), query = (uint16_t)jnum(s, "queryPort", port); uint32_t ip = a[0] << 24 | a[1] << 16 | a[2] << 8 | a[3], sapp = (uint32_t)jnum(s, "app", APP);
         int32_t ping = (int32_t)jnum(s, "ping", 0), players = (int32_t)jnum(s, "players", 0), max = (int32_t)jnum(s, "maxPlayers", 0), bots = (int32_t)jnum(s, "bots", 0), version = (int32_t)jnum(s, "version", 0);
         memcpy(b, &port, 2); memcpy(b + 2, &query, 2); memcpy(b + 4, &ip, 4); memcpy(b + 8, &ping, 4); b[12] = 1;
-        put(b, 14, 32, "zomboid"); put(b, 46, 32, jstr(s, "map", "")); put(b, 78, 64, jstr(s, "description", jstr(s, "map", "")));
+        put(b, 14, 32, "zomboid"); put(b, 46, 32, jstr(s, "map", "")); put(b, 78, 64, jstr(s, "description", ""));
         memcpy(b + 144, &sapp, 4); memcpy(b + 148, &players, 4); memcpy(b + 152, &max, 4); memcpy(b + 156, &bots, 4);
         b[160] = jnum(s, "password", 0) != 0; b[161] = jnum(s, "secure", 0) != 0; memcpy(b + 168, &version, 4);
         put(b, 172, 64, jstr(s, "name", "")); put(b, 236, 128, jstr(s, "tags", ""));

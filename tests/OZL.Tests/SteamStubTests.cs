@@ -95,12 +95,12 @@ namespace SYRONEX.Tests
             using (var c = f.Controller())
             {
                 File.WriteAllText(Path.Combine(s.Dir, "servers.json"), "[{\"name\": \"Alpha 服\", \"map\": \"Muldraugh\", \"description\": \"Muldraugh, KY\", \"ip\": \"127.0.0.2\", \"port\": 16261, \"queryPort\": 16262, \"players\": 3, \"maxPlayers\": 32, \"password\": true},"
-                    + "{\"name\": \"Beta\", \"description\": \"Riverside\", \"ip\": \"127.0.0.3\", \"port\": 16261}, {\"name\": \"Other\", \"ip\": \"127.0.0.4\", \"port\": 1, \"app\": 4000}]");
+                    + "{\"name\": \"Beta\", \"map\": \"Riverside\", \"ip\": \"127.0.0.3\", \"port\": 16261}, {\"name\": \"Other\", \"ip\": \"127.0.0.4\", \"port\": 1, \"app\": 4000}]");
                 var batches = new List<object>();
                 c.Event = (name, value) => { if (name == "hallBatch") batches.Add(value); };
                 var rows = (IList)Fixture.Json(c.Execute("serverHall", Fixture.P("query", "", "requestId", "h1")))["servers"];
                 Assert.Equal(new[] { "127.0.0.2:16261", "127.0.0.3:16261" }, rows.Cast<object>().Select(r => S(r, "id")));
-                Assert.Equal(new object[] { "Alpha 服", "Muldraugh, KY", 16262, 3, 32, true }, new[] { "name", "map", "queryPort", "players", "maxPlayers", "password" }.Select(k => Fixture.Json(rows[0])[k]));
+                Assert.Equal(new object[] { "Alpha 服", "Muldraugh", 16262, 3, 32, true }, new[] { "name", "map", "queryPort", "players", "maxPlayers", "password" }.Select(k => Fixture.Json(rows[0])[k]));
                 Assert.NotEmpty(batches);
                 Assert.Equal(new[] { "127.0.0.3:16261" }, ((IList)Fixture.Json(c.Execute("serverHall", Fixture.P("query", "river", "requestId", "h2")))["servers"]).Cast<object>().Select(r => S(r, "id")));
             }

@@ -25,7 +25,7 @@ namespace SYRONEX.Tests
         {
             var b = new byte[376];
             BitConverter.GetBytes((ushort)port).CopyTo(b, 0); BitConverter.GetBytes((ushort)(port + 1)).CopyTo(b, 2); BitConverter.GetBytes(0x7F000000u | last).CopyTo(b, 4);
-            b[12] = responded; Encoding.UTF8.GetBytes(map).CopyTo(b, 78); BitConverter.GetBytes(app).CopyTo(b, 144);
+            b[12] = responded; Encoding.UTF8.GetBytes(map).CopyTo(b, 46); BitConverter.GetBytes(app).CopyTo(b, 144);
             BitConverter.GetBytes(3).CopyTo(b, 148); BitConverter.GetBytes(32).CopyTo(b, 152); b[160] = 1; Encoding.UTF8.GetBytes(name).CopyTo(b, 172);
             return b;
         }

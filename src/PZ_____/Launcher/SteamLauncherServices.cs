@@ -361,7 +361,7 @@ namespace SYRONEX {
         private static int HallCount(Func<int> count) { int value = count(); if (value < 0 || value > 30000) throw new Exception("Steam 服务器数量异常。"); return value; }
         private static object MatchedHallRow(byte[] bytes, string query) {
             if (bytes == null) return null; var value = SteamLauncherServices.ParseServer(bytes); if (value == null) return null;
-            string name = SteamLauncherServices.Utf8(bytes, 172, 64), map = SteamLauncherServices.Utf8(bytes, 78, 64);
+            string name = SteamLauncherServices.Utf8(bytes, 172, 64), map = SteamLauncherServices.Utf8(bytes, 46, 32);
             return query.Length == 0 || name.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0 || map.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0 ? value : null;
         }
         private object Hall(string query, Action<int, string> progress, Action<object> hallBatch) {

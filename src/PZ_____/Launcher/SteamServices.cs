@@ -133,7 +133,7 @@ namespace SYRONEX {
             if (port == 0 || ip == 0 || players < 0 || maxPlayers < 0 || bots < 0) return null;
             string host = (ip >> 24) + "." + (ip >> 16 & 255) + "." + (ip >> 8 & 255) + "." + (ip & 255);
             return new {
-                id = host + ":" + port.ToString(CultureInfo.InvariantCulture), host, port, queryPort, name = Utf8(item, 172, 64), map = Utf8(item, 78, 64),
+                id = host + ":" + port.ToString(CultureInfo.InvariantCulture), host, port, queryPort, name = Utf8(item, 172, 64), map = Utf8(item, 46, 32),
                 ping = BitConverter.ToInt32(item, 8), players, maxPlayers, bots, password = item[160] != 0, secure = item[161] != 0, version = BitConverter.ToInt32(item, 168), tags = Utf8(item, 236, 128)
             };
         }
