@@ -48,7 +48,7 @@ internal static class CoreReleaseNetwork {
                 response=(HttpWebResponse)request.GetResponse();var status=(int)response.StatusCode;
                 if(status>=300&&status<=399){string location=response.Headers["Location"];response.Dispose();abort.Dispose();deadline.Dispose();if(string.IsNullOrEmpty(location)||redirect==3)throw new InvalidDataException("下载重定向无效或次数过多。");uri=new Uri(uri,location);continue;}
                 if(status!=200)throw new InvalidDataException("下载响应无效。");
-                return new ResponseStream(response,abort,deadline);
+                deadline.CancelAfter(Timeout.Infinite);return new ResponseStream(response,abort,deadline);
             }catch{if(response!=null)response.Dispose();abort.Dispose();deadline.Dispose();throw;}
         }
         throw new InvalidDataException("下载重定向过多。");
