@@ -11,7 +11,7 @@ using System.Web.Script.Serialization;
 using static SYRONEX.ForceTakeover;
 
 namespace SYRONEX {
-// Ordinary takeover of old Buddy launch arguments; ForceTakeover (force-takeover.cs) is its sibling.
+// Ordinary takeover of old Buddy launch arguments; ForceTakeover (ForceTakeover.cs) is its sibling.
 static class BuddyTakeover {
     const string Changed="文件或 Steam 状态已变化，请重新扫描旧启动参数。";
     static readonly string[] Names=new string[]{"ProjectZomboid64.json","ProjectZomboid32.json","ProjectZomboid64.bat","ProjectZomboid32.bat"};
