@@ -1,4 +1,4 @@
-// Stand-in for the internet servers the launcher calls (issue 13), listening on 127.0.0.1 only; OZL_REMOTE points the launcher at it.
+// Stand-in for the internet servers the launcher calls, listening on 127.0.0.1 only; OZL_REMOTE points the launcher at it.
 // Each https://<host>/<path> below is served as http://127.0.0.1:<port>/<host>/<path> from files/<host>/<path> beside this file:
 //   a folder is sent as a zip archive of its files (a folder named *.exe as an x64 PE stub followed by that zip, as a self-extracting setup is),
 //   a *.dll or *.addon64 text file as that text behind a minimal x64 PE header, and velopack-release.json/.sig are made from the folder's
